@@ -1,0 +1,156 @@
+using System.Collections.Specialized;
+using System.Web;
+using Fido2.BlazorWebAssembly;
+using Ixletor.Identity.Client.Models;
+
+namespace Ixletor.Identity.Client.Pages;
+
+public partial class ChangePassword : ComponentBase
+{
+    private string OldPassword { get; set; } = string.Empty;
+
+    private string NewPassword1 { get; set; } = string.Empty;
+
+    private string NewPassword2 { get; set; } = string.Empty;
+
+    private string ErrorText { get; set; } = string.Empty;
+
+    private bool HideErrorDialog { get; set; } = true;
+
+    private bool Success { get; set; }
+
+    private string Name { get; set; } = string.Empty;
+
+    private string ReturnUrl = string.Empty;
+
+    private bool Prerender = true;
+
+    private SignInStates SignInState = SignInStates.NoAcess;
+
+    protected override async Task OnInitializedAsync()
+    {
+        var pkg = serviceProvider.GetService(typeof(WebAuthn));
+        if (pkg is not WebAuthn _)
+        {
+            await base.OnInitializedAsync();
+            return;
+        }
+
+        Prerender = false;
+
+        var currentUri = new UriBuilder(navigationManager.Uri);
+        NameValueCollection queryStrings = HttpUtility.ParseQueryString(currentUri.Query);
+
+        ReturnUrl = queryStrings["ReturnUrl"] ?? string.Empty; //this will always be HTTPS scheme
+        if (!IsWebReturnUrl(ReturnUrl))
+        {
+            ReturnUrl = string.Empty;
+        }
+
+        Console.WriteLine(ReturnUrl);
+        var userLoginInfo = await httpClient.GetFromJsonAsync<UserLoginInfo>("api45/user/checkSignInState");
+
+        if (userLoginInfo != null)
+        {
+            if (userLoginInfo.IsLoggedIn)
+            {
+                SignInState = SignInStates.SignedIn;
+            }
+            else if (userLoginInfo.DefaultPasswordChange)
+            {
+                SignInState = SignInStates.FirstPasswordChange;
+            }
+
+            Name = userLoginInfo.Name;
+        }
+        
+        await base.OnInitializedAsync();
+    }
+
+    private bool IsWebReturnUrl(string returnUrl)
+    {
+        if (string.IsNullOrEmpty(returnUrl))
+        {
+            return false;
+        }
+
+        if (!Uri.TryCreate(new Uri(navigationManager.Uri), returnUrl, out var target))
+        {
+            return false;
+        }
+
+        return target.Scheme == Uri.UriSchemeHttps || target.Scheme == Uri.UriSchemeHttp;
+    }
+
+    void ClearInput()
+    {
+        OldPassword = string.Empty;
+        NewPassword1 = string.Empty;
+        NewPassword2 = string.Empty;
+        Success = false;
+
+        StateHasChanged();
+    }
+
+    void HideDialog()
+    {
+        HideErrorDialog = true;
+        ClearInput();
+    }
+
+    async Task ChangeHandler()
+    {
+        if (NewPassword1 != NewPassword2)
+        {
+            ErrorText = "Die neuen Passwörter müssen übereinstimmen!";
+            HideErrorDialog = false;
+            return;
+        }
+
+        try
+        {
+            var result = await httpClient.PostAsJsonAsync("api45/user/ChangePassword", new ChangePasswordPostModel
+            {
+                NewPassword = NewPassword1,
+                OldPassword = OldPassword
+            });
+
+            ClearInput();
+
+            var res = await result.Content.ReadFromJsonAsync<ChangePasswordResult>();
+            
+            if (res == null || !res.Succeeded)
+            {
+                ErrorText = res?.ErrorText ?? string.Empty;
+                HideErrorDialog = false;
+                return;
+            }
+
+            if (res.Succeeded)
+            {
+                // send back to index
+                if (string.IsNullOrEmpty(ReturnUrl) == false)
+                {
+                    Console.WriteLine("Redirect to Redirect Uri!");
+                    navigationManager.NavigateTo(ReturnUrl, true);
+                }
+
+                ErrorText = "Passwort wurde erfolgreich geänert!";
+                Success = true;
+                HideErrorDialog = false;
+            }
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine(e.Message);
+        }
+    }
+
+    public enum SignInStates
+    {
+        Undefined,
+        NoAcess,
+        FirstPasswordChange,
+        SignedIn
+    }
+}

@@ -1,0 +1,88 @@
+/*
+ * Holds settings in a name-to-text dictionary that is loaded from and saved to one database string
+ * of entries in the form "name=>value~". The string constructor fills the dictionary, adhGetItem
+ * and adhPutItem read and set values, and getStringForDb writes the string back. The static
+ * adhGetItem reads one value straight from such a string.
+ */
+namespace Ixletor.Db;
+
+public class BasPar : IEquatable<BasPar> {
+    private Dictionary<string, string> _items = [];
+
+	public BasPar() {
+	}
+
+	public BasPar(string values) {
+        CreateDictFromString(values);
+	}
+
+    private void CreateDictFromString(string value) {
+        var items = value.Split("~");
+        foreach (var item in items) {
+            var item1 = item.Split("=>");
+            // Entries without exactly one separator are skipped, such as the empty piece after the
+            // final "~"; a repeated name makes Add throw.
+            if (item1.Length == 2) {
+                _items.Add(item1[0], item1[1]);
+            }
+        }
+    }
+
+    public string getStringForDb() {
+        var result = string.Empty;
+        foreach (var item in _items) {
+            result += item.Key + "=>" + item.Value + "~";
+        }
+        return result;
+    }
+
+    public static string adhGetItem(string values, string tag) {
+		if (values.Contains(tag)) {
+			// In "a=>1~b=>2~", tag b is found at 5, so reading starts at 8 after the "=>" and
+			// stops at the "~" at 9, giving "2".
+			var vp6Sub1 = values.IndexOf(tag) + tag.Length + 2;
+			var vp6Sub2 = values.IndexOf("~", vp6Sub1);
+			return values[vp6Sub1..vp6Sub2];
+		}
+		else {
+			return string.Empty;
+		}
+	}
+
+	public string adhGetItem(string name) {
+        if (!_items.TryGetValue(name, out var value)) {
+            return string.Empty;
+        }
+        return value;
+	}
+	
+	public void adhPutItem(string name, object value) {
+		// Dates whose minute is zero are stored without the time; booleans are stored as 1 or 0,
+		// and null as empty text.
+		var text = value switch {
+            DateTime dateTime => dateTime.Minute > 0
+                ? dateTime.ToString("yyyy.MM.dd HH:mm")
+                : dateTime.ToString("yyyy.MM.dd"),
+            bool b => b ? "1" : "0",
+            null => "",
+            _ => $"{value}"
+		};
+
+        if (!_items.TryAdd(name, text)) {
+            _items[name] = text;
+        }
+	}
+
+    public override bool Equals(object? obj) {
+        return Equals(obj as BasPar);
+    }
+
+    public bool Equals(BasPar? other) {
+        return other != null &&
+               EqualityComparer<Dictionary<string, string>>.Default.Equals(_items, other._items);
+    }
+
+    public override int GetHashCode() {
+        return HashCode.Combine(_items);
+    }
+}

@@ -1,0 +1,5 @@
+namespace Ixletor.MainApp.Client.Models;
+public class ViewResult
+{
+    public View[] Views { get; set; } = [];
+}

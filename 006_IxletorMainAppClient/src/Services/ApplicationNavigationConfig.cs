@@ -1,0 +1,4 @@
+namespace Ixletor.MainApp.Client.Services
+{
+    public record ApplicationNavigationConfig(string BaseUrl);
+}

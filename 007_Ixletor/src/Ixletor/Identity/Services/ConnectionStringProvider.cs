@@ -1,0 +1,73 @@
+using Ixletor.Identity;
+using Ixletor.Db;
+using Microsoft.Data.SqlClient;
+
+namespace Ixletor.Identity.Services;
+
+/// <summary>
+/// Klasse wird von allen Mandanten benutzt.
+/// </summary>
+public class ConnectionStringProvider : Dictionary<string, string> //!!!Die Instanz dient auch als cache!!!
+{
+    /// <summary>
+    /// Referenz für die Datentabelle auf Ixletor.DbUp.Tenants
+    /// </summary>
+    private Tenant[] allTenants;
+
+    /// <summary>
+    /// Eine dynamische Verbindung "r_db_[db]" kann für Mandanten erstellt werden. Die Datenbank muss bestehen!
+    /// </summary>
+    public string ForResource(string r)
+    {
+        if (r.StartsWith("r_db"))
+        {
+            var targetDb = r.Replace("r_db_", "");
+            return ForDB(targetDb);
+        }
+        return string.Empty;
+    }
+
+    /// <summary>
+    /// Liefert den Connectionstring für den Mandanten
+    /// </summary>
+    public string ForTenant(string tenant)
+    {
+        string dbName = this.allTenants.Where(x => x.Name == tenant).FirstOrDefault()?.DB ?? string.Empty;
+        if (!string.IsNullOrEmpty(dbName) && this.TryGetValue(dbName, out string? csb))
+        {
+            return csb;
+        }
+        return string.Empty;
+    }
+
+    /// <summary>
+    /// Ermittelt den Mandanten mit der gegebenen 'DB'
+    /// </summary>
+    public string getTenantFromDb(string db, string server)
+    {
+        string tenant = this.allTenants.Where(x => x.DB == db).FirstOrDefault()?.Name ?? string.Empty;
+        return tenant;
+    }
+
+    /// <summary>
+    /// Liefert den Connectionstring für die DB; ist ein Server angegeben,
+    /// nur wenn dieser mit der DataSource übereinstimmt
+    /// </summary>
+    public string ForDB(string db, string server = "")
+    {
+        if (this.TryGetValue(db, out string cns))
+        {
+            if (!string.IsNullOrEmpty(server))
+            {
+                Microsoft.Data.SqlClient.SqlConnectionStringBuilder csb = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(cns);
+                if( !server.Equals( csb.DataSource, StringComparison.OrdinalIgnoreCase ) )
+                {
+                    return string.Empty;
+                }
+            }
+            return cns;
+        }
+        return string.Empty;
+    }
+
+}
