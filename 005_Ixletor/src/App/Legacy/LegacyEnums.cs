@@ -21,6 +21,7 @@ public enum tdcEinstellung
     Filter = 6,
     FilterBenutzer = 7,
     FilterBenutzer2 = 8,
+    EinstProgUser = Benutzer,
 }
 
 [Flags]

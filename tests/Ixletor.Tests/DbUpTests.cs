@@ -1,0 +1,59 @@
+using DbUp.Engine;
+using Ixletor.DbUp;
+
+namespace Ixletor.Tests;
+
+public class DbUpTests
+{
+    const string Content = "create table A (Id int)\n";
+    static readonly string Hash = HashedSqlScript.GenerateHash(Content);
+
+    [Fact]
+    public void Provider_names_embedded_scripts_with_content_hash_in_name_order()
+    {
+        var provider = new EmbeddedScriptWithHashInNameProvider(typeof(DbUpTests).Assembly, s => s.EndsWith(".sql"));
+
+        var scripts = provider.GetScripts(null!).ToArray();
+
+        Assert.Equal(new[] { "Ixletor.Tests.Scripts.0001_A.sql", "Ixletor.Tests.Scripts.0002_B.sql" },
+            scripts.Select(x => HashedSqlScript.Parse(x.Name)!.PlainName));
+        Assert.Equal($"Ixletor.Tests.Scripts.0001_A.sql#{Hash}", scripts[0].Name);
+        Assert.Equal(Content, scripts[0].Contents);
+        Assert.Empty(new EmbeddedScriptWithHashInNameProvider(typeof(DbUpTests).Assembly, s => s.EndsWith(".txt")).GetScripts(null!));
+    }
+
+    [Fact]
+    public void Hash_is_base64_md5_of_utf8_content_and_changes_with_content()
+    {
+        Assert.Equal("hBm3HIeiJaLHC1BIb77lRQ==", HashedSqlScript.GenerateHash("ä"));
+        Assert.Equal(24, Hash.Length);
+        Assert.Equal(EmbeddedScriptWithHashInNameProvider.GenerateHash(Content), Hash);
+        Assert.NotEqual(Hash, HashedSqlScript.GenerateHash(Content + " "));
+    }
+
+    [Theory]
+    [InlineData("a.sql#abc==", true, "a.sql", "abc==")]
+    [InlineData("a.sql#", true, "a.sql", "")]
+    [InlineData("#abc", true, "", "abc")]
+    [InlineData("a#b#c", true, "a", "b#c")]
+    [InlineData("a.sql", false, null, null)]
+    public void TryParse_splits_at_first_hash(string name, bool ok, string? plain, string? hash)
+    {
+        Assert.Equal(ok, HashedSqlScript.TryParse(name, out var result));
+        Assert.Equal(plain, result?.PlainName);
+        Assert.Equal(hash, result?.ContentHash);
+        Assert.Equal(ok, HashedSqlScript.Parse(name) != null);
+        if (ok) Assert.Equal(name, result!.ToString());
+    }
+
+    [Theory]
+    [InlineData("a.sql#stale")]
+    [InlineData("a.sql")]
+    public void FromScript_takes_plain_name_and_recomputes_hash(string name)
+    {
+        var script = HashedSqlScript.FromScript(new SqlScript(name, Content));
+
+        Assert.Equal("a.sql", script.PlainName);
+        Assert.Equal(Hash, script.ContentHash);
+    }
+}

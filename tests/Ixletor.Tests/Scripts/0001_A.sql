@@ -1,0 +1,1 @@
+create table A (Id int)
