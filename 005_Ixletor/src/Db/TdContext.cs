@@ -13,13 +13,10 @@ public class TdContext : DbContext
     }
 
     public virtual DbSet<TblBezugspersonen> TblBezugspersonens { get; set; }
-    public virtual DbSet<TblBezugspersonGruppe> TblBezugspersonGruppes { get; set; }
     public virtual DbSet<TblGruppeBezugsperson> TblGruppeBezugspeople { get; set; }
     public virtual DbSet<TblSenior> TblSeniors { get; set; }
-    public virtual DbSet<TblSeniorBezugspersonen> TblSeniorBezugspersonens { get; set; }
     public virtual DbSet<TblSeniorBelegung> TblSeniorBelegungs { get; set; }
     public virtual DbSet<TblStation> TblStations { get; set; }
-    public virtual DbSet<TblZimmer> TblZimmers { get; set; }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
@@ -27,11 +24,14 @@ public class TdContext : DbContext
         {
             e.ToTable("tblBezugspersonen");
             e.HasKey(x => x.BpersonId);
+            e.HasMany(x => x.TblBezugspersonGruppes).WithOne().HasForeignKey(x => x.BpersonId);
+            e.HasMany(x => x.TblSeniorBezugspersonens).WithOne().HasForeignKey(x => x.BpersonId);
         });
         modelBuilder.Entity<TblBezugspersonGruppe>(e =>
         {
             e.ToTable("tblBezugspersonGruppe");
             e.HasKey(x => new { x.BpersonId, x.GruppeBpersonId });
+            e.HasOne(x => x.GruppeBperson).WithMany().HasForeignKey(x => x.GruppeBpersonId);
         });
         modelBuilder.Entity<TblGruppeBezugsperson>(e =>
         {
@@ -42,6 +42,7 @@ public class TdContext : DbContext
         {
             e.ToTable("tblSenior");
             e.HasKey(x => x.SeniorId);
+            e.HasMany(x => x.TblSeniorBelegungs).WithOne().HasForeignKey(x => x.SeniorId);
         });
         modelBuilder.Entity<TblSeniorBezugspersonen>(e =>
         {

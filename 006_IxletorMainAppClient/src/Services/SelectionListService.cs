@@ -10,7 +10,6 @@ using Ixletor.MainApp.Client.Components;
 using Ixletor.MainApp.Client.Models;
 using Ixletor.Shared.Models;
 using Ixletor.Shared.Messages;
-using Ixletor.Shared.helper;
 
 namespace Ixletor.MainApp.Client.Services;
 
@@ -85,21 +84,21 @@ public class SelectionListService {
           switch (msg.Type) {
             case SelectionType.SeniorId:
               SelectedSeniors.RemoveAll(x => x.Id == msg.EntryId);
-              SeniorListEntries.RemoveAll(x => x.Id == msg.EntryId);
 
               if (SelectedSenior?.Id == msg.EntryId) {
                 SetSeniorEntry(null);
               }
+              SeniorListEntries.RemoveAll(x => x.Id == msg.EntryId);
 
               break;
             case SelectionType.AddressId:
               SelectedAddresses.RemoveAll(x => x.Id == msg.EntryId);
-              AddressListEntries.RemoveAll(x => x.Id == msg.EntryId);
-              OnAddrSelectedIdsChanged?.Invoke(this, EventArgs.Empty);
 
               if (SelectedAddress?.Id == msg.EntryId) {
                 SetAddressEntry(null);
               }
+              AddressListEntries.RemoveAll(x => x.Id == msg.EntryId);
+              OnAddrSelectedIdsChanged?.Invoke(this, EventArgs.Empty);
 
               break;
           }

@@ -7,7 +7,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Transdok.Utils.Web;
+using Telbezo.Utils.Web;
 using Ixletor.Db;
 using Ixletor.Db.Services;
 using Ixletor.MainApp.Components;
@@ -146,7 +146,7 @@ public class Program : ProgramBase {
         app.UseAntiforgery();
         app.MapStaticAssets();
         
-        app.MapRazorComponents<App>()
+        app.MapRazorComponents<Components.App>()
             .AddInteractiveWebAssemblyRenderMode()
             .AddAdditionalAssemblies([typeof(Ixletor.MainApp.Client._Imports).Assembly]);
         app.MapControllers();

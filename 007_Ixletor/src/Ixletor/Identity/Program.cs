@@ -50,8 +50,10 @@ public class Program : ProgramBase
 
         app.UseAntiforgery();
 
-        app.MapRazorComponents<App>()
-            .AddInteractiveServerRenderMode();
+        app.MapRazorComponents<Components.App>()
+            .AddInteractiveServerRenderMode()
+            .AddInteractiveWebAssemblyRenderMode()
+            .AddAdditionalAssemblies(typeof(Client.Routes).Assembly);
 
         app.UseMiddleware<RestartOnIdleMiddleware>();
 
@@ -102,7 +104,8 @@ public class Program : ProgramBase
         services.AddControllers();
 
         services.AddRazorComponents()
-            .AddInteractiveServerComponents();
+            .AddInteractiveServerComponents()
+            .AddInteractiveWebAssemblyComponents();
 
         services.Configure<ForwardedHeadersOptions>(options =>
         {

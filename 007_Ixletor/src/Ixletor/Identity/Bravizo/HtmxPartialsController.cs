@@ -3,7 +3,6 @@ namespace Ixletor.Identity.Bravizo;
 using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
-using Ixletor.Identity.Components.Pages;
 
 public class HtmxPartialsController : ControllerBase
 {

@@ -14,6 +14,11 @@ public class ConnectionStringProvider : Dictionary<string, string> //!!!Die Inst
     /// </summary>
     private Tenant[] allTenants;
 
+    public ConnectionStringProvider(Dictionary<string, string> connectionStrings, Tenant[] tenants) : base(connectionStrings)
+    {
+        allTenants = tenants;
+    }
+
     /// <summary>
     /// Eine dynamische Verbindung "r_db_[db]" kann für Mandanten erstellt werden. Die Datenbank muss bestehen!
     /// </summary>

@@ -2,10 +2,10 @@ using System.Linq;
 using Fido2NetLib;
 using Fido2NetLib.Cbor;
 using Fido2NetLib.Objects;
-using Transdok.Identity.Configuration;
-using Transdok.Identity.Model;
-using Transdok.Identity.Login;
-using Fido2NetLib.Objects.COSE;
+using Telbezo.Identity.Configuration;
+using Telbezo.Identity.Model;
+using Telbezo.Identity.Login;
+using static Fido2NetLib.Objects.COSE;
 
 namespace Ixletor.Identity.Services;
 

@@ -16,7 +16,7 @@ namespace Ixletor.Identity.Td13
         }
 
         [HttpGet]
-        public async Task<string[]> Get(string username)
+        public async Task<string[]> Get(string? username)
         {
             if (string.IsNullOrEmpty(username))
             {

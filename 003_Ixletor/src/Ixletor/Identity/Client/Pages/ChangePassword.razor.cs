@@ -1,6 +1,8 @@
 using System.Collections.Specialized;
+using System.Net.Http.Json;
 using System.Web;
 using Fido2.BlazorWebAssembly;
+using Microsoft.AspNetCore.Components;
 using Ixletor.Identity.Client.Models;
 
 namespace Ixletor.Identity.Client.Pages;

@@ -80,7 +80,7 @@ public partial class Login() : ComponentBase {
 
     private bool hidePasswordForm = true;
     private bool PreRendering = true;
-    private readonly JsonSerializerOptions _jsonOptions = new OwnSerializerContext().Options;
+    private readonly JsonSerializerOptions _jsonOptions = new OwnSerializerContext(new JsonSerializerOptions(JsonSerializerDefaults.Web)).Options;
 
     protected override async Task OnInitializedAsync() {
         if (serviceProvider != null) {
@@ -224,7 +224,7 @@ public partial class Login() : ComponentBase {
                 {
                     // A required password change takes precedence over ReturnUrl. ReturnUrl is
                     // escaped and passed on so the change page can send the user on afterwards.
-                    navigationManager.NavigateTo($"ChangePassword{ (string.IsNullOrEmpty(ReturnUrl) ? string.Empty : "?ReturnUrl=" + Uri.EscapeDataString(ReturnUrl))}", false, false);
+                    navigationManager.NavigateTo($"wasm/ChangePassword{ (string.IsNullOrEmpty(ReturnUrl) ? string.Empty : "?ReturnUrl=" + Uri.EscapeDataString(ReturnUrl))}", false, false);
                 }
                 else if (!string.IsNullOrEmpty(ReturnUrl) && IsLocalUrl(ReturnUrl))
                 {

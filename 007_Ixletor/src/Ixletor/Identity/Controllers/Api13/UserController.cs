@@ -16,10 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Telbezo.Identity.Model;
 using Ixletor.Identity.Client.Models;
-using Ixletor.Identity.Configuration.Options;
-using Ixletor.Identity.Extensions;
 using Ixletor.Identity.Services;
-using Ixletor.Identity.Services.TdIdentitySync;
 
 namespace Ixletor.Identity.Controllers.Api13
 {
@@ -70,11 +67,12 @@ namespace Ixletor.Identity.Controllers.Api13
 				existingCredentials.Add(new PublicKeyCredentialDescriptor(PublicKeyCredentialType.PublicKey, credential.CredentialId, authenticationTransports));
 			}
 
-			var extensions = new AuthenticationExtensionsClientInputs() { UserVerificationMethod = true, Extensions = true, DevicePubKey = new AuthenticationExtensionsDevicePublicKeyInputs() };
-			var options = Fido2.GetAssertionOptions(
-				existingCredentials,
-				UserVerificationRequirement.Discouraged,
-				null);
+			var extensions = new AuthenticationExtensionsClientInputs() { UserVerificationMethod = true, Extensions = true };
+			var options = Fido2.GetAssertionOptions(new GetAssertionOptionsParams
+			{
+				AllowedCredentials = existingCredentials,
+				UserVerification = UserVerificationRequirement.Discouraged
+			});
 
 			// 4. Temporarily store options, session/in-memory cache/redis/db
 			var stringChallenge = new string(options.Challenge.Select(b => (char)b).ToArray());
@@ -130,7 +128,7 @@ namespace Ixletor.Identity.Controllers.Api13
 				// the assertion check below throws.
 				Memory.Remove(stringChallenge);
 
-				var fido2Device = await userStore.GetFido2DeviceById(clientResponse.Id);
+				var fido2Device = await userStore.GetFido2DeviceById(clientResponse.RawId);
 				if (fido2Device == null)
 				{
 					return new LoginResult() { Success = false, ErrorMessage = "Fido2 Device konnte nicht gefunden werden!" };
@@ -138,14 +136,14 @@ namespace Ixletor.Identity.Controllers.Api13
 
 				// The stored signature counter is passed in so the library can compare it with the
 				// counter in the response; the returned count is then saved.
-				var res = await Fido2.MakeAssertionAsync(
-					clientResponse,
-					options.assertionOptions,
-					fido2Device.PublicKey,
-					[],
-					fido2Device.SignatureCounter,
-					UserHandleOwnerOfCredentialIdAsync,
-					cancellationToken);
+				var res = await Fido2.MakeAssertionAsync(new MakeAssertionParams
+				{
+					AssertionResponse = clientResponse,
+					OriginalOptions = options.assertionOptions,
+					StoredPublicKey = fido2Device.PublicKey,
+					StoredSignatureCounter = fido2Device.SignatureCounter,
+					IsUserHandleOwnerOfCredentialIdCallback = UserHandleOwnerOfCredentialIdAsync
+				}, cancellationToken);
 
 				await userStore.SetCounterOfFidoDevice(fido2Device, res.SignCount);
 				var result = await SignInUser(options.UserId, options.Tenant);

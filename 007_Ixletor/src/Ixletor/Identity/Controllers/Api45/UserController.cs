@@ -18,7 +18,6 @@ using OpenIddict.Validation.AspNetCore;
 using OpenIddict.Abstractions;
 using static OpenIddict.Abstractions.OpenIddictConstants;
 
-using Ixletor.Identity.Shared;
 using Microsoft.Extensions.Primitives;
 using System.Globalization;
 using System.Collections.Immutable;
@@ -124,7 +123,7 @@ namespace Ixletor.Identity.Controllers.Api45
         registeredFidoKeys.Add(new PublicKeyCredentialDescriptor(PublicKeyCredentialType.PublicKey, fido2.CredentialId, setTransports));
       }
 
-      var options = Fido2.GetAssertionOptions(registeredFidoKeys, UserVerificationRequirement.Discouraged, null);
+      var options = Fido2.GetAssertionOptions(new GetAssertionOptionsParams { AllowedCredentials = registeredFidoKeys, UserVerification = UserVerificationRequirement.Discouraged });
 
       //save options for 5 Minute, because that's enough time to process the auhtentification
       _ = MemoryCache.Set(new string(options.Challenge.Select(b => (char)b).ToArray()), new AssertionStore() { Tenant = tenant, UserId = userId, assertionOptions = options }, TimeSpan.FromMinutes(5));
@@ -155,14 +154,14 @@ namespace Ixletor.Identity.Controllers.Api45
         //remove cached options
         MemoryCache.Remove(key);
 
-        var fido2Device = await UserStore.GetFido2DeviceById(clientResponse.Id);
+        var fido2Device = await UserStore.GetFido2DeviceById(clientResponse.RawId);
 
         if (fido2Device == null)
         {
           return new LoginResult() { Success = false, ErrorMessage = "Fido2 Device konnte nicht gefunden werden!" };
         }
 
-        var res = await Fido2.MakeAssertionAsync(clientResponse, options.assertionOptions, fido2Device.PublicKey, new List<byte[]>(), fido2Device.SignatureCounter, UserHandleOwnerOfCredentialIdAsync, cancellationToken);
+        var res = await Fido2.MakeAssertionAsync(new MakeAssertionParams { AssertionResponse = clientResponse, OriginalOptions = options.assertionOptions, StoredPublicKey = fido2Device.PublicKey, StoredSignatureCounter = fido2Device.SignatureCounter, IsUserHandleOwnerOfCredentialIdCallback = UserHandleOwnerOfCredentialIdAsync }, cancellationToken);
         await UserStore.SetCounterOfFidoDevice(fido2Device, res.SignCount);
 
         var signIn = await SignInUser(options.UserId, options.Tenant, false);

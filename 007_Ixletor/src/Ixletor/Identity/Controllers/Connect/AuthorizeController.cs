@@ -68,7 +68,7 @@ namespace Ixletor.Identity.Controllers.Connect
                 IActionResult actionResult = request.ClientId switch
                 {
                     "tdtoken_v" => await this.SignInWithTdToken(request),
-                    "telbezo_v" => await this.ChallengeBravizo(request),
+                    "telbezo_v" or "transdok_v" => await this.ChallengeBravizo(request),
                     "c_brabevio_id" => await this.ChallengeBravizo(request),
                     "c_brabevio_swagger" => await this.ChallengeBravizo(request),
                     "pridato" => await this.ChallengeBravizo(request),
@@ -90,7 +90,7 @@ namespace Ixletor.Identity.Controllers.Connect
 
             ClaimsIdentity identity = request.ClientId switch
             {
-                "telbezo_v" => await this.CreateTd45Identity(request, result.Principal.Claims),
+                "telbezo_v" or "transdok_v" => await this.CreateTd45Identity(request, result.Principal.Claims),
                 "c_brabevio_id" => await this.CreateTd45Identity(request, result.Principal.Claims),
                 "c_brabevio_swagger" => await this.CreateTd45Identity(request, result.Principal.Claims),
                 "pridato" => await this.CreateTd45Identity(request, result.Principal.Claims),

@@ -1,6 +1,5 @@
 using System.Security.Claims;
 using System.Threading.Tasks;
-using Ct.Utils;
 using Ixletor.Identity.Services;
 
 namespace Ixletor.Identity.Controllers.Connect
