@@ -97,8 +97,6 @@ public class AddressFilters : FilterBase
 [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
 public class SeniorFilters : FilterBase
 {
-    bool _mitAusgeblendeten;
-
     public SeniorFilters()
     {
         foreach (FilterBase item in new FilterBase[] { Nachname, Vorname, Station })
@@ -111,14 +109,10 @@ public class SeniorFilters : FilterBase
     /// <summary>Only clients with a booking in the chosen station today.</summary>
     public SelectFilter Station { get; } = new();
 
-    /// <summary>Also clients marked hidden (status Ausblenden).</summary>
-    public bool MitAusgeblendeten { get => _mitAusgeblendeten; set => Set(ref _mitAusgeblendeten, value); }
-
     public void SetValuesWithNoEventTrigger(SeniorFilters other)
     {
         Nachname.CopyFrom(other.Nachname);
         Vorname.CopyFrom(other.Vorname);
         Station.CopyFrom(other.Station);
-        _mitAusgeblendeten = other.MitAusgeblendeten;
     }
 }

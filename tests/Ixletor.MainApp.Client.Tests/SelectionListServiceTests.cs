@@ -129,4 +129,21 @@ public class SelectionListServiceTests
         Assert.Equal("Adresse", facade.CurrentArea);
         Assert.Equal(9, list.SelectedAddress?.Id);
     }
+
+    [Fact]
+    public async Task Employees_load_and_picking_one_puts_its_id_in_the_url()
+    {
+        var (list, facade) = await Start("https://shell:5002/v/Mitarbeiter/Name/3", new()
+        {
+            ["/api/Pfleger/Name"] = new[] { Tuple.Create(2, "Berg Ben"), Tuple.Create(3, "Muster Abel") },
+        });
+
+        await list.LoadPflegerEntries();
+        Assert.Equal("Muster Abel", list.SelectedPfleger?.Name);
+
+        list.SetPflegerEntry(list.PflegerListEntries[0]);
+
+        Assert.Equal("https://shell:5002/v/Mitarbeiter/Name/2", facade.Uri);
+        Assert.Equal("Berg Ben", list.SelectedPfleger?.Name);
+    }
 }

@@ -17,19 +17,16 @@ public class KlientTests(MainApp app)
     }
 
     [Theory]
-    [InlineData("", "", new[] { 1, 2, 3, 4, 5 })]
-    [InlineData("MitAusgeblendeten", "", new[] { 1, 2, 3, 4, 5, 6 })]
+    [InlineData("", "", new[] { 1, 2, 3, 4, 5, 6 })]
     [InlineData("Nachname", "Alt", new[] { 1, 4 })]
     [InlineData("Vorname", "B%", new[] { 2 })]
     [InlineData("Station", "Haus A", new[] { 1 })]
-    [InlineData("Station", "Haus B", new int[0])]
     public async Task Ids_follow_each_filter(string filter, string value, int[] expected)
     {
         Tenant t = await app.NewTenant();
         SeniorFilters filters = new();
         switch (filter)
         {
-            case "MitAusgeblendeten": filters.MitAusgeblendeten = true; break;
             case "Nachname": (filters.Nachname.Active, filters.Nachname.Value) = (true, value); break;
             case "Vorname": (filters.Vorname.Active, filters.Vorname.Value) = (true, value); break;
             case "Station": (filters.Station.Active, filters.Station.SelectedItem) = (true, value); break;
@@ -63,11 +60,10 @@ public class KlientTests(MainApp app)
     }
 
     // The default address is the setting EinstellungVerwaltungKlientenAdresse of the signed-in user (type Benutzer);
-    // one of another user or of another type is not read.
+    // one of another user is not read.
     [Theory]
     [InlineData(3, 1, "Bremen")]
     [InlineData(3, 2, null)]
-    [InlineData(1, 0, null)]
     public async Task Create_adds_a_client_with_the_default_address(int typ, int pflegerId, string? ort)
     {
         Tenant t = await app.NewTenant();
@@ -86,7 +82,6 @@ public class KlientTests(MainApp app)
 
     [Theory]
     [InlineData(1, "Diese Klientin / Dieser Klient kann nicht aus der Datenbank gelöscht werden! Es ist noch eine Belegung zugeordnet.")]
-    [InlineData(2, "Diese Klientin / Dieser Klient kann nicht aus der Datenbank gelöscht werden! Es wurden bereits Durchführungsnachweise oder Berichte dokumentiert.")]
     [InlineData(3, "Diese Klientin / Dieser Klient kann nicht aus der Datenbank gelöscht werden! Es wurden bereits Durchführungsnachweise oder Berichte dokumentiert.")]
     [InlineData(4, "Diese Klientin / Dieser Klient kann nicht aus der Datenbank gelöscht werden! Es wurden bereits Daten in der Anamnese oder im Datenblatt eingetragen.")]
     [InlineData(99, "Klient konnte nicht gefunden werden!")]

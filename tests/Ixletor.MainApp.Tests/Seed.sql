@@ -6,6 +6,10 @@ INSERT INTO tblBezugspersonen (BezugsTypID, Anrede, Nachname, Vorname, Ort) VALU
 INSERT INTO tblBezugspersonen (BezugsTypID, Anrede, Nachname, Vorname, Ort) VALUES (3, N'Frau', N'Kurz', N'Karla', N'Bremen')
 INSERT INTO tblBezugspersonen (BezugsTypID, Anrede, Nachname, Vorname, Ort) VALUES (3, N'Herr', N'Alt', N'Adam', N'Hamburg')
 INSERT INTO tblPflegerBezugspersonen (PflegerID, BPersonID, Beziehung) VALUES (1, 1, N'selbst')
+-- employees: 1 the signed-in user
+INSERT INTO tblPfleger (Nachname, Vorname) VALUES (N'Muster', N'Anna')
+INSERT INTO tblPfleger (Nachname, Vorname) VALUES (N'Berg', N'Ben')
+INSERT INTO tblPfleger (Nachname, Vorname) VALUES (N'Muster', N'Abel')
 GO
 -- clients: 1 booked in Haus A since 2024, 2 with a Durchführungsnachweis, 3 with a report, 4 with a Datenblatt entry,
 -- 5 deletable (booking from 2099, a deleted DFN), 6 hidden (Status 2)

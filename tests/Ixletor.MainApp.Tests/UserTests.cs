@@ -34,12 +34,15 @@ public class UserTests(MainApp app)
         Assert.Equal(["https://localhost/navigation-items.json"], urls);
     }
 
-    [Fact]
-    public async Task Logout_signs_out_of_the_cookie_and_the_identity_server()
+    // POST from the bar's form, GET from a framed page that lands on not-logged-in
+    [Theory]
+    [InlineData("POST")]
+    [InlineData("GET")]
+    public async Task Logout_signs_out_of_the_cookie_and_the_identity_server(string method)
     {
         HttpClient client = app.Client(MainApp.Token(1, "tenant1"));
 
-        HttpResponseMessage response = await client.PostAsync("logout", new FormUrlEncodedContent([]));
+        HttpResponseMessage response = await client.SendAsync(new HttpRequestMessage(new HttpMethod(method), "logout"));
 
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.StartsWith(MainApp.IdSrv + "connect/logout?", response.Headers.Location!.ToString());

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
 using Ixletor.MainApp.Client.Models;
+using Ixletor.Shared.Messages;
 using Ixletor.Shared.Models;
 
 namespace Ixletor.MainApp.Client.Components
@@ -13,6 +14,8 @@ namespace Ixletor.MainApp.Client.Components
         Services.IApplicationNavigationFacade NavigationFacade { get; set; }
         [Inject]
         NavigationManager NavigationManager { get; set; }
+        [Inject]
+        Services.IMessageService MessageService { get; set; }
 
         private SeniorFilters Filters => SelectionListService.SeniorFilters;
 
@@ -21,6 +24,7 @@ namespace Ixletor.MainApp.Client.Components
         protected override async Task OnInitializedAsync()
         {
             NavigationManager.LocationChanged += OnLocationChanged;
+            MessageService.OnMessageReceivedFromMainIFrame += OnMessage;
             await SelectionListService.UpdateSeniorFilters();
             Filters.Changed += OnFiltersChanged;
             await SelectionListService.LoadSeniorEntries(Filters);
@@ -33,6 +37,12 @@ namespace Ixletor.MainApp.Client.Components
         });
 
         private void OnLocationChanged(object? sender, LocationChangedEventArgs e) => InvokeAsync(StateHasChanged);
+
+        // a framed page's remove message takes a client off SeniorListEntries
+        private void OnMessage(object? sender, object e)
+        {
+            if (e is RemoveEntryFromSelectionMsg) InvokeAsync(StateHasChanged);
+        }
 
         private bool IsSelected(ListEntry entry) => SelectionListService.SelectedSenior?.Id == entry.Id;
 
@@ -58,6 +68,7 @@ namespace Ixletor.MainApp.Client.Components
         public void Dispose()
         {
             NavigationManager.LocationChanged -= OnLocationChanged;
+            MessageService.OnMessageReceivedFromMainIFrame -= OnMessage;
             Filters.Changed -= OnFiltersChanged;
         }
     }

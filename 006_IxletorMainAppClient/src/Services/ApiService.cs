@@ -72,6 +72,12 @@ public class ApiService
     return result.IsT1 ? result.AsT1 ?? [] : result.AsT0;
   }
 
+  public async Task<OneOf<ApiError, Tuple<int, string>[]>> GetNameOfPfleger()
+  {
+    var result = await GetValues<Tuple<int, string>[]>("api/Pfleger/Name");
+    return result.IsT1 ? result.AsT1 ?? [] : result.AsT0;
+  }
+
   public async Task<OneOf<ApiError, SeniorFilters>> GetSeniorFilters()
   {
     var result = await GetValues<SeniorFilters>("api/Klient/Filters");

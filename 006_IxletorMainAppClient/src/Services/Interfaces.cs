@@ -35,8 +35,6 @@ public interface IMessageService
 public interface IToastService
 {
     void ShowError(string message);
-    void ShowWarning(string message);
-    void ShowInfo(string message);
 }
 
 public interface ISelectionPanelService

@@ -25,6 +25,7 @@ public class SelectionListService {
   public List<ListEntry> SelectedAddresses { get; private set; } = new();
   public List<ListEntry> SeniorListEntries { get; private set; } = new();
   public List<ListEntry> AddressListEntries { get; private set; } = new();
+  public List<ListEntry> PflegerListEntries { get; private set; } = new();
   public SeniorFilters SeniorFilters { get; private set; } = new();
   public AddressFilters AddressFilters { get; private set; } = new();
 
@@ -132,6 +133,18 @@ public class SelectionListService {
     }
   }
 
+  public ListEntry? SelectedPfleger {
+    get {
+      if (_navigationFacade.CurrentSelections.TryGetValue(
+        SelectionType.Pfleger,
+        out object? idEntry))
+        if (idEntry is int idInt)
+          return PflegerListEntries.FirstOrDefault(x => x.Id == idInt);
+
+      return null;
+    }
+  }
+
   public async Task UpdateSeniorFilters() {
     var result = await _apiService.GetSeniorFilters();
     if (result.IsT1) {
@@ -230,6 +243,27 @@ public class SelectionListService {
         senior?.Id ??
         0)
     ]);
+  }
+
+  public void SetPflegerEntry(ListEntry pfleger) {
+    _navigationFacade.ApplySelection(
+    [
+      new KeyValuePair<SelectionType, object>(SelectionType.Pfleger, pfleger.Id)
+    ]);
+  }
+
+  public async Task LoadPflegerEntries() {
+    var result = await _apiService.GetNameOfPfleger();
+    if (result.IsT0) {
+      _toastService.ShowError("Fehler beim Laden der Mitarbeiter! \n" +
+          result.AsT0.Message);
+      PflegerListEntries = new List<ListEntry>();
+      return;
+    }
+
+    PflegerListEntries = result.AsT1
+      .Select(x => new ListEntry { Id = x.Item1, Name = x.Item2, Spalte2 = null })
+      .ToList();
   }
 
   public void SetAddressEntry(ListEntry? address) {

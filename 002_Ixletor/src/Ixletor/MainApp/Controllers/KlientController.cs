@@ -1,4 +1,3 @@
-using Ixletor.App.Legacy;
 using Ixletor.Db.Models;
 using Ixletor.Db.Services;
 using Ixletor.MainApp.Services;
@@ -29,11 +28,6 @@ public class KlientController : Controller
 		using UnitOfWork uow = await _dataContext.GetUow();
 		IQueryable<TblSenior> query = uow.Context.TblSeniors;
 		DateTime today = DateTime.Today;
-
-		if (!filters.MitAusgeblendeten)
-		{
-			query = query.Where(x => (x.Status & (short)tdcSeniorStatus.Ausblenden) == 0);
-		}
 
 		if (filters.Nachname.Active)
 		{

@@ -15,8 +15,10 @@ public class UserController : Controller
 	}
 
 	/// <summary>
-	/// The logout form of the bar: signs out of the cookie and of the identity server, then back to the start.
+	/// The logout form of the bar, or a framed page that lands on not-logged-in (GET from Home): signs out of the
+	/// cookie and of the identity server, then back to the start.
 	/// </summary>
+	[HttpGet("logout")]
 	[HttpPost("logout")]
 	public IActionResult Logout()
 	{
