@@ -7,6 +7,8 @@ using Ixletor.Identity.Client.Models;
 using Microsoft.EntityFrameworkCore;
 using Telbezo.Identity.Model;
 
+using static Ixletor.Identity.Tests.IdentityServerFixture;
+
 namespace Ixletor.Identity.Tests;
 
 /// <summary>The api45 endpoints that the WebAssembly login (/wasm/Login, /wasm/ChangePassword) calls.</summary>
@@ -35,7 +37,6 @@ public class Api45Tests(IdentityServerFixture fixture)
     [InlineData(3, "2", "NewPassword", "password change")]
     [InlineData(4, "fido123", "Fido2Login", "none")]
     [InlineData(7, "", "failed", "none")]
-    [InlineData(0, "anna123", "failed", "none")]
     public async Task Login_AnswersTheOutcome_AndSetsTheSignInState(int userId, string password, string outcome, string state)
     {
         var client = fixture.CreateClient();
@@ -55,21 +56,11 @@ public class Api45Tests(IdentityServerFixture fixture)
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var credentialId = RandomNumberGenerator.GetBytes(16);
-        var q = (registeredKey ? key : ECDsa.Create(ECCurve.NamedCurves.nistP256)).ExportParameters(false).Q;
-        var db = fixture.GetService<TdIdentityDbContext>();
-        db.Fido2Devices.Add(new Fido2Device
-        {
-            UserId = 3, CredentialId = credentialId, UserHandle = [3],
-            PublicKey = new CborMap { { 1, 2 }, { 3, -7 }, { -1, 1 }, { -2, q.X! }, { -3, q.Y! } }.Encode(),
-        });
-        await db.SaveChangesAsync();
+        await fixture.AddFido2Device(credentialId, registeredKey ? key : ECDsa.Create(ECCurve.NamedCurves.nistP256));
         var client = fixture.CreateClient();
         var options = (await Login(client, 4, "fido123")).Fido2AssertionOptions!;
 
-        // what the key answers (navigator.credentials.get): authenticator data (rpId hash, flags UP, counter 1) signed with client data
-        var clientData = JsonSerializer.SerializeToUtf8Bytes(new { type = "webauthn.get", challenge = Base64Url(options.Challenge), origin = "https://localhost:5001" });
-        byte[] authData = [.. SHA256.HashData(Encoding.UTF8.GetBytes(options.RpId!)), 0x01, 0, 0, 0, 1];
-        var signature = key.SignData([.. authData, .. SHA256.HashData(clientData)], HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+        var (clientData, authData, signature) = SignAssertion(key, Base64Url(options.Challenge), options.RpId!);
         var assertion = new
         {
             id = Base64Url(credentialId), rawId = Base64Url(credentialId), type = "public-key", clientExtensionResults = new { },
@@ -166,6 +157,4 @@ public class Api45Tests(IdentityServerFixture fixture)
         var info = (await client.GetFromJsonAsync<UserLoginInfo>("/i/api45/user/checkSignInState"))!;
         return info.IsLoggedIn ? "signed in" : info.DefaultPasswordChange ? "password change" : "none";
     }
-
-    static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

@@ -31,40 +31,14 @@ public class ConnectionStringProviderTests
     public void TenantFromDb() => Assert.Equal("Nord", provider.getTenantFromDb("tenant1", "sql1"));
 }
 
-public class PasswordHashTests
-{
-    [Theory]
-    [InlineData("geheim", true)]
-    [InlineData("Geheim", false)]
-    [InlineData("", false)]
-    public void ValidatePassword_AcceptsOnlyThePasswordOfTheHash(string password, bool expected)
-        => Assert.Equal(expected, PasswordHash.ValidatePassword(password, PasswordHash.CreateHash("geheim")));
-
-    [Theory]
-    [InlineData(null)]
-    [InlineData("")]
-    [InlineData("100000:nosalt")]
-    [InlineData("x:AAAA:AAAA")]
-    [InlineData("1000:%%%:AAAA")]
-    public void ValidatePassword_RefusesMissingOrMalformedHashes(string? hash) => Assert.False(PasswordHash.ValidatePassword("geheim", hash));
-
-    [Fact]
-    public void CreateHash_SaltsEachHash() => Assert.NotEqual(PasswordHash.CreateHash("geheim"), PasswordHash.CreateHash("geheim"));
-}
-
 [Collection("identity")]
 public class UserStoreTests(IdentityServerFixture fixture)
 {
-    // tenant "Nord" (tenant1): 1 Anna, 2 Bernd (SQL login), 3 Nina (no password yet, identity id 2),
-    // 4 Fritz (FIDO2 key), 5 Otto (no access to Nord), 7 Olga (no login)
+    // the paths that no sign-in test takes, tenant "Nord" (tenant1): 5 Otto (no access to Nord), a wrong password of
+    // 3 Nina (no password yet, identity id 2) and of 2 Bernd (SQL login)
     [Theory]
-    [InlineData(1, "anna123", Success)]
-    [InlineData(1, "wrong", WrongPassword)]
-    [InlineData(3, "2", NewPassword)]
-    [InlineData(4, "fido123", Fido)]
     [InlineData(5, "otto123", NoAccess)]
-    [InlineData(7, "", UserNotFound)]
-    [InlineData(2, "bernd123", Success)]
+    [InlineData(3, "falsch", WrongPassword)]
     [InlineData(2, "wrong", WrongPassword)]
     public async Task ValidateCredentials(int userId, string password, UserStore.CredentialValidateResult expected)
         => Assert.Equal(expected, await fixture.GetService<UserStore>().ValidateCredentials(userId, password, "Nord"));

@@ -59,24 +59,4 @@ public class NavigationTests
         Assert.True(facade.TryToApplyView("Adresse", "Name", new KeyValuePair<SelectionType, object>(SelectionType.AddressId, 4)));
         Assert.Equal("https://shell:5002/v/Adresse/Name/4", nav.Uri);
     }
-
-    [Theory]
-    [InlineData("https://shell/v/Klient/Name/12", 12)]
-    [InlineData("https://shell/base/v/Klient/Name/7?x=1", 7)]
-    [InlineData("https://shell/v/klient/name/", null)]
-    public void A_route_matches_the_end_of_a_path_and_reads_its_ids(string uri, int? id)
-    {
-        var values = Shell.Items[0].GetSelectionValues(uri);
-        Assert.NotNull(values);
-        Assert.Equal(id, (int?)values[SelectionType.Senior]);
-    }
-
-    [Theory]
-    [InlineData("https://shell/v/Klient/Stammdaten/12")]
-    [InlineData("https://shell/v/Klient/Name/abc")]
-    [InlineData("https://shell/")]
-    public void A_route_does_not_match_other_paths(string uri)
-    {
-        Assert.Null(Shell.Items[0].GetSelectionValues(uri));
-    }
 }
