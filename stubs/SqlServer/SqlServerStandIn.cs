@@ -26,7 +26,6 @@ public sealed class SqlServerStandInOptions
 public sealed class SqlServerStandIn(SqlServerStandInOptions options) : IDisposable
 {
     TcpListener? _listener;
-    int _spid = 50;
     readonly object _loginLock = new();
     public SqlServerStandInOptions Options { get; } = options;
     public bool Verbose => Options.Verbose;
@@ -41,7 +40,7 @@ public sealed class SqlServerStandIn(SqlServerStandInOptions options) : IDisposa
     public int Start()
     {
         Directory.CreateDirectory(DataFolder);
-        using (OpenDatabase("master", out _)) { }
+        using (OpenDatabase("master")) { }
         _listener = new TcpListener(IPAddress.Parse(Options.Address), Options.Port);
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
@@ -53,7 +52,7 @@ public sealed class SqlServerStandIn(SqlServerStandInOptions options) : IDisposa
                 TcpClient c;
                 try { c = l.AcceptTcpClient(); } catch { return; }
                 c.NoDelay = true;
-                var conn = new TdsConnection(this, c, Interlocked.Increment(ref _spid));
+                var conn = new TdsConnection(this, c);
                 new Thread(conn.Run) { IsBackground = true, Name = "tds" }.Start();
             }
         }) { IsBackground = true, Name = "tds-accept" }.Start();
@@ -65,34 +64,24 @@ public sealed class SqlServerStandIn(SqlServerStandInOptions options) : IDisposa
 
     static string FileName(string db) => string.Concat(db.ToLowerInvariant().Select(ch => char.IsLetterOrDigit(ch) || ch is '_' or '-' ? ch : '_'));
 
-    /// <summary>Names of the databases that have a file.</summary>
-    public List<string> Databases() => Directory.GetFiles(DataFolder, "*.db").Select(f => Path.GetFileNameWithoutExtension(f)).OrderBy(x => x != "master").ThenBy(x => x).ToList();
-
     /// <summary>Opens (creating on first use) the SQLite file of a database.</summary>
-    internal SqliteConnection OpenDatabase(string db, out string name)
+    internal SqliteConnection OpenDatabase(string db)
     {
-        name = FileName(db);
+        string name = FileName(db);
         var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(DataFolder, name + ".db"), Pooling = false, DefaultTimeout = 30 }.ToString());
         c.Open();
         using var cmd = c.CreateCommand();
-        cmd.CommandText = "PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; CREATE TABLE IF NOT EXISTS __routines (name TEXT PRIMARY KEY COLLATE NOCASE, kind TEXT, text TEXT);"
+        cmd.CommandText = "PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; CREATE TABLE IF NOT EXISTS __routines (name TEXT PRIMARY KEY COLLATE NOCASE, text TEXT);"
             + (name == "master" ? "CREATE TABLE IF NOT EXISTS __logins (name TEXT PRIMARY KEY COLLATE NOCASE, salt TEXT, hash TEXT);" : "");
         cmd.ExecuteNonQuery();
-        name = db;
         return c;
-    }
-
-    internal void DropDatabase(string db)
-    {
-        SqliteConnection.ClearAllPools();
-        foreach (var ext in new[] { ".db", ".db-wal", ".db-shm" }) File.Delete(Path.Combine(DataFolder, FileName(db) + ext));
     }
 
     static string Hash(string salt, string pwd) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(salt + "\0" + pwd)));
 
     T Master<T>(Func<SqliteConnection, T> f)
     {
-        lock (_loginLock) { using var c = OpenDatabase("master", out _); return f(c); }
+        lock (_loginLock) { using var c = OpenDatabase("master"); return f(c); }
     }
 
     bool Matches(SqliteConnection c, string name, string pwd)
@@ -118,17 +107,9 @@ public sealed class SqlServerStandIn(SqlServerStandInOptions options) : IDisposa
         return cmd.ExecuteScalar() != null;
     }
 
-    /// <summary>LOGIN7 check; a non-empty <paramref name="newPwd"/> (LOGIN7 change-password) sets a new password.</summary>
-    internal bool CheckLogin(string user, string pwd, string newPwd)
-    {
-        if (user.Equals("sa", StringComparison.OrdinalIgnoreCase)) return pwd == Options.SaPassword;
-        return Master(c =>
-        {
-            if (!Matches(c, user, pwd)) return false;
-            if (newPwd.Length > 0) SetPassword(c, user, newPwd, false);
-            return true;
-        });
-    }
+    /// <summary>LOGIN7 check.</summary>
+    internal bool CheckLogin(string user, string pwd) =>
+        user.Equals("sa", StringComparison.OrdinalIgnoreCase) ? pwd == Options.SaPassword : Master(c => Matches(c, user, pwd));
 
     internal void CreateLogin(string name, string pwd) => Master(c =>
     {
@@ -136,19 +117,12 @@ public sealed class SqlServerStandIn(SqlServerStandInOptions options) : IDisposa
         SetPassword(c, name, pwd, true); return 0;
     });
 
-    internal void AlterLogin(string name, string pwd, string? old, string caller) => Master(c =>
+    /// <summary>ALTER LOGIN … WITH PASSWORD: the old password must match.</summary>
+    internal void AlterLogin(string name, string pwd, string? old) => Master(c =>
     {
-        bool isSa = caller.Equals("sa", StringComparison.OrdinalIgnoreCase);
-        if (!Exists(c, name) || old == null && !isSa || old != null && !Matches(c, name, old))
+        if (old == null || !Matches(c, name, old))
             throw new SqlError(15151, $"Cannot alter the login '{name}', because it does not exist or you do not have permission.");
         SetPassword(c, name, pwd, false); return 0;
-    });
-
-    internal void DropLogin(string name) => Master(c =>
-    {
-        using var cmd = c.CreateCommand(); cmd.CommandText = "DELETE FROM __logins WHERE name = @n"; cmd.Parameters.AddWithValue("@n", name);
-        if (cmd.ExecuteNonQuery() == 0) throw new SqlError(15151, $"Cannot drop the login '{name}', because it does not exist or you do not have permission.");
-        return 0;
     });
 }
 
@@ -158,7 +132,7 @@ static class Conv
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     public static long ToLong(object v) => v switch
     {
-        long l => l, int i => i, bool b => b ? 1 : 0, double d => (long)Math.Round(d), decimal m => (long)Math.Round(m),
+        long l => l, double d => (long)Math.Round(d),
         string s => long.TryParse(s, NumberStyles.Integer, Inv, out var l) ? l : (long)Math.Round(double.Parse(s, Inv)),
         _ => Convert.ToInt64(v, Inv)
     };
@@ -174,21 +148,13 @@ static class Conv
     public static string ToText(object v) => v switch
     {
         string s => s, DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", Inv), Guid g => g.ToString().ToUpperInvariant(),
-        double d => d.ToString("R", Inv), byte[] b => "0x" + Convert.ToHexString(b), DateTimeOffset o => o.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFFzzz", Inv),
-        TimeSpan t => t.ToString("c", Inv), _ => Convert.ToString(v, Inv) ?? ""
+        double d => d.ToString("R", Inv), byte[] b => "0x" + Convert.ToHexString(b), _ => Convert.ToString(v, Inv) ?? ""
     };
-    public static Guid ToGuid(object v) => v switch { Guid g => g, byte[] b when b.Length == 16 => new Guid(b), _ => Guid.Parse(ToText(v)) };
-    public static DateTime ToDateTime(object v) => v switch
-    {
-        DateTime d => d, DateTimeOffset o => o.DateTime, TimeSpan t => DateTime.MinValue + t,
-        string s when TimeSpan.TryParse(s, Inv, out var t) && !s.Contains('-') => DateTime.MinValue + t,
-        string s => DateTime.Parse(s, Inv, DateTimeStyles.AllowWhiteSpaces),
-        _ => DateTime.FromOADate(ToDouble(v))
-    };
+    public static Guid ToGuid(object v) => v is Guid g ? g : Guid.Parse(ToText(v));
+    public static DateTime ToDateTime(object v) => v is DateTime d ? d : DateTime.Parse(ToText(v), Inv, DateTimeStyles.AllowWhiteSpaces);
     /// <summary>A .NET parameter value as SQLite stores it: guids upper-case text, dates ISO text, decimals as double.</summary>
     public static object ToSqlite(object? v) => v switch
     {
-        null or DBNull => DBNull.Value, bool b => b ? 1L : 0L, Guid or DateTime or DateTimeOffset or TimeSpan => ToText(v),
-        decimal m => (double)m, float f => (double)f, int or short or byte or long => Convert.ToInt64(v, Inv), _ => v
+        null or DBNull => DBNull.Value, bool b => b ? 1L : 0L, Guid or DateTime => ToText(v), decimal m => (double)m, _ => v
     };
 }

@@ -1,5 +1,5 @@
 // Stand-in for SQL Server used for local runs and tests: the TDS wire layer (packets, PRELOGIN, LOGIN7,
-// SQL batch / RPC / transaction-manager requests, attention) and the token / type encoding, written after MS-TDS.
+// SQL batch / RPC / transaction-manager requests) and the token / type encoding, written after MS-TDS.
 using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Numerics;
@@ -14,7 +14,7 @@ public sealed class SqlError(int number, string message, byte cls = 16) : Except
     public byte Class { get; } = cls;
 }
 
-enum K { Int, BigInt, SmallInt, TinyInt, Bit, Float, Real, Decimal, NVarChar, VarBinary, DateTime2, Date, Time, Guid }
+enum K { Int, BigInt, SmallInt, Bit, Float, Decimal, NVarChar, VarBinary, DateTime2, Guid }
 
 /// <summary>A column (or output parameter) as sent on the wire.</summary>
 sealed record Col(string Name, K Kind, byte Prec = 38, byte Scale = 0, bool Plp = false)
@@ -23,22 +23,16 @@ sealed record Col(string Name, K Kind, byte Prec = 38, byte Scale = 0, bool Plp 
     public static Col? FromDecl(string name, string? decl)
     {
         if (string.IsNullOrWhiteSpace(decl)) return null;
-        var d = decl.Trim().ToLowerInvariant();
-        var m = System.Text.RegularExpressions.Regex.Match(d, @"^\[?(\w+)\]?\s*(?:\(\s*(\d+)\s*(?:,\s*(\d+))?\s*\))?");
+        var m = System.Text.RegularExpressions.Regex.Match(decl.Trim().ToLowerInvariant(), @"^(\w+)\s*(?:\(\s*(\d+)\s*(?:,\s*(\d+))?\s*\))?");
         string t = m.Groups[1].Value;
         byte p = m.Groups[2].Success ? (byte)Math.Min(38, int.Parse(m.Groups[2].Value)) : (byte)18;
         byte s = m.Groups[3].Success ? (byte)int.Parse(m.Groups[3].Value) : (byte)0;
         return t switch
         {
             "int" => new Col(name, K.Int), "bigint" => new Col(name, K.BigInt), "smallint" => new Col(name, K.SmallInt),
-            "tinyint" => new Col(name, K.TinyInt), "bit" => new Col(name, K.Bit),
-            "float" or "double" => new Col(name, K.Float), "real" => new Col(name, K.Real),
-            "decimal" or "numeric" => new Col(name, K.Decimal, p, s), "money" => new Col(name, K.Decimal, 19, 4),
-            "smallmoney" => new Col(name, K.Decimal, 10, 4),
-            "char" or "varchar" or "nchar" or "nvarchar" or "text" or "ntext" or "sysname" or "xml" => new Col(name, K.NVarChar),
-            "binary" or "varbinary" or "image" or "rowversion" or "timestamp" => new Col(name, K.VarBinary),
-            "datetime" or "datetime2" or "smalldatetime" or "datetimeoffset" => new Col(name, K.DateTime2),
-            "date" => new Col(name, K.Date), "time" => new Col(name, K.Time), "uniqueidentifier" => new Col(name, K.Guid),
+            "bit" => new Col(name, K.Bit), "float" => new Col(name, K.Float), "decimal" => new Col(name, K.Decimal, p, s),
+            "nvarchar" => new Col(name, K.NVarChar), "varbinary" => new Col(name, K.VarBinary),
+            "datetime" or "datetime2" => new Col(name, K.DateTime2), "uniqueidentifier" => new Col(name, K.Guid),
             _ => null
         };
     }
@@ -90,16 +84,12 @@ sealed class TokenWriter
             case K.Int: U8(0x26); U8(4); break;
             case K.BigInt: U8(0x26); U8(8); break;
             case K.SmallInt: U8(0x26); U8(2); break;
-            case K.TinyInt: U8(0x26); U8(1); break;
             case K.Bit: U8(0x68); U8(1); break;
             case K.Float: U8(0x6D); U8(8); break;
-            case K.Real: U8(0x6D); U8(4); break;
             case K.Decimal: U8(0x6A); U8(17); U8(c.Prec); U8(c.Scale); break;
             case K.NVarChar: U8(0xE7); U16(c.Plp ? 0xFFFF : 8000); Bytes(Collation); break;
             case K.VarBinary: U8(0xA5); U16(c.Plp ? 0xFFFF : 8000); break;
             case K.DateTime2: U8(0x2A); U8(7); break;
-            case K.Date: U8(0x28); break;
-            case K.Time: U8(0x29); U8(7); break;
             case K.Guid: U8(0x24); U8(16); break;
         }
     }
@@ -127,14 +117,13 @@ sealed class TokenWriter
         if (v is DBNull) v = null;
         switch (c.Kind)
         {
-            case K.Int or K.BigInt or K.SmallInt or K.TinyInt:
+            case K.Int or K.BigInt or K.SmallInt:
                 if (v == null) { U8(0); break; }
                 long l = Conv.ToLong(v);
-                switch (c.Kind) { case K.Int: U8(4); U32((uint)(int)l); break; case K.BigInt: U8(8); U64((ulong)l); break; case K.SmallInt: U8(2); U16((ushort)(short)l); break; default: U8(1); U8((byte)l); break; }
+                switch (c.Kind) { case K.Int: U8(4); U32((uint)(int)l); break; case K.BigInt: U8(8); U64((ulong)l); break; default: U8(2); U16((ushort)(short)l); break; }
                 break;
             case K.Bit: if (v == null) U8(0); else { U8(1); U8(Conv.ToBool(v) ? 1 : 0); } break;
             case K.Float: if (v == null) U8(0); else { U8(8); U64((ulong)BitConverter.DoubleToInt64Bits(Conv.ToDouble(v))); } break;
-            case K.Real: if (v == null) U8(0); else { U8(4); U32((uint)BitConverter.SingleToInt32Bits((float)Conv.ToDouble(v))); } break;
             case K.Decimal:
                 if (v == null) { U8(0); break; }
                 var d = Math.Round(Conv.ToDecimal(v), Math.Min((int)c.Scale, 28));
@@ -146,12 +135,10 @@ sealed class TokenWriter
             case K.NVarChar: Chars(c, v == null ? null : Encoding.Unicode.GetBytes(Conv.ToText(v))); break;
             case K.VarBinary: Chars(c, v == null ? null : v as byte[] ?? Encoding.UTF8.GetBytes(Conv.ToText(v))); break;
             case K.Guid: if (v == null) U8(0); else { U8(16); Bytes(Conv.ToGuid(v).ToByteArray()); } break;
-            case K.DateTime2 or K.Date or K.Time:
+            case K.DateTime2:
                 if (v == null) { U8(0); break; }
-                var dt = Conv.ToDateTime(v);
-                if (c.Kind != K.Date) { U8(c.Kind == K.Time ? 5 : 8); var t = dt.TimeOfDay.Ticks; U32((uint)t); U8((byte)(t >> 32)); }
-                else U8(3);
-                if (c.Kind != K.Time) { int days = (int)(dt.Date - Epoch1).TotalDays; U8(days); U8(days >> 8); U8(days >> 16); }
+                var dt = Conv.ToDateTime(v); var t = dt.TimeOfDay.Ticks; int days = (int)(dt.Date - Epoch1).TotalDays;
+                U8(8); U32((uint)t); U8((byte)(t >> 32)); U8(days); U8(days >> 8); U8(days >> 16);
                 break;
         }
     }
@@ -209,14 +196,12 @@ sealed class Reader(byte[] b, int pos = 0)
 sealed record RpcParam(string Name, bool Output, Col Type, object? Value);
 
 /// <summary>One client connection: handshake, then requests until the socket closes.</summary>
-sealed class TdsConnection(SqlServerStandIn server, TcpClient client, int spid)
+sealed class TdsConnection(SqlServerStandIn server, TcpClient client)
 {
     readonly NetworkStream _s = client.GetStream();
     readonly TokenWriter _w = new();
     int _packetSize = 4096;
     Session? _session;
-    static readonly Encoding Ansi;
-    static TdsConnection() { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); Ansi = Encoding.GetEncoding(1252); }
 
     public void Run()
     {
@@ -229,7 +214,6 @@ sealed class TdsConnection(SqlServerStandIn server, TcpClient client, int spid)
                     if (m.type == 18 && _session == null) PreLogin();
                     else if (m.type == 16) { if (!Login(m.data)) return; }
                     else if (_session == null) return;
-                    else if (m.type == 6) { _w.Done(0xFD, 0x20, 0, 0); _w.Flush(_s, _packetSize); }
                     else Request(m.type, m.status, m.data);
                 }
             }
@@ -279,7 +263,6 @@ sealed class TdsConnection(SqlServerStandIn server, TcpClient client, int spid)
 
     bool Login(byte[] d)
     {
-        var r = new Reader(d);
         int Off(int at) => BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(at));
         string Str(int at) { int o = Off(at), n = Off(at + 2); return Encoding.Unicode.GetString(d, o, n * 2); }
         string Pwd(int at)
@@ -290,16 +273,14 @@ sealed class TdsConnection(SqlServerStandIn server, TcpClient client, int spid)
         }
         _packetSize = (int)Math.Clamp(BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(8)), 512, 32767);
         string user = Str(40), pwd = Pwd(44), db = Str(68);
-        string newPwd = d.Length >= 90 && Off(88) > 0 ? Pwd(86) : "";
-        if (string.IsNullOrEmpty(db)) db = "master";
         bool extension = (d[27] & 0x10) != 0;
-        if (!server.CheckLogin(user, pwd, newPwd))
+        if (!server.CheckLogin(user, pwd))
         {
             _w.Message(true, 18456, $"Login failed for user '{user}'.", 14);
             _w.Done(0xFD, 0x02, 0, 0); _w.Flush(_s, _packetSize);
             return false;
         }
-        try { _session = new Session(server, user, db, spid); }
+        try { _session = new Session(server, db); }
         catch (Exception e)
         {
             _w.Message(true, 4060, $"Cannot open database \"{db}\" requested by the login. {e.Message}", 11);
@@ -336,7 +317,7 @@ sealed class TdsConnection(SqlServerStandIn server, TcpClient client, int spid)
         }
         catch (Exception e)
         {
-            var (num, cls) = e is SqlError se ? (se.Number, se.Class) : Session.MapError(e);
+            var (num, cls) = e is SqlError se ? (se.Number, se.Class) : (50000, (byte)16);
             if (server.Verbose) Console.Error.WriteLine($"[sql] error {num}: {e.Message}");
             _w.Message(true, num, e.Message, cls);
             _w.Done(type == 3 ? 0xFE : 0xFD, 0x02, 0, 0);
@@ -350,9 +331,8 @@ sealed class TdsConnection(SqlServerStandIn server, TcpClient client, int spid)
         switch (kind)
         {
             case 5: s.Begin(); break;
-            case 7: r.BVarChar(); { int f = r.More ? r.U8() : 0; s.Commit(); if ((f & 1) != 0) s.Begin(); } break;
-            case 8: r.BVarChar(); { int f = r.More ? r.U8() : 0; s.Rollback(); if ((f & 1) != 0) s.Begin(); } break;
-            case 9: break; // save point: not kept
+            case 7: s.Commit(); break;
+            case 8: s.Rollback(); break;
             default: throw new SqlError(50000, $"Unsupported transaction request {kind}.");
         }
     }
@@ -360,23 +340,18 @@ sealed class TdsConnection(SqlServerStandIn server, TcpClient client, int spid)
     void Rpc(Reader r, Session s)
     {
         r.SkipAllHeaders();
-        while (true)
+        string name; ushort len = r.U16();
+        if (len == 0xFFFF) { int id = r.U16(); name = id == 10 ? "sp_executesql" : $"#proc{id}"; }
+        else name = r.Chars(len);
+        r.U16(); // option flags
+        var ps = new List<RpcParam>();
+        while (r.More)
         {
-            string name; ushort len = r.U16();
-            if (len == 0xFFFF) { int id = r.U16(); name = id == 10 ? "sp_executesql" : $"#proc{id}"; }
-            else name = r.Chars(len);
-            r.U16(); // option flags
-            var ps = new List<RpcParam>();
-            while (r.More && r.U8() is var first && first != 0xFF && first != 0x80)
-            {
-                r.Pos--;
-                string pn = r.BVarChar(); byte st = r.U8();
-                var (col, val) = ReadParam(r, pn);
-                ps.Add(new RpcParam(pn, (st & 1) != 0, col, val));
-            }
-            s.RunRpc(name, ps);
-            if (!r.More) break;
+            string pn = r.BVarChar(); byte st = r.U8();
+            var (col, val) = ReadParam(r, pn);
+            ps.Add(new RpcParam(pn, (st & 1) != 0, col, val));
         }
+        s.RunRpc(name, ps);
     }
 
     static (Col, object?) ReadParam(Reader r, string name)
@@ -387,55 +362,35 @@ sealed class TdsConnection(SqlServerStandIn server, TcpClient client, int spid)
             case 0x26: { r.U8(); int l = r.U8(); object? v = l switch { 0 => null, 1 => (long)r.U8(), 2 => (long)(short)r.U16(), 4 => (long)(int)r.U32(), _ => (long)r.U64() }; return (new Col(name, l == 8 ? K.BigInt : K.Int), v); }
             case 0x68: { r.U8(); int l = r.U8(); return (new Col(name, K.Bit), l == 0 ? null : r.U8() != 0); }
             case 0x6D: { r.U8(); int l = r.U8(); object? v = l == 0 ? null : l == 4 ? (double)BitConverter.Int32BitsToSingle((int)r.U32()) : BitConverter.Int64BitsToDouble((long)r.U64()); return (new Col(name, K.Float), v); }
-            case 0x6E:
-                {
-                    r.U8(); int l = r.U8(); object? v = null;
-                    if (l == 4) v = (int)r.U32() / 10000m;
-                    else if (l == 8) { long hi = (int)r.U32(); long lo = r.U32(); v = (hi << 32 | lo) / 10000m; }
-                    return (new Col(name, K.Decimal, 19, 4), v);
-                }
             case 0x6F:
                 {
                     r.U8(); int l = r.U8(); object? v = null;
-                    if (l == 4) { int days = r.U16(), mins = r.U16(); v = new DateTime(1900, 1, 1).AddDays(days).AddMinutes(mins); }
-                    else if (l == 8) { int days = (int)r.U32(); uint ticks = r.U32(); v = new DateTime(1900, 1, 1).AddDays(days).AddTicks((long)Math.Round(ticks * (10_000_000 / 300.0))); }
+                    if (l == 8) { int days = (int)r.U32(); uint ticks = r.U32(); v = new DateTime(1900, 1, 1).AddDays(days).AddTicks((long)Math.Round(ticks * (10_000_000 / 300.0))); }
                     return (new Col(name, K.DateTime2), v);
                 }
-            case 0x6A or 0x6C or 0x37 or 0x3F:
+            case 0x6A or 0x6C:
                 {
                     r.U8(); byte p = r.U8(), sc = r.U8(); int l = r.U8(); object? v = null;
                     if (l > 0) { int sign = r.U8(); var mag = new BigInteger(r.Bytes(l - 1), isUnsigned: true); var dv = (decimal)mag / (decimal)Math.Pow(10, sc); v = sign == 0 ? -dv : dv; }
                     return (new Col(name, K.Decimal, p, sc), v);
                 }
             case 0x24: { r.U8(); int l = r.U8(); return (new Col(name, K.Guid), l == 0 ? null : new Guid(r.Bytes(16))); }
-            case 0xA7 or 0xAF or 0xE7 or 0xEF or 0xA5 or 0xAD:
+            case 0xE7 or 0xA5:
                 {
-                    int max = r.U16(); bool chars = t is not (0xA5 or 0xAD); if (chars) r.Bytes(5);
+                    int max = r.U16(); bool chars = t == 0xE7; if (chars) r.Bytes(5);
                     byte[]? b = max == 0xFFFF ? r.Plp() : r.U16() is var l && l == 0xFFFF ? null : r.Bytes(l);
-                    object? v = b == null ? null : !chars ? b : t is 0xE7 or 0xEF ? Encoding.Unicode.GetString(b) : Ansi.GetString(b);
+                    object? v = b == null ? null : chars ? Encoding.Unicode.GetString(b) : b;
                     return (new Col(name, chars ? K.NVarChar : K.VarBinary, Plp: max == 0xFFFF), v);
                 }
-            case 0x63 or 0x23 or 0x22:
+            case 0x2A:
                 {
-                    r.U32(); if (t != 0x22) r.Bytes(5);
-                    int l = (int)r.U32(); byte[]? b = l == -1 ? null : r.Bytes(l);
-                    object? v = b == null ? null : t == 0x22 ? b : t == 0x63 ? Encoding.Unicode.GetString(b) : Ansi.GetString(b);
-                    return (new Col(name, t == 0x22 ? K.VarBinary : K.NVarChar, Plp: true), v);
-                }
-            case 0x28: { int l = r.U8(); return (new Col(name, K.Date), l == 0 ? null : DateFrom(r)); }
-            case 0x29 or 0x2A or 0x2B:
-                {
-                    int sc = r.U8(); int l = r.U8(); if (l == 0) return (new Col(name, t == 0x29 ? K.Time : K.DateTime2), null);
+                    int sc = r.U8(); int l = r.U8(); if (l == 0) return (new Col(name, K.DateTime2), null);
                     int tl = sc <= 2 ? 3 : sc <= 4 ? 4 : 5; var tb = new byte[8]; r.Bytes(tl).CopyTo(tb, 0);
                     long ticks = BitConverter.ToInt64(tb) * (long)Math.Pow(10, 7 - sc);
-                    if (t == 0x29) return (new Col(name, K.Time), new TimeSpan(ticks));
-                    var dt = DateFrom(r).AddTicks(ticks);
-                    if (t == 0x2B) { short off = (short)r.U16(); return (new Col(name, K.DateTime2), new DateTimeOffset(dt.AddMinutes(off), TimeSpan.FromMinutes(off))); }
-                    return (new Col(name, K.DateTime2), dt);
+                    int days = r.U8() | r.U8() << 8 | r.U8() << 16;
+                    return (new Col(name, K.DateTime2), new DateTime(1, 1, 1).AddDays(days).AddTicks(ticks));
                 }
             default: throw new SqlError(50000, $"Unsupported parameter type 0x{t:X2} for {name}.");
         }
     }
-
-    static DateTime DateFrom(Reader r) { int d = r.U8() | r.U8() << 8 | r.U8() << 16; return new DateTime(1, 1, 1).AddDays(d); }
 }
