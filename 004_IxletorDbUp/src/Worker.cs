@@ -13,8 +13,8 @@ public class Worker(string[] connectionStrings, ILogger<Worker> logger) : IHoste
 {
     public async Task StartAsync(CancellationToken cancellationToken)
     {
-        // Databases are upgraded one after another; a failing upgrade does not throw here, since
-        // PerformUpgrade's result is not checked.
+        // Databases are upgraded one after another; a failing upgrade throws its error, so the
+        // service does not start as if the migrations had been applied.
         foreach (var cs in connectionStrings)
         {
             // Cancellation only prevents starting an upgrade; one already running continues.
@@ -24,11 +24,13 @@ public class Worker(string[] connectionStrings, ILogger<Worker> logger) : IHoste
 
     private void Upgrade(string connectionString)
     {
-        DeployChanges.To.SqlDatabase(connectionString)
+        var result = DeployChanges.To.SqlDatabase(connectionString)
            .WithScripts(new EmbeddedScriptWithHashInNameProvider(System.Reflection.Assembly.GetExecutingAssembly(), s => s.EndsWith(".sql", StringComparison.OrdinalIgnoreCase)))
            .LogTo(logger)
            .Build()
            .PerformUpgrade();
+        if (!result.Successful)
+            throw result.Error;
     }
 
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;

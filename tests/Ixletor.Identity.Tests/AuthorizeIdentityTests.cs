@@ -23,6 +23,19 @@ public class AuthorizeIdentityTests(IdentityServerFixture fixture)
     }
 
     [Fact]
+    public async Task SwaggerClient_KeepsItsCodeFlow_BesideClientCredentials()
+    {
+        const string redirectUri = "https://localhost:5010/callback";
+        var client = fixture.CreateClient();
+        await Bravizo.Login(client, "Nord", 1, "anna123");
+
+        var code = await client.GetAsync(IdentityServerFixture.AuthorizeUrl("c_brabevio_swagger", redirectUri, "openid profile s_db_tenant1"));
+        var tokens = await IdentityServerFixture.RedeemCode(client, code, "c_brabevio_swagger", "brabevio-swagger-secret", redirectUri);
+
+        Assert.Equal("r_db_tenant1", IdentityServerFixture.Payload(tokens.GetProperty("access_token").GetString()!).GetProperty("aud").GetString());
+    }
+
+    [Fact]
     public async Task Td13Client_AddsTheTenantClaims()
     {
         const string redirectUri = "https://localhost:5003/signin-oidc";

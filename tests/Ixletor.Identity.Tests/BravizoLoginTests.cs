@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 
 namespace Ixletor.Identity.Tests;
 
@@ -52,6 +54,23 @@ public class BravizoLoginTests(IdentityServerFixture fixture)
         Assert.Equal("4711", userInfo.GetProperty("pvalue").GetString());
         Assert.Equal("anna.muster@example.org", userInfo.GetProperty("email").GetString());
         Assert.Matches("^1&.+&tenant1$", userInfo.GetProperty("sub").GetString());
+    }
+
+    [Fact]
+    public async Task OneTenant_TakesThePlaceOfAnOldTenantCookie()
+    {
+        using var factory = fixture.Factory.WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+        {
+            var settings = c.Build().AsEnumerable().Where(x => !x.Key.StartsWith("Tenants:1")).ToList();
+            c.Sources.Clear();
+            c.AddInMemoryCollection(settings);
+        }));
+        var client = factory.CreateClient(new() { AllowAutoRedirect = false, BaseAddress = new Uri("https://localhost/") });
+        client.DefaultRequestHeaders.Add("Cookie", "Tenant=Alt");
+
+        var page = await client.GetStringAsync("/i/bravizo/Login?client_id=transdok_v");
+
+        Assert.Contains("<option selected>Nord</option>", page);
     }
 
     [Fact]

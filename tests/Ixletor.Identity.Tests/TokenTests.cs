@@ -5,10 +5,14 @@ public class TokenTests(IdentityServerFixture fixture)
 {
     const string RedirectUri = "https://localhost:5002/signin-oidc";
 
-    [Fact]
-    public async Task TdToken_SignsInWithTheTokenOfTheTenantDb()
+    // also when another user is signed in here (Otto of tenant "Sued")
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task TdToken_SignsInWithTheTokenOfTheTenantDb(bool signedIn)
     {
         var client = fixture.CreateClient();
+        if (signedIn) await Bravizo.Login(client, "Sued", 2, "otto123");
         var server = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(fixture.Sql.ConnectionString("tenant1")).DataSource;
         var acr = Uri.EscapeDataString($"token:0f8fad5b-d9cb-469f-a165-70867728950e db:tenant1 server:{server}");
 

@@ -72,10 +72,11 @@ public sealed class MainApp : IDisposable
         return client;
     }
 
-    /// <summary>A token of the identity server's kind: subject "id&amp;server&amp;db", name, pvalue.</summary>
-    public static string Token(int userId, string db) => new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
+    /// <summary>A token of the identity server's kind: subject "id&amp;server&amp;db", name, pvalue; for the resource r_td.</summary>
+    public static string Token(int userId, string db, string audience = "r_td") => new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
     {
         Issuer = IdSrv,
+        Audience = audience,
         Claims = new Dictionary<string, object>
         {
             ["sub"] = $"{userId}&127.0.0.1&{db}",

@@ -27,6 +27,14 @@ public class UserTests(MainApp app)
     }
 
     [Fact]
+    public async Task A_token_for_another_resource_is_refused()
+    {
+        HttpResponseMessage response = await app.Client(MainApp.Token(1, "tenant1", "r_db_tenant1")).GetAsync("api/User/name");
+
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+
+    [Fact]
     public async Task Frontend_endpoints_come_from_the_settings()
     {
         string[]? urls = await app.Client().GetFromJsonAsync<string[]>(".well-known/frontend-endpoints");

@@ -20,13 +20,17 @@ public class BasParTests
         basPar.adhPutItem("e", new DateTime(2024, 5, 6, 7, 0, 0));
         basPar.adhPutItem("n", null!);
 
-        Assert.Equal("a=>1~b=>x~d=>2024.05.06 07:08~e=>2024.05.06~n=>~", basPar.getStringForDb());
+        basPar.adhPutItem("m", new DateTime(2024, 5, 6));
+
+        Assert.Equal("a=>1~b=>x~d=>2024.05.06 07:08~e=>2024.05.06 07:00~n=>~m=>2024.05.06~", basPar.getStringForDb());
         Assert.Throws<ArgumentException>(() => new BasPar("a=>1~a=>2~"));
     }
 
     [Theory]
     [InlineData("a=>1~b=>22~", "b", "22")]
     [InlineData("a=>1~b=>22~", "c", "")]
+    [InlineData("FilterBenutzer=>3~Filter=>7~", "Filter", "7")]
+    [InlineData("a=>ab~b=>5", "b", "5")]
     public void Static_adhGetItem_reads_value_after_tag(string values, string tag, string expected)
     {
         Assert.Equal(expected, BasPar.adhGetItem(values, tag));
@@ -35,16 +39,18 @@ public class BasParTests
     [Fact]
     public void Typed_adhGetItem_parses_each_type()
     {
-        var basPar = new BasPar("i=>42~bad=>x~b=>True~d=>2024.05.06~t=>2024.05.06 07:08~");
+        var basPar = new BasPar("i=>42~bad=>x~b=>True~one=>1~d=>2024.05.06~t=>2024.05.06 07:08~");
 
         Assert.Equal(42, basPar.adhGetItem<int>("i"));
         Assert.Equal(0, basPar.adhGetItem<int>("bad"));
         Assert.True(basPar.adhGetItem<bool>("b"));
+        Assert.True(basPar.adhGetItem<bool>("one"));
         Assert.False(basPar.adhGetItem<bool>("bad"));
         Assert.Equal("x", basPar.adhGetItem<string>("bad"));
         Assert.Equal(new DateTime(2024, 5, 6), basPar.adhGetItem<DateTime?>("d"));
-        Assert.Null(basPar.adhGetItem<DateTime?>("t"));
-        Assert.Equal(default, basPar.adhGetItem<DateTime>("t"));
+        Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 0), basPar.adhGetItem<DateTime?>("t"));
+        Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 0), basPar.adhGetItem<DateTime>("t"));
+        Assert.Null(basPar.adhGetItem<DateTime?>("bad"));
         Assert.Equal(0, basPar.adhGetItem<int>("missing"));
         Assert.Null(BasParHelper.Parse<string>(""));
     }

@@ -23,6 +23,15 @@ public class DbUpTests
     }
 
     [Fact]
+    public async Task Worker_fails_to_start_when_an_upgrade_fails()
+    {
+        var worker = new Worker(["Server=127.0.0.1,1;Database=tenant1;User Id=sa;Password=x;Encrypt=False;Connect Timeout=2"],
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<Worker>.Instance);
+
+        await Assert.ThrowsAsync<Microsoft.Data.SqlClient.SqlException>(() => worker.StartAsync(default));
+    }
+
+    [Fact]
     public void Hash_is_base64_md5_of_utf8_content()
     {
         Assert.Equal("hBm3HIeiJaLHC1BIb77lRQ==", HashedSqlScript.GenerateHash("ä"));

@@ -37,12 +37,13 @@ public class BasPar : IEquatable<BasPar> {
     }
 
     public static string adhGetItem(string values, string tag) {
-		if (values.Contains(tag)) {
-			// In "a=>1~b=>2~", tag b is found at 5, so reading starts at 8 after the "=>" and
-			// stops at the "~" at 9, giving "2".
-			var vp6Sub1 = values.IndexOf(tag) + tag.Length + 2;
+		var found = ("~" + values).IndexOf("~" + tag + "=>");
+		if (found >= 0) {
+			// In "a=>1~b=>2~", "~b=>" is found at 5 of "~a=>1~b=>2~", where b stands in the values, so
+			// reading starts at 8 after the "=>" and stops at the "~" at 9 (or the end), giving "2".
+			var vp6Sub1 = found + tag.Length + 2;
 			var vp6Sub2 = values.IndexOf("~", vp6Sub1);
-			return values[vp6Sub1..vp6Sub2];
+			return values[vp6Sub1..(vp6Sub2 < 0 ? values.Length : vp6Sub2)];
 		}
 		else {
 			return string.Empty;
@@ -57,10 +58,10 @@ public class BasPar : IEquatable<BasPar> {
 	}
 	
 	public void adhPutItem(string name, object value) {
-		// Dates whose minute is zero are stored without the time; booleans are stored as 1 or 0,
+		// Dates at midnight are stored without the time; booleans are stored as 1 or 0,
 		// and null as empty text.
 		var text = value switch {
-            DateTime dateTime => dateTime.Minute > 0
+            DateTime dateTime => dateTime.Hour > 0 || dateTime.Minute > 0
                 ? dateTime.ToString("yyyy.MM.dd HH:mm")
                 : dateTime.ToString("yyyy.MM.dd"),
             bool b => b ? "1" : "0",
@@ -79,10 +80,10 @@ public class BasPar : IEquatable<BasPar> {
 
     public bool Equals(BasPar? other) {
         return other != null &&
-               EqualityComparer<Dictionary<string, string>>.Default.Equals(_items, other._items);
+               _items.Count == other._items.Count && !_items.Except(other._items).Any();
     }
 
     public override int GetHashCode() {
-        return HashCode.Combine(_items);
+        return HashCode.Combine(_items.Count);
     }
 }

@@ -18,14 +18,14 @@ public static class BasParHelper {
             return default;
         }
         var type = typeof(T);
-        // Unparsable int text gives 0, bool is true only for text bool.TryParse reads as true, and
-        // dates must match yyyy.MM.dd exactly.
+        // Unparsable int text gives 0, bool is true for "1" (as adhPutItem stores it) or text
+        // bool.TryParse reads as true, and dates must match yyyy.MM.dd, with or without HH:mm.
         object? result = type switch {
-            Type when type == typeof(bool) => bool.TryParse(value, out var boolResult) && boolResult,
+            Type when type == typeof(bool) => value == "1" || bool.TryParse(value, out var boolResult) && boolResult,
             Type when type == typeof(int) => int.TryParse(value, out var intResult) ? intResult : 0,
             Type when type == typeof(string) => value ?? string.Empty,
-            Type when type == typeof(DateTime?) => DateTime.TryParseExact(value, "yyyy.MM.dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateOnlyResult) ? dateOnlyResult : null,
-            Type when type == typeof(DateTime) => DateTime.TryParseExact(value, "yyyy.MM.dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateOnlyResult) ? dateOnlyResult : default,
+            Type when type == typeof(DateTime?) => DateTime.TryParseExact(value, ["yyyy.MM.dd", "yyyy.MM.dd HH:mm"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateOnlyResult) ? dateOnlyResult : null,
+            Type when type == typeof(DateTime) => DateTime.TryParseExact(value, ["yyyy.MM.dd", "yyyy.MM.dd HH:mm"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateOnlyResult) ? dateOnlyResult : default,
             _ => value
         };
         return (T?)result;

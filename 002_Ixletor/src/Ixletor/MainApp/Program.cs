@@ -67,7 +67,7 @@ public class Program : ProgramBase {
             options.Authority = idSrv;
             options.TokenValidationParameters = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
             {
-                ValidateAudience = false,
+                ValidAudience = "r_td", // the transdok resource (s_transdok) of the identity server
                 NameClaimType = "name" // 👈 extrage claim-ul name
             };
         })

@@ -278,6 +278,12 @@ public class Worker : IHostedService
             {
                 swaggerClientCredentialsDescriptor.Permissions.Add(OpenIddictConstants.Permissions.Prefixes.Scope + "s_db_" + dbName);
             }
+            // same client as the swagger descriptor: it keeps that one's code flow, name and type
+            swaggerClientCredentialsDescriptor.Permissions.UnionWith(swaggerDescriptor.Permissions);
+            swaggerClientCredentialsDescriptor.Requirements.UnionWith(swaggerDescriptor.Requirements);
+            swaggerClientCredentialsDescriptor.DisplayName = swaggerDescriptor.DisplayName;
+            swaggerClientCredentialsDescriptor.ApplicationType = swaggerDescriptor.ApplicationType;
+            swaggerClientCredentialsDescriptor.ConsentType = swaggerDescriptor.ConsentType;
             yield return modificationForAll(swaggerClientCredentialsDescriptor);
 
             foreach (var dbName in connectionStringsProvider.Keys)

@@ -15,7 +15,8 @@ public class TenantIdProvider(Func<TdIdentityDbContext?> dbFactory)
             return id;
         }
 
-        var found = dbFactory()?.Tenants.Where(x => x.Name == tenant).Select(x => (int?)x.Id).FirstOrDefault();
+        using var db = dbFactory();
+        var found = db?.Tenants.Where(x => x.Name == tenant).Select(x => (int?)x.Id).FirstOrDefault();
         if (found.HasValue)
         {
             _ids[tenant] = found.Value;

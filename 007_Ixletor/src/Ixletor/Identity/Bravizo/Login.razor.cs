@@ -55,7 +55,7 @@ public class Login : ComponentBase
             .Get<List<Tenant>>()?
             .Select(x => x.Name).ToArray() ?? Array.Empty<string>();
 
-        if(Tenants.Length > 1 && !string.IsNullOrEmpty(SelectedTenant) 
+        if(Tenants.Length > 0 && !string.IsNullOrEmpty(SelectedTenant) 
             && !Tenants.Where(x => SelectedTenant.Equals(x, StringComparison.OrdinalIgnoreCase)).Any()) 
             SelectedTenant = string.Empty;
 

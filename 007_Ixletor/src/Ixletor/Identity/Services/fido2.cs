@@ -129,7 +129,8 @@ public static class U2fConverterUtils
 {
     public static CborObject CreateFromU2fRegistrationData(byte[] keyHandleData, byte[] publicKeyData)
     {
-        var cngKey = new System.Security.Cryptography.ECDsaCng(ConvertPublicKey(publicKeyData));
+        using var publicKey = ConvertPublicKey(publicKeyData);
+        using var cngKey = new System.Security.Cryptography.ECDsaCng(publicKey);
         var cborObject = new CborMap();
 
         var keyType = KeyType.EC2;

@@ -28,8 +28,8 @@ namespace Ixletor.Identity.Td13
 
             string[] result = await identityDbContext.UserTenants.Where(x => x.User.UserName_Lower == username)
                                                                  .Select(x => x.Tenant.Name)
-                                                                 .OrderBy(x => x)
                                                                  .Distinct()
+                                                                 .OrderBy(x => x)
                                                                  .ToArrayAsync();
 
             return result;

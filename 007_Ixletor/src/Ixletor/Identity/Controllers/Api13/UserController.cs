@@ -269,9 +269,9 @@ namespace Ixletor.Identity.Controllers.Api13
 						return new ChangePasswordResult() { ErrorText = "Falsches Passwort!" };
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
-				return new ChangePasswordResult() { ErrorText = "" };
+				return new ChangePasswordResult() { ErrorText = ex.Message };
 			}
 
 			return new ChangePasswordResult() { ErrorText = "Unerwarteter Fehler" };

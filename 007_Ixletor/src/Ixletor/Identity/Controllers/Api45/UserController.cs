@@ -289,7 +289,7 @@ namespace Ixletor.Identity.Controllers.Api45
       }
       catch (Exception ex)
       {
-        return new ChangePasswordResult() { ErrorText = "" };
+        return new ChangePasswordResult() { ErrorText = ex.Message };
       }
 
       return new ChangePasswordResult() { ErrorText = "Unerwarteter Fehler" };

@@ -78,6 +78,12 @@ namespace Ixletor.Identity.Controllers.Connect
                 return actionResult;
             }
 
+            // A token sign-in takes the user of its token, whoever is signed in here.
+            if (request.ClientId == "tdtoken_v")
+            {
+                return await this.SignInWithTdToken(request);
+            }
+
             // Only users with a subject and without a pending password change are signed in.
             if (!result.Principal.Claims.Any(x => x.Type == Claims.Subject))
             {
@@ -152,7 +158,7 @@ namespace Ixletor.Identity.Controllers.Connect
 
         private async Task<IActionResult> SignInWithTdToken(OpenIddictRequest request)
         {
-            var acrValues = request.GetAcrValues().Select(x => x.Split(':')).ToDictionary(x => x[0].ToLower(), x => x[1]);
+            var acrValues = request.GetAcrValues().Select(x => x.Split(':')).Where(x => x.Length == 2).DistinctBy(x => x[0].ToLower()).ToDictionary(x => x[0].ToLower(), x => x[1]);
             TdTokenIdentityProvider provider = _TdTokenIdentityProviderFactory.Invoke();
             var claims = await provider.GetClaims(GetAcrValue("token"), GetAcrValue("db"), GetAcrValue("server"));
 
