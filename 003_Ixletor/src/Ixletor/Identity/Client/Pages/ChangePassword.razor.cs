@@ -76,12 +76,15 @@ public partial class ChangePassword : ComponentBase
             return false;
         }
 
-        if (!Uri.TryCreate(new Uri(navigationManager.Uri), returnUrl, out var target))
+        // Backslashes and control characters are rejected because browsers read them differently
+        // (as slashes, or drop them), which could turn a path into another host.
+        if (returnUrl.Contains('\\') || returnUrl.Any(char.IsControl) || !Uri.TryCreate(new Uri(navigationManager.Uri), returnUrl, out var target))
         {
             return false;
         }
 
-        return target.Scheme == Uri.UriSchemeHttps || target.Scheme == Uri.UriSchemeHttp;
+        // Only a target on this origin (scheme, host and port) is followed.
+        return Uri.Compare(target, new Uri(navigationManager.BaseUri), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
     }
 
     void ClearInput()
@@ -145,6 +148,8 @@ public partial class ChangePassword : ComponentBase
         catch (Exception e)
         {
             Console.WriteLine(e.Message);
+            ErrorText = "Das Passwort konnte nicht geändert werden!";
+            HideErrorDialog = false;
         }
     }
 
