@@ -62,9 +62,10 @@ public partial class Login() : ComponentBase {
         set {
             if (_selectedTenant != value) {
                 _selectedTenant = value;
-                // The old tenant's accounts are cleared at once so they can't be picked while the
-                // new list loads.
+                // The old tenant's accounts and the chosen account are cleared at once so they
+                // can't be picked or posted while the new list loads.
                 Logins = [];
+                SelectedLogin = null;
                 // This load runs without being awaited. Its result arrives later and calls
                 // StateHasChanged itself.
                 _ = FillLogins();
@@ -133,7 +134,10 @@ public partial class Login() : ComponentBase {
             Logins = [];
             return;
         }
-        var x = await httpClient.GetFromJsonAsync<List<Entry>>($"api45/Tenant/{SelectedTenant}");
+        var tenant = SelectedTenant;
+        var x = await httpClient.GetFromJsonAsync<List<Entry>>($"api45/Tenant/{tenant}");
+        // An answer for a tenant that is no longer selected is dropped.
+        if (tenant != SelectedTenant) { return; }
         Logins = x? .ToArray() ?? [];
         StateHasChanged();
         // The tenant is stored only after its accounts have loaded, so the next visit starts with
@@ -456,10 +460,11 @@ public partial class Login() : ComponentBase {
                 builder.OpenElement(20, "div");
                 builder.AddAttribute(21, "class", "mt-5");
                 builder.OpenElement(22, "button");
-                // The submit button has its own click handler besides the form's onsubmit.
+                // The button logs in through its own click handler. type="button" keeps the click from
+                // also submitting the form; Enter in the only field still submits it through onsubmit.
                 builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoginHandler));
                 builder.AddAttribute(24, "id", "submitPassword");
-                builder.AddAttribute(25, "type", "submit");
+                builder.AddAttribute(25, "type", "button");
                 builder.AddAttribute(26, "class", "w-full btn btn-primary");
                 builder.AddContent(27, "Login");
                 builder.CloseElement();
