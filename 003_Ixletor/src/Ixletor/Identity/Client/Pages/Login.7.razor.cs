@@ -73,7 +73,7 @@ public partial class Login
             {
                 // Null asks the server for challenge options without naming a user; the result
                 // decides whether storage marks the sign-in as usernameless.
-                var loginResult = await AssertAsync(null);
+                var loginResult = await AssertAsync<CredentialDTO>(null);
                 if (loginResult is not null)
                 {
                     await NavigationManager.HandleSignInAsync(loginResult, RoamingRequested, "/");
