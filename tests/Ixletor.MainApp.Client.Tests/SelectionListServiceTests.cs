@@ -56,21 +56,27 @@ public class SelectionListServiceTests
         Assert.Equal(["Fehler beim Laden der Adressen! \nInternal Server Error"], _toasts.Errors);
     }
 
-    [Fact]
-    public async Task A_framed_page_removes_an_address_from_the_list_and_the_selection()
+    [Theory]
+    [InlineData(SelectionType.AddressId, "Adresse")]
+    [InlineData(SelectionType.SeniorId, "Klient")]
+    public async Task A_framed_page_removes_an_entry_from_the_list_and_the_selection(SelectionType type, string area)
     {
-        var (list, facade) = await Start("https://shell:5002/v/Adresse/Name/1", new()
+        var (list, facade) = await Start($"https://shell:5002/v/{area}/Name/1", new()
         {
             ["/api/Address/Ids"] = new[] { 1, 2 },
             ["/api/Address/Name"] = new[] { Tuple.Create(1, "Alt Anna"), Tuple.Create(2, "Berg Bea") },
             ["/api/Address/Spalte2"] = Array.Empty<Tuple<int, string>>(),
+            ["/api/Klient/Ids"] = new[] { 1, 2 },
+            ["/api/Klient/Name"] = new Dictionary<int, string> { [1] = "Alt Anna", [2] = "Berg Bea" },
+            ["/api/Klient/Spalte2"] = Array.Empty<Tuple<int, string>>(),
         });
         await list.LoadAddressEntries();
+        await list.LoadSeniorEntries(list.SeniorFilters);
 
-        _messages.ReceiveMessageFromMainIFrame(new IframeMessage { Data = """{"type":"RemoveEntryFromSelectionMsg","data":{"type":2,"entryId":1}}""" });
+        _messages.ReceiveMessageFromMainIFrame(new IframeMessage { Data = $$$"""{"type":"RemoveEntryFromSelectionMsg","data":{"type":{{{(int)type}}},"entryId":1}}""" });
 
-        Assert.Equal([2], list.AddressListEntries.Select(x => x.Id));
-        Assert.Equal(0, facade.CurrentSelections[SelectionType.AddressId]);
+        Assert.Equal([2], (type == SelectionType.SeniorId ? list.SeniorListEntries : list.AddressListEntries).Select(x => x.Id));
+        Assert.Equal(0, facade.CurrentSelections[type]);
     }
 
     [Theory]
