@@ -14,7 +14,7 @@ using Ixletor.Shared.Models;
 
 namespace Ixletor.MainApp.Client.Components;
 
-public class NavMenu : ComponentBase
+public class NavMenu : ComponentBase, IDisposable
 {
     [Inject] private ApiService ApiHelper { get; set; }
 
@@ -72,6 +72,11 @@ public class NavMenu : ComponentBase
         await base.OnInitializedAsync();
     }
 
+    public void Dispose()
+    {
+        if (NavigationManager != null) { NavigationManager.LocationChanged -= UpdateValuesInNavBar; }
+    }
+
     private void ToggleAuswahl()
     {
         SelectionPanelService?.Toggle();
@@ -87,6 +92,7 @@ public class NavMenu : ComponentBase
     {
         if (NavigationFacade != null && ApiHelper != null)
         {
+            Name = string.Empty;
             if (NavigationFacade.Features.Any(x => x == "list-senior"))
             {
                 DescLabel = "Klient";
