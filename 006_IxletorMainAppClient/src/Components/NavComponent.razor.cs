@@ -7,7 +7,7 @@ using Ixletor.MainApp.Client.Services;
 
 namespace Ixletor.MainApp.Client.Components;
 
-public class NavComponent : ComponentBase
+public class NavComponent : ComponentBase, IDisposable
 {
     [Inject] private NavigationManager NavigationManager { get; set; }
 
@@ -27,6 +27,11 @@ public class NavComponent : ComponentBase
     private void NavigationManagerOnLocationChanged(object sender, LocationChangedEventArgs e)
     {
         StateHasChanged();
+    }
+
+    public void Dispose()
+    {
+        NavigationManager.LocationChanged -= NavigationManagerOnLocationChanged;
     }
 
     private void ChangeMenu(ApplicationNavigationItem item)
