@@ -20,7 +20,7 @@ namespace Ixletor.MainApp.Client.Pages;
 
 [Authorize]
 [Route("/{*pagePath}")]
-public class Home : ComponentBase
+public class Home : ComponentBase, IDisposable
 {
     private const string FrameHeight = "calc(100vh - 4.6rem)";
 
@@ -75,6 +75,14 @@ public class Home : ComponentBase
         ChangeNavigation();
     }
 
+    public void Dispose()
+    {
+        if (NavigationManager is not null)
+        {
+            NavigationManager.LocationChanged -= NavigationManagerOnLocationChanged;
+        }
+    }
+
     private TaskCompletionSource<bool>? NavChangeTaskCompletionSource { get; set; }
     private async Task ChangeNavigation()
     {
@@ -86,9 +94,9 @@ public class Home : ComponentBase
                 NavigationFacade.FrontendUri.StartsWith("https"))
             {
                 var msgNav = new NavToMsg(NavigationFacade.FrontendUri);
+                NavChangeTaskCompletionSource = new TaskCompletionSource<bool>();
                 await MessageService.SendMessageToMainIFrame(msgNav);
                 // wait for nav to finish
-                NavChangeTaskCompletionSource = new TaskCompletionSource<bool>();
                 try
                 {
                     if (await NavChangeTaskCompletionSource.Task.WaitAsync(TimeSpan.FromSeconds(1)))
