@@ -7,32 +7,22 @@ namespace Ixletor.Identity.Tests;
 [Collection("identity")]
 public class AuthorizeIdentityTests(IdentityServerFixture fixture)
 {
-    [Fact]
-    public async Task Td45Client_KeepsOnlyTheDbResourceOfTheSubject()
+    // the swagger client also keeps its code flow beside its client credentials
+    [Theory]
+    [InlineData("c_brabevio_id", null)]
+    [InlineData("c_brabevio_swagger", "brabevio-swagger-secret")]
+    public async Task Td45Client_KeepsOnlyTheDbResourceOfTheSubject(string clientId, string? secret)
     {
         const string redirectUri = "https://localhost:5010/callback";
         var client = fixture.CreateClient();
         await Bravizo.Login(client, "Nord", 1, "anna123");
 
-        var code = await client.GetAsync(IdentityServerFixture.AuthorizeUrl("c_brabevio_id", redirectUri, "openid profile s_brabevio"));
-        var tokens = await IdentityServerFixture.RedeemCode(client, code, "c_brabevio_id", null, redirectUri);
+        var code = await client.GetAsync(IdentityServerFixture.AuthorizeUrl(clientId, redirectUri, "openid profile s_brabevio"));
+        var tokens = await IdentityServerFixture.RedeemCode(client, code, clientId, secret, redirectUri);
 
         var access = IdentityServerFixture.Payload(tokens.GetProperty("access_token").GetString()!);
         Assert.Equal("r_db_tenant1", access.GetProperty("aud").GetString());
         Assert.Matches("^1&.+&tenant1$", access.GetProperty("sub").GetString());
-    }
-
-    [Fact]
-    public async Task SwaggerClient_KeepsItsCodeFlow_BesideClientCredentials()
-    {
-        const string redirectUri = "https://localhost:5010/callback";
-        var client = fixture.CreateClient();
-        await Bravizo.Login(client, "Nord", 1, "anna123");
-
-        var code = await client.GetAsync(IdentityServerFixture.AuthorizeUrl("c_brabevio_swagger", redirectUri, "openid profile s_db_tenant1"));
-        var tokens = await IdentityServerFixture.RedeemCode(client, code, "c_brabevio_swagger", "brabevio-swagger-secret", redirectUri);
-
-        Assert.Equal("r_db_tenant1", IdentityServerFixture.Payload(tokens.GetProperty("access_token").GetString()!).GetProperty("aud").GetString());
     }
 
     [Fact]
