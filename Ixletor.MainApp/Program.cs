@@ -19,7 +19,7 @@ using System.Threading.Tasks;
 
 namespace Ixletor.MainApp;
 
-public static class Constants : object {
+public static class Constants {
     public const string ParamClientId = "client_id";
     public const string ParamDb = "db";
     public const string ParamToken = "token";
@@ -87,13 +87,13 @@ public class Program : ProgramBase {
             IDbContextFactory<TdContext> factory = sp.GetService<IDbContextFactory<TdContext>>();
 
             Func<Task<string>> getConn = async () => {
-                System.Security.Claims.ClaimsPrincipal user = http?.HttpContext?.User;
+                ClaimsPrincipal user = http?.HttpContext?.User;
                 if (user?.Identity == null || !user.Identity.IsAuthenticated)
                     return string.Empty;
 
                 string? nameId = user.Claims.Where(x => x.Type == "sub").Select(x => x.Value).FirstOrDefault();
                 if (nameId == null || string.IsNullOrEmpty(nameId)) {
-                    nameId = user.Claims.Where(x => x.Type == System.Security.Claims.ClaimTypes.NameIdentifier).Select(x => x.Value).FirstOrDefault();
+                    nameId = user.Claims.Where(x => x.Type == ClaimTypes.NameIdentifier).Select(x => x.Value).FirstOrDefault();
                 }
                 if (string.IsNullOrEmpty(nameId))
                     return string.Empty;
@@ -118,7 +118,7 @@ public class Program : ProgramBase {
                 return connection;
             };
 
-            Func<Task<System.Security.Claims.ClaimsPrincipal>> getUser = async () => 
+            Func<Task<ClaimsPrincipal>> getUser = async () => 
                 await Task.FromResult(http?.HttpContext?.User);
 
 
