@@ -81,13 +81,12 @@ public class AdressController : Controller
 			}
 		}
 
-		List<int> id;
-		List<int>? o = id = await uow.GetTdLock(() => query.Select(x => x.BpersonId).ToListAsync());
-		if (o == null)
+		List<int>? ids = await uow.GetTdLock(() => query.Select(x => x.BpersonId).ToListAsync());
+		if (ids == null)
 		{
 			return Json(Array.Empty<int>());
 		}
-		return Json(o);
+		return Json(ids);
 	}
 
 	[HttpPost("Name")]
@@ -97,15 +96,15 @@ public class AdressController : Controller
 		IQueryable<TblBezugspersonen> query = uow.Context.TblBezugspersonens.Where(x => ids.Contains(x.BpersonId))
 													   .OrderBy(x => x.Nachname)
 													   .ThenBy(x => x.Vorname);
-		List<TblBezugspersonen>? o;
-		List<Tuple<int, string>>? list;
-		o = await uow.GetTdLock(() => query.ToListAsync());
-		if (o == null || o.Count == 0)
+		List<TblBezugspersonen>? persons;
+		List<Tuple<int, string>>? names;
+		persons = await uow.GetTdLock(() => query.ToListAsync());
+		if (persons == null || persons.Count == 0)
 		{
 			return Ok(Array.Empty<Tuple<int, string>>());
 		}
-		list = o.Select(x => new Tuple<int, string>(x.BpersonId, x.Nachname + " " + x.Vorname)).ToList();
-		return Json(list);
+		names = persons.Select(x => new Tuple<int, string>(x.BpersonId, x.Nachname + " " + x.Vorname)).ToList();
+		return Json(names);
 	}
 
 	[HttpPost("Spalte2")]
@@ -121,48 +120,48 @@ public class AdressController : Controller
 
 		AddressFilters filters = new AddressFilters();
 
-		List<string>? o;
-		List<string>? list;
-		List<Entry> list3;
+		List<string>? groups;
+		List<string>? relations;
+		List<Entry> seniors;
 
-		List<string>? list2;
-		o = await uow.GetTdLock(() => uow.Context.TblGruppeBezugspeople
+		List<string>? stations;
+		groups = await uow.GetTdLock(() => uow.Context.TblGruppeBezugspeople
 												 .Select(x => x.Bezeichnung)
 												 .ToListAsync());
-		if (o != null)
+		if (groups != null)
 		{
-			filters.Gruppe.Options = o.ToArray();
+			filters.Gruppe.Options = groups.ToArray();
 		}
-		list2 = await uow.GetTdLock(() => uow.Context.TblStations
+		stations = await uow.GetTdLock(() => uow.Context.TblStations
 											   .Select(x => x.Station)
 											   .ToListAsync());
-		if (list2 != null)
+		if (stations != null)
 		{
-			filters.StationOptions = list2.ToArray();
+			filters.StationOptions = stations.ToArray();
 		}
 
-		list3 = await uow.GetTdLock(() => uow.Context.TblSeniors
+		seniors = await uow.GetTdLock(() => uow.Context.TblSeniors
 												   .Select(x => new Entry
 												   {
 													   Id = x.SeniorId,
 													   Name = string.Format("{0} {1}", x.Nachname, x.Vorname)
 												   })
 												   .ToListAsync());
-		if (list3 != null)
+		if (seniors != null)
 		{
-			filters.SeniorsOptions = list3.ToArray();
+			filters.SeniorsOptions = seniors.ToArray();
 		}
 
 		string strSQL = "SELECT Bezeichnung FROM tblBeziehungsBezeichnung ORDER BY Bezeichnung";
-		list = await uow.GetTdLock2(async (System.Data.Common.DbConnection c) =>
+		relations = await uow.GetTdLock2(async (System.Data.Common.DbConnection c) =>
 		{
 			IEnumerable<dynamic> rows = await SqlMapper.QueryAsync(c, strSQL);
 			List<string> names = rows.Select(x => (string)x.Bezeichnung).ToList();
 			return names;
 		});
-		if (list != null)
+		if (relations != null)
 		{
-			filters.Beziehung.Options = list.ToArray();
+			filters.Beziehung.Options = relations.ToArray();
 		}
 
 		return Json(filters);
@@ -171,8 +170,8 @@ public class AdressController : Controller
 	[HttpGet("Create")]
 	public async Task<IActionResult> GetCreate()
 	{
-		int i = await _bPersonService.Create();
-		return Ok(i);
+		int id = await _bPersonService.Create();
+		return Ok(id);
 	}
 
 	[HttpPost("Delete")]

@@ -45,19 +45,19 @@ public class KlientController : Controller
 				&& y.VonDatum <= today && (y.BisDatum == null || y.BisDatum >= today)));
 		}
 
-		List<int> o = await uow.GetTdLock(() => query.Select(x => x.SeniorId).ToListAsync());
-		return Json(o);
+		List<int> ids = await uow.GetTdLock(() => query.Select(x => x.SeniorId).ToListAsync());
+		return Json(ids);
 	}
 
 	[HttpPost("Name")]
 	public async Task<IActionResult> GetName(int[] ids)
 	{
 		using UnitOfWork uow = await _dataContext.GetUow();
-		List<TblSenior> o = await uow.GetTdLock(() => uow.Context.TblSeniors.Where(x => ids.Contains(x.SeniorId))
+		List<TblSenior> seniors = await uow.GetTdLock(() => uow.Context.TblSeniors.Where(x => ids.Contains(x.SeniorId))
 													   .OrderBy(x => x.Nachname)
 													   .ThenBy(x => x.Vorname)
 													   .ToListAsync());
-		return Json(o.ToDictionary(x => x.SeniorId, x => x.Nachname + " " + x.Vorname));
+		return Json(seniors.ToDictionary(x => x.SeniorId, x => x.Nachname + " " + x.Vorname));
 	}
 
 	/// <summary>
@@ -68,10 +68,10 @@ public class KlientController : Controller
 	{
 		using UnitOfWork uow = await _dataContext.GetUow();
 		DateTime today = DateTime.Today;
-		List<TblSeniorBelegung> o = await uow.GetTdLock(() => uow.Context.TblSeniorBelegungs
+		List<TblSeniorBelegung> bookings = await uow.GetTdLock(() => uow.Context.TblSeniorBelegungs
 			.Where(x => ids.Contains(x.SeniorId) && x.VonDatum <= today && (x.BisDatum == null || x.BisDatum >= today))
 			.ToListAsync());
-		return Json(o.Select(x => new Tuple<int, string>(x.SeniorId, x.Zimmer)).ToList());
+		return Json(bookings.Select(x => new Tuple<int, string>(x.SeniorId, x.Zimmer)).ToList());
 	}
 
 	[HttpGet("Filters")]
@@ -88,8 +88,8 @@ public class KlientController : Controller
 	[HttpGet("Create")]
 	public async Task<IActionResult> GetCreate()
 	{
-		int i = await _seniorService.createNewKlient();
-		return Ok(i);
+		int id = await _seniorService.createNewKlient();
+		return Ok(id);
 	}
 
 	[HttpPost("Delete")]
