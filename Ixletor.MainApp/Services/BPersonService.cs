@@ -49,34 +49,32 @@ public class BPersonService
 
         string strSQL = "SELECT (select count(*) from tblSeniorbezugspersonen where BPersonID = @id) as AnzS, (select count(*) from tblpflegerbezugspersonen where BPersonID = @id) as AnzP";
 
-        var bluvl = await uow.GetTdLock2(async c =>
+        var relationCounts = await uow.GetTdLock2(async c =>
         {
             var result = await c.QueryAsync(strSQL, new { id });
 
 
 
 
-            var bluvladr = result.Select(x => new Tuple<int, int>(x.AnzS, x.AnzP)).FirstOrDefault();
-
-            return bluvladr;
+            return result.Select(x => new Tuple<int, int>(x.AnzS, x.AnzP)).FirstOrDefault();
         });
 
 
-        if (bluvl.Item1 > 0)
+        if (relationCounts.Item1 > 0)
         {
             return new ActionResponse
             {
                 Success = false,
-                ErrorMessage = $"Diese Adresse steht mit {bluvl.Item1} Klient(en) in Beziehung. Diese Adresse kann nicht gelöscht werden, solange sie in Bezug zu einem Klienten steht",
+                ErrorMessage = $"Diese Adresse steht mit {relationCounts.Item1} Klient(en) in Beziehung. Diese Adresse kann nicht gelöscht werden, solange sie in Bezug zu einem Klienten steht",
             };
         }
 
-        if (bluvl.Item2 > 0)
+        if (relationCounts.Item2 > 0)
         {
             return new ActionResponse
             {
                 Success = false,
-                ErrorMessage = $"Diese Adresse steht mit {bluvl.Item2} Mitarbeiter(n) in Beziehung. Diese Adresse kann nicht gelöscht werden, solange sie in Bezug zu einem Mitarbeiter steht",
+                ErrorMessage = $"Diese Adresse steht mit {relationCounts.Item2} Mitarbeiter(n) in Beziehung. Diese Adresse kann nicht gelöscht werden, solange sie in Bezug zu einem Mitarbeiter steht",
             };
         }
 

@@ -131,7 +131,7 @@ public class SeniorService
         // Step 1: Check if there is an active booking for the Senior
         string strSQL = "SELECT top 1 sb.BelegungID FROM tblSeniorBelegung sb WHERE sb.SeniorID = @id AND DateDiff(day,sb.vonDatum,GetDate()) > 0";
 
-        var bluvl = await uow.GetTdLock2(async c =>
+        var found = await uow.GetTdLock2(async c =>
         {
             var result = await c.QueryAsync(strSQL, new { id });
             if (result.Any())
@@ -143,7 +143,7 @@ public class SeniorService
             
         });
 
-        if (bluvl)
+        if (found)
         {
             return new DeleteSeniorResponse
             {
@@ -155,7 +155,7 @@ public class SeniorService
         // 2. Check if there are durchführungsnachweise / Berichte
         strSQL = "SELECT top 1 d.DFNID as ID FROM tblDFN d WHERE d.SeniorID = @id AND d.Status & 2 = 0 union SELECT top 1 b.BerichtID as ID FROM tblBericht b WHERE b.SeniorID = @id";
 
-        bluvl = await uow.GetTdLock2(async c =>
+        found = await uow.GetTdLock2(async c =>
         {
             var result = await c.QueryAsync(strSQL, new { id });
             if (result.Any())
@@ -166,7 +166,7 @@ public class SeniorService
 
         });
 
-        if (bluvl)
+        if (found)
         {
             return new DeleteSeniorResponse
             {
@@ -178,7 +178,7 @@ public class SeniorService
         // 3. Check if something is in tblSenior2 (Datenblatt, Anamnese)
         strSQL = "SELECT top 1 s2.SeniorID as ID FROM tblSenior2 s2 WHERE s2.SeniorID = @id";
 
-        bluvl = await uow.GetTdLock2(async c =>
+        found = await uow.GetTdLock2(async c =>
         {
             var result = await c.QueryAsync(strSQL, new { id });
             if (result.Any())
@@ -189,7 +189,7 @@ public class SeniorService
 
         });
 
-        if (bluvl)
+        if (found)
         {
             return new DeleteSeniorResponse
             {
