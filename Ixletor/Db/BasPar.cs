@@ -19,11 +19,11 @@ public class BasPar : IEquatable<BasPar> {
     private void CreateDictFromString(string value) {
         var items = value.Split("~");
         foreach (var item in items) {
-            var item1 = item.Split("=>");
+            var parts = item.Split("=>");
             // Entries without exactly one separator are skipped, such as the empty piece after the
             // final "~"; a repeated name makes Add throw.
-            if (item1.Length == 2) {
-                _items.Add(item1[0], item1[1]);
+            if (parts.Length == 2) {
+                _items.Add(parts[0], parts[1]);
             }
         }
     }
@@ -41,9 +41,9 @@ public class BasPar : IEquatable<BasPar> {
 		if (found >= 0) {
 			// In "a=>1~b=>2~", "~b=>" is found at 5 of "~a=>1~b=>2~", where b stands in the values, so
 			// reading starts at 8 after the "=>" and stops at the "~" at 9 (or the end), giving "2".
-			var vp6Sub1 = found + tag.Length + 2;
-			var vp6Sub2 = values.IndexOf("~", vp6Sub1);
-			return values[vp6Sub1..(vp6Sub2 < 0 ? values.Length : vp6Sub2)];
+			var start = found + tag.Length + 2;
+			var end = values.IndexOf("~", start);
+			return values[start..(end < 0 ? values.Length : end)];
 		}
 		else {
 			return string.Empty;

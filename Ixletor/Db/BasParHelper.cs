@@ -24,8 +24,8 @@ public static class BasParHelper {
             Type when type == typeof(bool) => value == "1" || bool.TryParse(value, out var boolResult) && boolResult,
             Type when type == typeof(int) => int.TryParse(value, out var intResult) ? intResult : 0,
             Type when type == typeof(string) => value ?? string.Empty,
-            Type when type == typeof(DateTime?) => DateTime.TryParseExact(value, ["yyyy.MM.dd", "yyyy.MM.dd HH:mm"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateOnlyResult) ? dateOnlyResult : null,
-            Type when type == typeof(DateTime) => DateTime.TryParseExact(value, ["yyyy.MM.dd", "yyyy.MM.dd HH:mm"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateOnlyResult) ? dateOnlyResult : default,
+            Type when type == typeof(DateTime?) => DateTime.TryParseExact(value, ["yyyy.MM.dd", "yyyy.MM.dd HH:mm"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateResult) ? dateResult : null,
+            Type when type == typeof(DateTime) => DateTime.TryParseExact(value, ["yyyy.MM.dd", "yyyy.MM.dd HH:mm"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateResult) ? dateResult : default,
             _ => value
         };
         return (T?)result;
