@@ -1,12 +1,12 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
 
-namespace Ixletor.App.Features.SeniorAuswahl
+namespace Ixletor.MainApp.Client.Components
 {
     public partial class PflegerAuswahlComponent : ComponentBase, IDisposable
     {
         [Inject]
-        Ixletor.MainApp.Client.Services.SelectionListService SelectionListService { get; set; }
+        Services.SelectionListService SelectionListService { get; set; }
         [Inject]
         NavigationManager NavigationManager { get; set; }
 
