@@ -33,10 +33,10 @@ namespace Ixletor.MainApp.Client.Components
             base.OnAfterRender(firstRender);
         }
 
-        void MessageServiceOnOnMessageReceivedFromDialogIFrame(object obj,
+        void MessageServiceOnOnMessageReceivedFromDialogIFrame(object message,
             DialogManagerDialog dialog)
         {
-            switch (obj)
+            switch (message)
             {
                 case DialogCloseSelfMsg msg:
                     dialog.Close(msg.Result);
@@ -50,9 +50,9 @@ namespace Ixletor.MainApp.Client.Components
             }
         }
 
-        void MessageServiceOnOnMessageReceivedFromMainIFrame(object? sender, object obj)
+        void MessageServiceOnOnMessageReceivedFromMainIFrame(object? sender, object message)
         {
-            switch (obj)
+            switch (message)
             {
                 case ShowTextDialogMsg m:
                     OpenTextDialog(m);
@@ -188,15 +188,15 @@ namespace Ixletor.MainApp.Client.Components
             return result;
         }
 
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             if (Dialogs.Count > 0)
             {
                 foreach (var item in Dialogs)
                 {
-                    __builder.OpenComponent<DialogManagerDialog>(0);
-                    __builder.AddComponentParameter(1, "dialog", item);
-                    __builder.CloseComponent();
+                    builder.OpenComponent<DialogManagerDialog>(0);
+                    builder.AddComponentParameter(1, "dialog", item);
+                    builder.CloseComponent();
                 }
             }
         }

@@ -144,21 +144,21 @@ public class Home : ComponentBase, IDisposable
         return Task.CompletedTask;
     }
 
-    private void HandleNavChange(NavigationEvent obj)
+    private void HandleNavChange(NavigationEvent navigationEvent)
     {
-        if (obj.Pathname.Contains("not-logged-in"))
+        if (navigationEvent.Pathname.Contains("not-logged-in"))
         {
             NavigationManager?.NavigateTo("logout",true);
         }
-        if (obj.Url.StartsWith("https"))
+        if (navigationEvent.Url.StartsWith("https"))
         {
-            if (obj.Url == NavigationFacade?.FrontendUri)
+            if (navigationEvent.Url == NavigationFacade?.FrontendUri)
             {
                 NavChangeTaskCompletionSource?.TrySetResult(true);
             }
         }
 
-        CurrentIframeUrl = obj.Url;
+        CurrentIframeUrl = navigationEvent.Url;
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

@@ -184,8 +184,8 @@ namespace Ixletor.MainApp.Client.Services
                 if (result.Contains(selPattern.Value, StringComparison.OrdinalIgnoreCase))
                 {
 
-                    var replace = CurrentSelections.TryGetValue(selPattern.Key, out var seniorId) ?
-                        $"{seniorId}"
+                    var replace = CurrentSelections.TryGetValue(selPattern.Key, out var selValue) ?
+                        $"{selValue}"
                         : string.Empty;
                     result = result.Replace(selPattern.Value, replace, StringComparison.OrdinalIgnoreCase);
                 }
@@ -232,10 +232,10 @@ namespace Ixletor.MainApp.Client.Services
 
                 foreach (var navItem in _navItems.OrderBy(x => x.Area == CurrentArea ? 0 : 1))
                 {
-                    var r = navItem.GetSelectionValues(uri);
-                    if (r != null)
+                    var selectionValues = navItem.GetSelectionValues(uri);
+                    if (selectionValues != null)
                     {
-                        _currentSelection = r.Where(x => x.Value != null).ToDictionary(x => x.Key, x => x.Value);
+                        _currentSelection = selectionValues.Where(x => x.Value != null).ToDictionary(x => x.Key, x => x.Value);
                         areaFoundName = navItem?.Area ?? string.Empty;
                         areaItemFound = _navItems.IndexOf(navItem);
                         break;

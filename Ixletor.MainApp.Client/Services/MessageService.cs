@@ -30,9 +30,9 @@ public class MessageService : IMessageService
         ParseMessageAndNotify(message, MsgSource.MainIFrame);
     }
 
-    public void ReceivedMessageFromDialogFrame(IframeMessage message, DialogManagerDialog dialogId)
+    public void ReceivedMessageFromDialogFrame(IframeMessage message, DialogManagerDialog dialog)
     {
-        ParseMessageAndNotify(message, MsgSource.DialogIFrame, dialogId);
+        ParseMessageAndNotify(message, MsgSource.DialogIFrame, dialog);
     }
 
     private void ParseMessageAndNotify(IframeMessage message, MsgSource msgSource, DialogManagerDialog? dialog = null)

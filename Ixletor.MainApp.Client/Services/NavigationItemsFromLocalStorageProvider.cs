@@ -33,9 +33,9 @@ namespace Ixletor.MainApp.Client.Services
             {
                 try
                 {
-                    string itms = LocalStorageHelper.GetLocalStorage("nav_items_" + sub);
-                    if (!string.IsNullOrEmpty(itms))
-                        return JsonSerializer.Deserialize<NavigationItem[]>(itms) ?? Array.Empty<NavigationItem>();
+                    string itemsJson = LocalStorageHelper.GetLocalStorage("nav_items_" + sub);
+                    if (!string.IsNullOrEmpty(itemsJson))
+                        return JsonSerializer.Deserialize<NavigationItem[]>(itemsJson) ?? Array.Empty<NavigationItem>();
                 }
                 catch (Exception ex)
                 {

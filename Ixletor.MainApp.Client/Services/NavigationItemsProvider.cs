@@ -27,13 +27,13 @@ namespace Ixletor.MainApp.Client.Services
         {
             // wellKnowFrontendUrls
             _logger.LogDebug("get wellKnownFrontendUrls");
-            string[]? murls = await GetJsonFromApi<string[]>(".well-known/frontend-endpoints");
-            if (murls == null || murls.Length == 0)
+            string[]? frontendUrls = await GetJsonFromApi<string[]>(".well-known/frontend-endpoints");
+            if (frontendUrls == null || frontendUrls.Length == 0)
                 return Array.Empty<NavigationItem>();
 
             List<NavigationItem> resultList = new List<NavigationItem>();
             // navitems
-            foreach (var url in murls)
+            foreach (var url in frontendUrls)
             {
                 _logger.LogDebug("get navitems from {url}", url);
                 NavigationItem[]? arrNavItems = await GetJsonFromApi<NavigationItem[]>(url);
