@@ -34,7 +34,7 @@ namespace Ixletor.MainApp.Client.Components
             SelectedIds.AddRange(Bezugspersonen.Keys);
         }
 
-        private async Task ColseDialogDeleteBperson()
+        private async Task CloseDialogDeleteBperson()
         {
             if (SelectedIds.Count == 0)
             {

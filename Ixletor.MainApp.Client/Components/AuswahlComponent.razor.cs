@@ -22,7 +22,7 @@ namespace Ixletor.MainApp.Client.Components
         [Inject]
         Services.SelectionListService SelectionListService { get; set; }
         [Inject]
-        Services.ISelectionPanelService _panelService { get; set; }
+        Services.ISelectionPanelService PanelService { get; set; }
         private SelectOptions _selectedOption = SelectOptions.Senior;
         private bool _selectOpen = true;
         private bool ShowSelect
@@ -40,9 +40,9 @@ namespace Ixletor.MainApp.Client.Components
             {
                 SelectionListService.OnAddrSelectShow += OnAddrSelectShow;
             }
-            if (_panelService is not null)
+            if (PanelService is not null)
             {
-                _panelService.OnChange += OnPanelServiceChanged;
+                PanelService.OnChange += OnPanelServiceChanged;
             }
             SetAvailableLists();
             await base.OnInitializedAsync();
@@ -53,7 +53,7 @@ namespace Ixletor.MainApp.Client.Components
             InvokeAsync(StateHasChanged);
         }
 
-        private void ClosePanel() => _panelService?.Close();
+        private void ClosePanel() => PanelService?.Close();
 
 
         private void OnAddrSelectShow(object? sender, bool show)
@@ -68,7 +68,7 @@ namespace Ixletor.MainApp.Client.Components
 
         private void NavigationManagerOnLocationChanged(object sender, Microsoft.AspNetCore.Components.Routing.LocationChangedEventArgs e)
         {
-            _panelService?.Close();
+            PanelService?.Close();
             SetAvailableLists();
         }
 
