@@ -94,7 +94,6 @@ namespace Ixletor.MainApp.Client.Components
                     .FirstOrDefault(SelectOptions.None);
             }
             StateHasChanged();
-            return;
         }
 
         private bool IsAvailable(SelectOptions view) => view switch

@@ -9,6 +9,6 @@ public class DialogComponentContent<T> : DialogContent where T : ComponentBase
 
     protected override void AfterSetContent()
     {
-        Configuration?.Invoke((T)Content);
+        Configuration?.Invoke(Content);
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Ixletor.MainApp.Client.Pages;
 
 [Route("/not-found")]
-[Layout(typeof(Ixletor.MainApp.Client.Layout.MainLayout))]
+[Layout(typeof(MainLayout))]
 public class NotFound : ComponentBase
 {
     protected override void BuildRenderTree(RenderTreeBuilder builder)

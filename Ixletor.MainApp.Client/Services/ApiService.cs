@@ -125,14 +125,12 @@ public class ApiService
         return await response.Content.ReadFromJsonAsync<T1>();
       }
 
-      ApiError apiError = new ApiError { Message = response.ReasonPhrase ?? response.StatusCode.ToString() };
-      return apiError;
+      return new ApiError { Message = response.ReasonPhrase ?? response.StatusCode.ToString() };
     }
     catch (Exception ex)
     {
       Log.Error(ex, "GetValues");
-      var apiError = new ApiError { Message = ex.Message, Exception = ex };
-      return apiError;
+      return new ApiError { Message = ex.Message, Exception = ex };
     }
   }
 
@@ -149,14 +147,12 @@ public class ApiService
 
       Log.Error("GetValuesFromPost {url}: {result}", url, response);
 
-      ApiError apiError = new ApiError { Message = response.ReasonPhrase ?? response.StatusCode.ToString() };
-      return apiError;
+      return new ApiError { Message = response.ReasonPhrase ?? response.StatusCode.ToString() };
     }
     catch (Exception ex)
     {
       Log.Error(ex, "GetValuesFromPost:  ");
-      var apiError = new ApiError { Message = ex.Message, Exception = ex };
-      return apiError;
+      return new ApiError { Message = ex.Message, Exception = ex };
     }
   }
 }

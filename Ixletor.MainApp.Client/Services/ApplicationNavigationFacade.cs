@@ -18,7 +18,7 @@ namespace Ixletor.MainApp.Client.Services
         private ILogger<ApplicationNavigationFacade> _logger;
         string _expectedUri;
         NavigationItem[] _navItems;
-        System.IDisposable _locationChangingHandler;
+        IDisposable _locationChangingHandler;
 
         public ApplicationNavigationFacade(
             NavigationManager navigationManager,

@@ -1,5 +1,4 @@
 using Ixletor.MainApp.Client.Components;
-using Ixletor.MainApp.Client.Services;
 using Ixletor.Shared.Messages;
 
 namespace Ixletor.MainApp.Client.Services;

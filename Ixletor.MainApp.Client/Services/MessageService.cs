@@ -86,7 +86,7 @@ public class MessageService : IMessageService
 
         if (result is ReturnDataMsg rdm)
         {
-            Serilog.Log.Information("Got MsgWithReturnData: " + System.Text.Json.JsonSerializer.Serialize<ReturnDataMsg>(rdm));
+            Serilog.Log.Information("Got MsgWithReturnData: " + JsonSerializer.Serialize<ReturnDataMsg>(rdm));
         }
 
         switch (msgSource)

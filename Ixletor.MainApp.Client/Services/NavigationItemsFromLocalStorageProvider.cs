@@ -24,7 +24,7 @@ namespace Ixletor.MainApp.Client.Services
 
         private void SetStorage(string sub, NavigationItem[] navItems)
         {
-            LocalStorageHelper.SetLocalStorage("nav_items_" + sub, System.Text.Json.JsonSerializer.Serialize(navItems));
+            LocalStorageHelper.SetLocalStorage("nav_items_" + sub, JsonSerializer.Serialize(navItems));
         }
 
         private NavigationItem[] GetNavItemsFromCache(string sub)

@@ -20,7 +20,7 @@ namespace Ixletor.MainApp.Client.Services
 
         public async Task<NavigationItem[]> Resolve()
         {
-            return await this.GetNavItemsFromServer();
+            return await GetNavItemsFromServer();
         }
 
         private async Task<NavigationItem[]> GetNavItemsFromServer()
