@@ -30,9 +30,9 @@ public class MessageService : IMessageService
         ParseMessageAndNotify(message, MsgSource.MainIFrame);
     }
 
-    public void ReceivedMessageFromDialogFrame(IframeMessage message, DialogManagerDialog dialogId)
+    public void ReceivedMessageFromDialogFrame(IframeMessage message, DialogManagerDialog dialog)
     {
-        ParseMessageAndNotify(message, MsgSource.DialogIFrame, dialogId);
+        ParseMessageAndNotify(message, MsgSource.DialogIFrame, dialog);
     }
 
     private void ParseMessageAndNotify(IframeMessage message, MsgSource msgSource, DialogManagerDialog? dialog = null)
@@ -86,7 +86,7 @@ public class MessageService : IMessageService
 
         if (result is ReturnDataMsg rdm)
         {
-            Serilog.Log.Information("Got MsgWithReturnData: " + System.Text.Json.JsonSerializer.Serialize<ReturnDataMsg>(rdm));
+            Serilog.Log.Information("Got MsgWithReturnData: " + JsonSerializer.Serialize<ReturnDataMsg>(rdm));
         }
 
         switch (msgSource)

@@ -24,7 +24,7 @@ namespace Ixletor.MainApp.Client.Services
 
         private void SetStorage(string sub, NavigationItem[] navItems)
         {
-            LocalStorageHelper.SetLocalStorage("nav_items_" + sub, System.Text.Json.JsonSerializer.Serialize(navItems));
+            LocalStorageHelper.SetLocalStorage("nav_items_" + sub, JsonSerializer.Serialize(navItems));
         }
 
         private NavigationItem[] GetNavItemsFromCache(string sub)
@@ -33,9 +33,9 @@ namespace Ixletor.MainApp.Client.Services
             {
                 try
                 {
-                    string itms = LocalStorageHelper.GetLocalStorage("nav_items_" + sub);
-                    if (!string.IsNullOrEmpty(itms))
-                        return JsonSerializer.Deserialize<NavigationItem[]>(itms) ?? Array.Empty<NavigationItem>();
+                    string itemsJson = LocalStorageHelper.GetLocalStorage("nav_items_" + sub);
+                    if (!string.IsNullOrEmpty(itemsJson))
+                        return JsonSerializer.Deserialize<NavigationItem[]>(itemsJson) ?? Array.Empty<NavigationItem>();
                 }
                 catch (Exception ex)
                 {
