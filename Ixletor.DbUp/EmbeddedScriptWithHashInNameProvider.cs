@@ -33,8 +33,8 @@ public class EmbeddedScriptWithHashInNameProvider(Assembly assembly, Func<string
             {
                 // Byte-order marks are detected, so a UTF-8 file with or without BOM yields the
                 // same content and the same hash.
-                using var stream = new StreamReader(t.Item1.GetManifestResourceStream(resourceName)!, encoding, true);
-                var content = stream.ReadToEnd();
+                using var reader = new StreamReader(t.Item1.GetManifestResourceStream(resourceName)!, encoding, true);
+                var content = reader.ReadToEnd();
                 return new SqlScript(
                   $"{resourceName}#{GenerateHash(content)}",
                   content,
