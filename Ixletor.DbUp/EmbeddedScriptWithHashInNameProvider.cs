@@ -41,7 +41,7 @@ public class EmbeddedScriptWithHashInNameProvider(Assembly assembly, Func<string
                   options);
             }))
             .OrderBy(sqlScript => sqlScript.Name));
-        return [.. allScripts];
+        return allScripts;
     }
 
     /// <param name="content">The string to hash.</param>
