@@ -107,12 +107,12 @@ public partial class Login() : ComponentBase {
         ReturnUrl = parsedQuery["ReturnUrl"] ?? string.Empty;
         Console.WriteLine(ReturnUrl);
         Tenants = await httpClient.GetFromJsonAsync<IEnumerable<string>>("api45/Tenant")
-            is IEnumerable<string> tenant ? tenant.ToArray() : []; 
-        var last_tenant = await localStorage.GetItemAsStringAsync(TenantLocalStorageKey);
+            is IEnumerable<string> tenants ? tenants.ToArray() : []; 
+        var lastTenant = await localStorage.GetItemAsStringAsync(TenantLocalStorageKey);
         // The remembered tenant is used only if the server still lists it. Otherwise the first
         // tenant is selected, or an empty string when the list is empty.
-        if (!string.IsNullOrEmpty(last_tenant) && Tenants.Any(x => x == last_tenant)) {
-            SelectedTenant = last_tenant;
+        if (!string.IsNullOrEmpty(lastTenant) && Tenants.Any(x => x == lastTenant)) {
+            SelectedTenant = lastTenant;
         } else {
             SelectedTenant = Tenants?.FirstOrDefault() ?? string.Empty;
         }
@@ -135,10 +135,10 @@ public partial class Login() : ComponentBase {
             return;
         }
         var tenant = SelectedTenant;
-        var x = await httpClient.GetFromJsonAsync<List<Entry>>($"api45/Tenant/{tenant}");
+        var logins = await httpClient.GetFromJsonAsync<List<Entry>>($"api45/Tenant/{tenant}");
         // An answer for a tenant that is no longer selected is dropped.
         if (tenant != SelectedTenant) { return; }
-        Logins = x? .ToArray() ?? [];
+        Logins = logins?.ToArray() ?? [];
         StateHasChanged();
         // The tenant is stored only after its accounts have loaded, so the next visit starts with
         // a tenant that returned a list.
@@ -185,46 +185,46 @@ public partial class Login() : ComponentBase {
             // The password is cleared as soon as the request is sent, whatever the result turns
             // out to be.
             Password = string.Empty;
-            var result_login  = await response.Content.ReadFromJsonAsync<LoginResult>(_jsonOptions);
-            if (result_login is null || !result_login.Success){
+            var loginResult  = await response.Content.ReadFromJsonAsync<LoginResult>(_jsonOptions);
+            if (loginResult is null || !loginResult.Success){
                 // A wrong password keeps the entry form open with a hint so the user can retry.
                 // Every other failure goes to the error view.
-                if(result_login?.WrongPassword ?? false) {
+                if(loginResult?.WrongPassword ?? false) {
                     loginFormState = LoginFormStates.WrongPassword;
                     return;
 
                 }
                 // A null result, for example an unreadable body, shows this generic text.
-                ErrorText = result_login?.ErrorMessage ?? "Ein unbekanter Fehler ist aufgetreten!";
+                ErrorText = loginResult?.ErrorMessage ?? "Ein unbekanter Fehler ist aufgetreten!";
                 loginFormState = LoginFormStates.LoginError;
                 return;
             }
-            if (result_login.Success && result_login.Fido2Login)
+            if (loginResult.Success && loginResult.Fido2Login)
             {
                 // The token state is rendered before the browser prompt for the security key
                 // appears.
                 loginFormState = LoginFormStates.TokenLogin;
                 StateHasChanged();
                 
-                var opt = await Fido2Login(result_login.Fido2AssertionOptions);
-                if(opt.Success && !string.IsNullOrEmpty(ReturnUrl) && IsLocalUrl(ReturnUrl)){
+                var fido2Result = await Fido2Login(loginResult.Fido2AssertionOptions);
+                if(fido2Result.Success && !string.IsNullOrEmpty(ReturnUrl) && IsLocalUrl(ReturnUrl)){
                     navigationManager.NavigateTo(ReturnUrl,true);
-                } else if (opt.Success) {
+                } else if (fido2Result.Success) {
 
                 } else {
                     // The key step's message takes priority over the password step's message.
                     // Fido2Login often returns no message, so the later fallbacks are needed.
-                    ErrorText = opt.ErrorMessage ?? result_login?.ErrorMessage ?? "Ein unbekanter Fehler ist beim Token Login aufgetreten!";
+                    ErrorText = fido2Result.ErrorMessage ?? loginResult?.ErrorMessage ?? "Ein unbekanter Fehler ist beim Token Login aufgetreten!";
                     loginFormState = LoginFormStates.LoginError;
                 }
                 return;
             }
-            if (result_login.Success)
+            if (loginResult.Success)
             {
 
                 Console.WriteLine("Succesful Login");
         
-                if (result_login.NewPassword)
+                if (loginResult.NewPassword)
                 {
                     // A required password change takes precedence over ReturnUrl. ReturnUrl is
                     // escaped and passed on so the change page can send the user on afterwards.
@@ -280,7 +280,7 @@ public partial class Login() : ComponentBase {
             };
         }
         
-        LoginResult rslt;
+        LoginResult result;
         try {
             if (options == null)
             {
@@ -306,14 +306,14 @@ public partial class Login() : ComponentBase {
             var assertionResponse = await httpClient.PostAsJsonAsync("api45/user/assertion", authenticatorAssertionRawResponse, _jsonOptions);
             
             // A null body is treated as a failed login.
-            rslt =  await assertionResponse.Content.ReadFromJsonAsync<LoginResult>()  ?? new LoginResult { Success = false };
+            result =  await assertionResponse.Content.ReadFromJsonAsync<LoginResult>()  ?? new LoginResult { Success = false };
         } catch (Exception ex){
             var msg = ex.Message.ToString();
             Console.WriteLine($"Assertion falied with Ex: {msg}");
-            rslt = new LoginResult { Success = false };
+            result = new LoginResult { Success = false };
         }
 
-        return rslt;
+        return result;
     }
 
     /// <summary>
