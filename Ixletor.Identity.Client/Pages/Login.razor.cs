@@ -15,7 +15,7 @@ using Ixletor.Identity.Client.Models;
 namespace Ixletor.Identity.Client.Pages;
 
 [Route("/wasm/Login")]
-public partial class Login() : ComponentBase {
+public partial class Login : ComponentBase {
     /// <summary>
     /// These states pick the dialog content: the password form, the spinner, the error view, the
     /// form with a hint, or the token spinner.
@@ -100,8 +100,7 @@ public partial class Login() : ComponentBase {
 
         PreRendering = false;
         StateHasChanged();
-        var query = navigationManager.Uri;
-        var parsed = new Uri(query);
+        var parsed = new Uri(navigationManager.Uri);
         var parsedQuery = System.Web.HttpUtility.ParseQueryString(parsed.Query);
 
         ReturnUrl = parsedQuery["ReturnUrl"] ?? string.Empty;
@@ -240,7 +239,7 @@ public partial class Login() : ComponentBase {
 
         } catch (Exception ex)
         {
-            Console.WriteLine(ex.Message.ToString());
+            Console.WriteLine(ex.Message);
             // Any exception, whether from the network or from deserialisation, ends in the error
             // view. ErrorText keeps whatever it held before.
             loginFormState = LoginFormStates.LoginError;
@@ -268,7 +267,7 @@ public partial class Login() : ComponentBase {
     /// <summary>
     /// Fido2 Login 
     /// </summary>
-    private async Task<LoginResult> Fido2Login( Fido2NetLib.AssertionOptions options) {
+    private async Task<LoginResult> Fido2Login( AssertionOptions options) {
         await webAuthn.Init();
         // Without WebAuthn support the only result with a message is returned. The other failure
         // paths leave ErrorMessage empty.
@@ -308,8 +307,7 @@ public partial class Login() : ComponentBase {
             // A null body is treated as a failed login.
             result =  await assertionResponse.Content.ReadFromJsonAsync<LoginResult>()  ?? new LoginResult { Success = false };
         } catch (Exception ex){
-            var msg = ex.Message.ToString();
-            Console.WriteLine($"Assertion falied with Ex: {msg}");
+            Console.WriteLine($"Assertion falied with Ex: {ex.Message}");
             result = new LoginResult { Success = false };
         }
 
@@ -351,7 +349,7 @@ public partial class Login() : ComponentBase {
             builder.AddAttribute(15, "style", "width: min(calc(100% - 5rem), 15rem)");
             builder.AddMarkupContent(16, "<label asp-for=\"Tenant\">Mandant:</label>");
             builder.OpenComponent<FluentSelect<string>>(17);
-            builder.AddComponentParameter(18, "Items", (IEnumerable<string>)Tenants);
+            builder.AddComponentParameter(18, "Items", Tenants);
             builder.AddComponentParameter(19, "Width", "100%");
             builder.AddComponentParameter(20, "Value", SelectedTenant);
             builder.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<string>(this, value => SelectedTenant = value));
@@ -372,7 +370,7 @@ public partial class Login() : ComponentBase {
                 // The visible height is capped at 10 rows. Longer lists scroll inside the 20rem
                 // container.
                 listBuilder.AddAttribute(31, "size", Math.Min(10, Logins.Length));
-                listBuilder.AddComponentParameter(32, "Items", (IEnumerable<Entry>)Logins);
+                listBuilder.AddComponentParameter(32, "Items", Logins);
                 listBuilder.AddComponentParameter(33, "OptionText", (Func<Entry, string>)(x => x?.Name ?? string.Empty));
                 // Options are keyed by Id, so accounts with the same Name stay distinct.
                 listBuilder.AddComponentParameter(34, "OptionValue", (Func<Entry, string>)(x => $"{x?.Id}"));
@@ -393,7 +391,7 @@ public partial class Login() : ComponentBase {
             // The button stays disabled until an account is chosen, matching the check in
             // ShowPasswordForm.
             builder.AddComponentParameter(44, "Disabled", SelectedLogin == null);
-            builder.AddComponentParameter(45, "Appearance", (Appearance?)Appearance.Accent);
+            builder.AddComponentParameter(45, "Appearance", Appearance.Accent);
             builder.AddComponentParameter(46, "ChildContent", (RenderFragment)(buttonBuilder => buttonBuilder.AddContent(47, "Login")));
             builder.CloseComponent();
         }
@@ -405,8 +403,8 @@ public partial class Login() : ComponentBase {
         builder.CloseElement();
 
         builder.OpenComponent<FluentDialog>(51);
-        builder.AddComponentParameter(52, "Modal", (bool?)true);
-        builder.AddComponentParameter(53, "TrapFocus", (bool?)true);
+        builder.AddComponentParameter(52, "Modal", true);
+        builder.AddComponentParameter(53, "TrapFocus", true);
         builder.AddComponentParameter(54, "PreventScroll", true);
         builder.AddComponentParameter(55, "Style", "--dialog-width: unset; --fill-color: hsl(var(--b1) / 1);");
         // Hidden is two-way bound, so closing the dialog from inside the component keeps this
