@@ -31,8 +31,8 @@ public partial class ChangePassword : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        var pkg = serviceProvider.GetService(typeof(WebAuthn));
-        if (pkg is not WebAuthn _)
+        var webAuthn = serviceProvider.GetService(typeof(WebAuthn));
+        if (webAuthn is not WebAuthn _)
         {
             await base.OnInitializedAsync();
             return;
@@ -114,7 +114,7 @@ public partial class ChangePassword : ComponentBase
 
         try
         {
-            var result = await httpClient.PostAsJsonAsync("api45/user/ChangePassword", new ChangePasswordPostModel
+            var response = await httpClient.PostAsJsonAsync("api45/user/ChangePassword", new ChangePasswordPostModel
             {
                 NewPassword = NewPassword1,
                 OldPassword = OldPassword
@@ -122,16 +122,16 @@ public partial class ChangePassword : ComponentBase
 
             ClearInput();
 
-            var res = await result.Content.ReadFromJsonAsync<ChangePasswordResult>();
+            var result = await response.Content.ReadFromJsonAsync<ChangePasswordResult>();
             
-            if (res == null || !res.Succeeded)
+            if (result == null || !result.Succeeded)
             {
-                ErrorText = res?.ErrorText ?? string.Empty;
+                ErrorText = result?.ErrorText ?? string.Empty;
                 HideErrorDialog = false;
                 return;
             }
 
-            if (res.Succeeded)
+            if (result.Succeeded)
             {
                 // send back to index
                 if (string.IsNullOrEmpty(ReturnUrl) == false)
