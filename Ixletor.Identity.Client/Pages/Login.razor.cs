@@ -15,7 +15,7 @@ using Ixletor.Identity.Client.Models;
 namespace Ixletor.Identity.Client.Pages;
 
 [Route("/wasm/Login")]
-public partial class Login() : ComponentBase {
+public partial class Login : ComponentBase {
     /// <summary>
     /// These states pick the dialog content: the password form, the spinner, the error view, the
     /// form with a hint, or the token spinner.
@@ -100,19 +100,18 @@ public partial class Login() : ComponentBase {
 
         PreRendering = false;
         StateHasChanged();
-        var query = navigationManager.Uri;
-        var parsed = new Uri(query);
+        var parsed = new Uri(navigationManager.Uri);
         var parsedQuery = System.Web.HttpUtility.ParseQueryString(parsed.Query);
 
         ReturnUrl = parsedQuery["ReturnUrl"] ?? string.Empty;
         Console.WriteLine(ReturnUrl);
         Tenants = await httpClient.GetFromJsonAsync<IEnumerable<string>>("api45/Tenant")
-            is IEnumerable<string> tenant ? tenant.ToArray() : []; 
-        var last_tenant = await localStorage.GetItemAsStringAsync(TenantLocalStorageKey);
+            is IEnumerable<string> tenants ? tenants.ToArray() : []; 
+        var lastTenant = await localStorage.GetItemAsStringAsync(TenantLocalStorageKey);
         // The remembered tenant is used only if the server still lists it. Otherwise the first
         // tenant is selected, or an empty string when the list is empty.
-        if (!string.IsNullOrEmpty(last_tenant) && Tenants.Any(x => x == last_tenant)) {
-            SelectedTenant = last_tenant;
+        if (!string.IsNullOrEmpty(lastTenant) && Tenants.Any(x => x == lastTenant)) {
+            SelectedTenant = lastTenant;
         } else {
             SelectedTenant = Tenants?.FirstOrDefault() ?? string.Empty;
         }
@@ -135,10 +134,10 @@ public partial class Login() : ComponentBase {
             return;
         }
         var tenant = SelectedTenant;
-        var x = await httpClient.GetFromJsonAsync<List<Entry>>($"api45/Tenant/{tenant}");
+        var logins = await httpClient.GetFromJsonAsync<List<Entry>>($"api45/Tenant/{tenant}");
         // An answer for a tenant that is no longer selected is dropped.
         if (tenant != SelectedTenant) { return; }
-        Logins = x? .ToArray() ?? [];
+        Logins = logins?.ToArray() ?? [];
         StateHasChanged();
         // The tenant is stored only after its accounts have loaded, so the next visit starts with
         // a tenant that returned a list.
@@ -185,46 +184,46 @@ public partial class Login() : ComponentBase {
             // The password is cleared as soon as the request is sent, whatever the result turns
             // out to be.
             Password = string.Empty;
-            var result_login  = await response.Content.ReadFromJsonAsync<LoginResult>(_jsonOptions);
-            if (result_login is null || !result_login.Success){
+            var loginResult  = await response.Content.ReadFromJsonAsync<LoginResult>(_jsonOptions);
+            if (loginResult is null || !loginResult.Success){
                 // A wrong password keeps the entry form open with a hint so the user can retry.
                 // Every other failure goes to the error view.
-                if(result_login?.WrongPassword ?? false) {
+                if(loginResult?.WrongPassword ?? false) {
                     loginFormState = LoginFormStates.WrongPassword;
                     return;
 
                 }
                 // A null result, for example an unreadable body, shows this generic text.
-                ErrorText = result_login?.ErrorMessage ?? "Ein unbekanter Fehler ist aufgetreten!";
+                ErrorText = loginResult?.ErrorMessage ?? "Ein unbekanter Fehler ist aufgetreten!";
                 loginFormState = LoginFormStates.LoginError;
                 return;
             }
-            if (result_login.Success && result_login.Fido2Login)
+            if (loginResult.Success && loginResult.Fido2Login)
             {
                 // The token state is rendered before the browser prompt for the security key
                 // appears.
                 loginFormState = LoginFormStates.TokenLogin;
                 StateHasChanged();
                 
-                var opt = await Fido2Login(result_login.Fido2AssertionOptions);
-                if(opt.Success && !string.IsNullOrEmpty(ReturnUrl) && IsLocalUrl(ReturnUrl)){
+                var fido2Result = await Fido2Login(loginResult.Fido2AssertionOptions);
+                if(fido2Result.Success && !string.IsNullOrEmpty(ReturnUrl) && IsLocalUrl(ReturnUrl)){
                     navigationManager.NavigateTo(ReturnUrl,true);
-                } else if (opt.Success) {
+                } else if (fido2Result.Success) {
 
                 } else {
                     // The key step's message takes priority over the password step's message.
                     // Fido2Login often returns no message, so the later fallbacks are needed.
-                    ErrorText = opt.ErrorMessage ?? result_login?.ErrorMessage ?? "Ein unbekanter Fehler ist beim Token Login aufgetreten!";
+                    ErrorText = fido2Result.ErrorMessage ?? loginResult?.ErrorMessage ?? "Ein unbekanter Fehler ist beim Token Login aufgetreten!";
                     loginFormState = LoginFormStates.LoginError;
                 }
                 return;
             }
-            if (result_login.Success)
+            if (loginResult.Success)
             {
 
                 Console.WriteLine("Succesful Login");
         
-                if (result_login.NewPassword)
+                if (loginResult.NewPassword)
                 {
                     // A required password change takes precedence over ReturnUrl. ReturnUrl is
                     // escaped and passed on so the change page can send the user on afterwards.
@@ -240,7 +239,7 @@ public partial class Login() : ComponentBase {
 
         } catch (Exception ex)
         {
-            Console.WriteLine(ex.Message.ToString());
+            Console.WriteLine(ex.Message);
             // Any exception, whether from the network or from deserialisation, ends in the error
             // view. ErrorText keeps whatever it held before.
             loginFormState = LoginFormStates.LoginError;
@@ -268,7 +267,7 @@ public partial class Login() : ComponentBase {
     /// <summary>
     /// Fido2 Login 
     /// </summary>
-    private async Task<LoginResult> Fido2Login( Fido2NetLib.AssertionOptions options) {
+    private async Task<LoginResult> Fido2Login( AssertionOptions options) {
         await webAuthn.Init();
         // Without WebAuthn support the only result with a message is returned. The other failure
         // paths leave ErrorMessage empty.
@@ -280,7 +279,7 @@ public partial class Login() : ComponentBase {
             };
         }
         
-        LoginResult rslt;
+        LoginResult result;
         try {
             if (options == null)
             {
@@ -306,14 +305,13 @@ public partial class Login() : ComponentBase {
             var assertionResponse = await httpClient.PostAsJsonAsync("api45/user/assertion", authenticatorAssertionRawResponse, _jsonOptions);
             
             // A null body is treated as a failed login.
-            rslt =  await assertionResponse.Content.ReadFromJsonAsync<LoginResult>()  ?? new LoginResult { Success = false };
+            result =  await assertionResponse.Content.ReadFromJsonAsync<LoginResult>()  ?? new LoginResult { Success = false };
         } catch (Exception ex){
-            var msg = ex.Message.ToString();
-            Console.WriteLine($"Assertion falied with Ex: {msg}");
-            rslt = new LoginResult { Success = false };
+            Console.WriteLine($"Assertion falied with Ex: {ex.Message}");
+            result = new LoginResult { Success = false };
         }
 
-        return rslt;
+        return result;
     }
 
     /// <summary>
@@ -351,7 +349,7 @@ public partial class Login() : ComponentBase {
             builder.AddAttribute(15, "style", "width: min(calc(100% - 5rem), 15rem)");
             builder.AddMarkupContent(16, "<label asp-for=\"Tenant\">Mandant:</label>");
             builder.OpenComponent<FluentSelect<string>>(17);
-            builder.AddComponentParameter(18, "Items", (IEnumerable<string>)Tenants);
+            builder.AddComponentParameter(18, "Items", Tenants);
             builder.AddComponentParameter(19, "Width", "100%");
             builder.AddComponentParameter(20, "Value", SelectedTenant);
             builder.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<string>(this, value => SelectedTenant = value));
@@ -372,7 +370,7 @@ public partial class Login() : ComponentBase {
                 // The visible height is capped at 10 rows. Longer lists scroll inside the 20rem
                 // container.
                 listBuilder.AddAttribute(31, "size", Math.Min(10, Logins.Length));
-                listBuilder.AddComponentParameter(32, "Items", (IEnumerable<Entry>)Logins);
+                listBuilder.AddComponentParameter(32, "Items", Logins);
                 listBuilder.AddComponentParameter(33, "OptionText", (Func<Entry, string>)(x => x?.Name ?? string.Empty));
                 // Options are keyed by Id, so accounts with the same Name stay distinct.
                 listBuilder.AddComponentParameter(34, "OptionValue", (Func<Entry, string>)(x => $"{x?.Id}"));
@@ -393,7 +391,7 @@ public partial class Login() : ComponentBase {
             // The button stays disabled until an account is chosen, matching the check in
             // ShowPasswordForm.
             builder.AddComponentParameter(44, "Disabled", SelectedLogin == null);
-            builder.AddComponentParameter(45, "Appearance", (Appearance?)Appearance.Accent);
+            builder.AddComponentParameter(45, "Appearance", Appearance.Accent);
             builder.AddComponentParameter(46, "ChildContent", (RenderFragment)(buttonBuilder => buttonBuilder.AddContent(47, "Login")));
             builder.CloseComponent();
         }
@@ -405,8 +403,8 @@ public partial class Login() : ComponentBase {
         builder.CloseElement();
 
         builder.OpenComponent<FluentDialog>(51);
-        builder.AddComponentParameter(52, "Modal", (bool?)true);
-        builder.AddComponentParameter(53, "TrapFocus", (bool?)true);
+        builder.AddComponentParameter(52, "Modal", true);
+        builder.AddComponentParameter(53, "TrapFocus", true);
         builder.AddComponentParameter(54, "PreventScroll", true);
         builder.AddComponentParameter(55, "Style", "--dialog-width: unset; --fill-color: hsl(var(--b1) / 1);");
         // Hidden is two-way bound, so closing the dialog from inside the component keeps this
