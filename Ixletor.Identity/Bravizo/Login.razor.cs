@@ -199,7 +199,7 @@ public class LoginController(UserStore userStore): ControllerBase
         var result = await userStore.ValidateCredentials(userId, a ?? string.Empty, Tenant);
         switch (result)
         {
-            case Ixletor.Identity.Services.UserStore.CredentialValidateResult.Success:
+            case UserStore.CredentialValidateResult.Success:
                 var res = await SignInUser(userId, Tenant);
                 if (!res )
                     return Error("failed SigninUser", clientId, returnUrl);
@@ -207,9 +207,9 @@ public class LoginController(UserStore userStore): ControllerBase
                 Response.Headers.Append("HX-Redirect", LocalReturnUrl(returnUrl));
                 return Ok();
 
-            case Ixletor.Identity.Services.UserStore.CredentialValidateResult.Failed:
-            case Ixletor.Identity.Services.UserStore.CredentialValidateResult.WrongPassword:
-            case Ixletor.Identity.Services.UserStore.CredentialValidateResult.UserNotFound:
+            case UserStore.CredentialValidateResult.Failed:
+            case UserStore.CredentialValidateResult.WrongPassword:
+            case UserStore.CredentialValidateResult.UserNotFound:
                     return Error("Anmeldung fehlgeschlagen. (Benutzername oder Kennwort falsch)", clientId, returnUrl);
 
             default:

@@ -64,7 +64,7 @@ public class ConnectionStringProvider : Dictionary<string, string> //!!!Die Inst
         {
             if (!string.IsNullOrEmpty(server))
             {
-                Microsoft.Data.SqlClient.SqlConnectionStringBuilder csb = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(cns);
+                SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder(cns);
                 if( !server.Equals( csb.DataSource, StringComparison.OrdinalIgnoreCase ) )
                 {
                     return string.Empty;

@@ -27,7 +27,7 @@ public class Fido2Generator : IFido2Generator
             AppID = _fidoAppIdProvider.FidoAppId
         };
 
-        Fido2NetLib.AssertionOptions options = _fido2.GetAssertionOptions(
+        AssertionOptions options = _fido2.GetAssertionOptions(
                 new GetAssertionOptionsParams
                 {
                     AllowedCredentials = devices.Select(x => new PublicKeyCredentialDescriptor(x.KeyHandle)).ToArray(),
@@ -41,7 +41,7 @@ public class Fido2Generator : IFido2Generator
 
     public string GetAssertionOptions(Fido2Device[] devices)
     {
-        Fido2NetLib.AssertionOptions options = _fido2.GetAssertionOptions(
+        AssertionOptions options = _fido2.GetAssertionOptions(
                 new GetAssertionOptionsParams
                 {
                     AllowedCredentials = devices.Select(x => new PublicKeyCredentialDescriptor(x.CredentialId)).ToArray(),
@@ -161,8 +161,8 @@ public static class U2fConverterUtils
         byte[] cngHeader = [0x45, 0x43, 0x53, 0x31, 0x20, 0x00, 0x00, 0x00];
 
         byte[] eccPublicBlob = new byte[cngHeader.Length + 64];
-        System.Array.Copy(cngHeader, 0, eccPublicBlob, 0, cngHeader.Length);
-        System.Array.Copy(rawData, 1, eccPublicBlob, cngHeader.Length, 64);
+        Array.Copy(cngHeader, 0, eccPublicBlob, 0, cngHeader.Length);
+        Array.Copy(rawData, 1, eccPublicBlob, cngHeader.Length, 64);
 
         System.Security.Cryptography.CngKey cng = System.Security.Cryptography.CngKey.Import(eccPublicBlob, System.Security.Cryptography.CngKeyBlobFormat.EccPublicBlob);
         return cng;

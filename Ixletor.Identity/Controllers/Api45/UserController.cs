@@ -35,14 +35,14 @@ namespace Ixletor.Identity.Controllers.Api45
     {
       public string Tenant { get; set; } = string.Empty;
       public int UserId { get; set; }
-      public Fido2NetLib.AssertionOptions assertionOptions { get; set; }
+      public AssertionOptions assertionOptions { get; set; }
     }
 
     private UserStore UserStore;
-    private Fido2NetLib.IFido2 Fido2;
+    private IFido2 Fido2;
     private IMemoryCache MemoryCache;
 
-    public UserController(UserStore userStore, Fido2NetLib.IFido2 Fido2, IMemoryCache MemoryCache)
+    public UserController(UserStore userStore, IFido2 Fido2, IMemoryCache MemoryCache)
     {
       this.UserStore = userStore;
       this.Fido2 = Fido2;

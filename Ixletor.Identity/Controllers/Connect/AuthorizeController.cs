@@ -186,7 +186,7 @@ namespace Ixletor.Identity.Controllers.Connect
         {
             var data = await repository.GetTenantClaims(claims.Where(x => x.Type == "ltenant").Select(x => x.Value).FirstOrDefault(), new[] { "endpoint", "feature", "squirrelurl" });
             var identity = new ClaimsIdentity(
-                    claims.Union(((IEnumerable<Telbezo.Identity.Legacy.Model.ClaimDTO>)data).Select(x => new Claim(x.Type, x.Value))),
+                    claims.Union(data.Select(x => new Claim(x.Type, x.Value))),
                     OpenIddictServerAspNetCoreDefaults.AuthenticationScheme,
                     Claims.Name,
                     Claims.Role);

@@ -19,7 +19,7 @@ namespace Ixletor.Identity.Controllers.Connect
         {
             string connectionString = _connectionStringProvider.ForDB(db, server);
             return await _userStore.ValidateTokenAndReturnIdentityClaims(token, connectionString)
-                   ?? System.Array.Empty<Claim>();
+                   ?? Array.Empty<Claim>();
         }
     }
 }

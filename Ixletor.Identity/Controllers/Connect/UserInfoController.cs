@@ -36,7 +36,7 @@ namespace Ixletor.Identity.Controllers.Connect
                 .Select(x => x.Value)
                 .FirstOrDefault();
 
-            IEnumerable<Claim> claims = System.Array.Empty<Claim>();
+            IEnumerable<Claim> claims = Array.Empty<Claim>();
             if (clientId != "td13c")
             {
                 (int uid, string db, string? server) = ClaimsHelper.SplitSubject(principal);

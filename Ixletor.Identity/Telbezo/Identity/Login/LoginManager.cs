@@ -46,7 +46,7 @@ public class LoginManager(
             return new FailedLoginResult(WrongLogin);
         }
 
-        return (LoginResult?)await analyser.Analyse(subject) ?? await SignIn(httpContext, subject);
+        return await analyser.Analyse(subject) ?? await SignIn(httpContext, subject);
     }
 
     /// <summary>Assertion options (JSON) for the user's U2F and FIDO2 keys, null where there are none; kept for the answer.</summary>
