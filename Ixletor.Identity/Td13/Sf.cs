@@ -219,10 +219,10 @@ namespace Ixletor.Identity.Td13
 
                     if (string.IsNullOrEmpty(Data.Answer))
                     {
-                        (string json, string fido) = loginManager.StartFidoAuthentication(requiresSecondFactor);
+                        (string u2fOptions, string fido2Options) = loginManager.StartFidoAuthentication(requiresSecondFactor);
 
-                        AssertionOptionsU2f = json != null ? Convert.ToBase64String(Encoding.UTF8.GetBytes(json)) : string.Empty;
-                        AssertionOptionsFido2 = fido != null ? Convert.ToBase64String(Encoding.UTF8.GetBytes(fido)) : string.Empty;
+                        AssertionOptionsU2f = u2fOptions != null ? Convert.ToBase64String(Encoding.UTF8.GetBytes(u2fOptions)) : string.Empty;
+                        AssertionOptionsFido2 = fido2Options != null ? Convert.ToBase64String(Encoding.UTF8.GetBytes(fido2Options)) : string.Empty;
                     }
                 }
             }

@@ -260,7 +260,7 @@ namespace Ixletor.Identity.Controllers.Api45
       {
         var split = ClaimsHelper.SplitSubject(cookieAuth.Principal);
 
-        var result = await UserStore.ChangePassword(split.Item1, split.Item3, split.Item2, model.OldPassword, model.NewPassword);
+        var result = await UserStore.ChangePassword(split.UserId, split.Db, split.Server, model.OldPassword, model.NewPassword);
 
         switch(result)
         {

@@ -116,8 +116,8 @@ namespace Ixletor.Identity.Controllers.Connect
             var properties = new AuthenticationProperties();
 
             var uri = Request.PathBase + Request.Path;
-            IEnumerable<KeyValuePair<string, StringValues>> y = Request.HasFormContentType ? [.. Request.Form] : [.. Request.Query];
-            properties.RedirectUri = uri + QueryString.Create(y);
+            IEnumerable<KeyValuePair<string, StringValues>> parameters = Request.HasFormContentType ? [.. Request.Form] : [.. Request.Query];
+            properties.RedirectUri = uri + QueryString.Create(parameters);
 
             properties.SetParameter("client_id", request.ClientId);
             return Challenge(properties, [CookieAuthenticationDefaults.AuthenticationScheme]);
@@ -128,8 +128,8 @@ namespace Ixletor.Identity.Controllers.Connect
             var properties = new AuthenticationProperties();
 
             var uri = Request.PathBase + Request.Path;
-            IEnumerable<KeyValuePair<string, StringValues>> y = Request.HasFormContentType ? [.. Request.Form] : [.. Request.Query];
-            properties.RedirectUri = uri + QueryString.Create(y);
+            IEnumerable<KeyValuePair<string, StringValues>> parameters = Request.HasFormContentType ? [.. Request.Form] : [.. Request.Query];
+            properties.RedirectUri = uri + QueryString.Create(parameters);
 
             properties.SetParameter("client_id", request.ClientId);
 
@@ -225,13 +225,13 @@ namespace Ixletor.Identity.Controllers.Connect
             //the ressource scope returns a lot of strings, because is is a string array is specified in openiddict_resources
             var res = await scopeManager.ListResourcesAsync(availableScopes).ToListAsync();
             //ca not give more than 1 resource at once
-            string[] rargs = [.. res.Where(x => x.StartsWith("r_db"))];
-            if (rargs.Length > 1)
+            string[] dbResources = [.. res.Where(x => x.StartsWith("r_db"))];
+            if (dbResources.Length > 1)
             {
-                var cs = ClaimsHelper.SplitSubject(claims);
-                foreach (var item in rargs)
+                var subject = ClaimsHelper.SplitSubject(claims);
+                foreach (var item in dbResources)
                 {
-                    if (!item.EndsWith(cs.Item3, StringComparison.OrdinalIgnoreCase))
+                    if (!item.EndsWith(subject.Db, StringComparison.OrdinalIgnoreCase))
                         res.Remove(item);
                 }
             }

@@ -39,8 +39,8 @@ namespace Ixletor.Identity.Controllers.Connect
             IEnumerable<Claim> claims = Array.Empty<Claim>();
             if (clientId != "td13c")
             {
-                (int uid, string db, string? server) = ClaimsHelper.SplitSubject(principal);
-                claims = await _userStore.GetClaims(uid, db, server);
+                (int uid, string server, string? db) = ClaimsHelper.SplitSubject(principal);
+                claims = await _userStore.GetClaims(uid, server, db);
             }
 
             return Ok(claims.GroupBy(x => x.Type).ToDictionary(x => x.Key, x => x.First().Value));

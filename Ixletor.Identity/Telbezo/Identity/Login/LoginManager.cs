@@ -50,17 +50,17 @@ public class LoginManager(
     }
 
     /// <summary>Assertion options (JSON) for the user's U2F and FIDO2 keys, null where there are none; kept for the answer.</summary>
-    public (string? json, string? fido) StartFidoAuthentication(RequiresSecondFactorLoginResult result)
+    public (string? u2fOptions, string? fido2Options) StartFidoAuthentication(RequiresSecondFactorLoginResult result)
     {
         var userId = db.UserTenants.Where(x => x.Id == result.SubjectId).Select(x => x.UserId).First();
         var u2fs = db.U2FDevices.Where(x => x.UserId == userId).ToArray();
         var fido2s = db.Fido2Devices.Where(x => x.UserId == userId).ToArray();
 
-        var json = u2fs.Length > 0 ? fido2Generator.GetAssertionOptions(u2fs) : null;
-        var fido = fido2s.Length > 0 ? fido2Generator.GetAssertionOptions(fido2s) : null;
-        cache.SetString(U2fKey(result.SubjectId), json ?? string.Empty, OptionsLifetime);
-        cache.SetString(Fido2Key(result.SubjectId), fido ?? string.Empty, OptionsLifetime);
-        return (json, fido);
+        var u2fOptions = u2fs.Length > 0 ? fido2Generator.GetAssertionOptions(u2fs) : null;
+        var fido2Options = fido2s.Length > 0 ? fido2Generator.GetAssertionOptions(fido2s) : null;
+        cache.SetString(U2fKey(result.SubjectId), u2fOptions ?? string.Empty, OptionsLifetime);
+        cache.SetString(Fido2Key(result.SubjectId), fido2Options ?? string.Empty, OptionsLifetime);
+        return (u2fOptions, fido2Options);
     }
 
     public async Task<LoginResult> FidoAuthenticateUser(HttpContext httpContext, string clientId, int subjectId, AuthenticatorAssertionRawResponse response)
