@@ -123,24 +123,24 @@ public class Program : ProgramBase
                 options.Events.OnRedirectToLogin = context =>
                 {
                     // Add custom query parameters to the redirect URI
-                    var v = context.Properties.GetParameter<string>(Constants.ParamClientId);
-                    if (!string.IsNullOrEmpty(v))
+                    var clientId = context.Properties.GetParameter<string>(Constants.ParamClientId);
+                    if (!string.IsNullOrEmpty(clientId))
                     {
-                        context.RedirectUri = Microsoft.AspNetCore.WebUtilities.QueryHelpers.AddQueryString(context.RedirectUri, Constants.ParamClientId, v);
+                        context.RedirectUri = Microsoft.AspNetCore.WebUtilities.QueryHelpers.AddQueryString(context.RedirectUri, Constants.ParamClientId, clientId);
                     }
 
                     // Add custom query parameters to the redirect URI
-                    var v2 = context.Properties.GetParameter<string>(Constants.ParamDb);
-                    if (!string.IsNullOrEmpty(v2))
+                    var db = context.Properties.GetParameter<string>(Constants.ParamDb);
+                    if (!string.IsNullOrEmpty(db))
                     {
-                        context.RedirectUri = Microsoft.AspNetCore.WebUtilities.QueryHelpers.AddQueryString(context.RedirectUri, Constants.ParamDb, v2);
+                        context.RedirectUri = Microsoft.AspNetCore.WebUtilities.QueryHelpers.AddQueryString(context.RedirectUri, Constants.ParamDb, db);
                     }
 
                     // Add custom query parameters to the redirect URI
-                    var v3 = context.Properties.GetParameter<string>(Constants.ParamServer);
-                    if (!string.IsNullOrEmpty(v3))
+                    var server = context.Properties.GetParameter<string>(Constants.ParamServer);
+                    if (!string.IsNullOrEmpty(server))
                     {
-                        context.RedirectUri = Microsoft.AspNetCore.WebUtilities.QueryHelpers.AddQueryString(context.RedirectUri, Constants.ParamServer, v3);
+                        context.RedirectUri = Microsoft.AspNetCore.WebUtilities.QueryHelpers.AddQueryString(context.RedirectUri, Constants.ParamServer, server);
                     }
 
                     // Perform the redirect

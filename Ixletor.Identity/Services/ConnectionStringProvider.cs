@@ -22,11 +22,11 @@ public class ConnectionStringProvider : Dictionary<string, string> //!!!Die Inst
     /// <summary>
     /// Eine dynamische Verbindung "r_db_[db]" kann für Mandanten erstellt werden. Die Datenbank muss bestehen!
     /// </summary>
-    public string ForResource(string r)
+    public string ForResource(string resource)
     {
-        if (r.StartsWith("r_db"))
+        if (resource.StartsWith("r_db"))
         {
-            var targetDb = r.Replace("r_db_", "");
+            var targetDb = resource.Replace("r_db_", "");
             return ForDB(targetDb);
         }
         return string.Empty;
@@ -38,9 +38,9 @@ public class ConnectionStringProvider : Dictionary<string, string> //!!!Die Inst
     public string ForTenant(string tenant)
     {
         string dbName = this.allTenants.Where(x => x.Name == tenant).FirstOrDefault()?.DB ?? string.Empty;
-        if (!string.IsNullOrEmpty(dbName) && this.TryGetValue(dbName, out string? csb))
+        if (!string.IsNullOrEmpty(dbName) && this.TryGetValue(dbName, out string? connectionString))
         {
-            return csb;
+            return connectionString;
         }
         return string.Empty;
     }
@@ -60,17 +60,17 @@ public class ConnectionStringProvider : Dictionary<string, string> //!!!Die Inst
     /// </summary>
     public string ForDB(string db, string server = "")
     {
-        if (this.TryGetValue(db, out string cns))
+        if (this.TryGetValue(db, out string connectionString))
         {
             if (!string.IsNullOrEmpty(server))
             {
-                SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder(cns);
+                SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder(connectionString);
                 if( !server.Equals( csb.DataSource, StringComparison.OrdinalIgnoreCase ) )
                 {
                     return string.Empty;
                 }
             }
-            return cns;
+            return connectionString;
         }
         return string.Empty;
     }

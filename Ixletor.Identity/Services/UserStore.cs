@@ -112,15 +112,15 @@ where p.PflegerID={userId}";
                 {
                     if (!reader.IsDBNull(0))
                     {
-                        var v = reader.GetString(0);
-                        if (v != null && !string.IsNullOrEmpty(v))
-                            claims.Add(new Claim("given_name", v));
+                        var givenName = reader.GetString(0);
+                        if (givenName != null && !string.IsNullOrEmpty(givenName))
+                            claims.Add(new Claim("given_name", givenName));
                     }
                     if (!reader.IsDBNull(1))
                     {
-                        var name = reader.GetString(1);
-                        if (name != null && !string.IsNullOrEmpty(name))
-                            claims.Add(new Claim("family_name", name));
+                        var familyName = reader.GetString(1);
+                        if (familyName != null && !string.IsNullOrEmpty(familyName))
+                            claims.Add(new Claim("family_name", familyName));
                     }
 
                     var fullname = claims.Where(x => x.Type == "given_name").Select(x => x.Value).FirstOrDefault() + " " +
@@ -138,15 +138,15 @@ where p.PflegerID={userId}";
                     }
                     if (!reader.IsDBNull(3))
                     {
-                        var s = reader.GetString(3);
-                        if (s != null && !string.IsNullOrEmpty(s))
-                            claims.Add(new Claim("gender", s));
+                        var gender = reader.GetString(3);
+                        if (gender != null && !string.IsNullOrEmpty(gender))
+                            claims.Add(new Claim("gender", gender));
                     }
                     if (!reader.IsDBNull(4))
                     {
-                        var m = reader.GetString(4);
-                        if (m != null && !string.IsNullOrEmpty(m))
-                            claims.Add(new Claim("email", m));
+                        var email = reader.GetString(4);
+                        if (email != null && !string.IsNullOrEmpty(email))
+                            claims.Add(new Claim("email", email));
                     }
                 }
 

@@ -24,9 +24,9 @@ namespace Ixletor.Identity.Controllers.Connect
         private async Task<IActionResult> Logout()
         {
             //get from web login
-            string redirectUri = Request.Query.TryGetValue("post_logout_redirect_uri", out var eturi) ? eturi.ToString() : Request.Query.TryGetValue("redirect_uri", out var furi) ? furi.ToString() : string.Empty;
+            string redirectUri = Request.Query.TryGetValue("post_logout_redirect_uri", out var postLogoutRedirectUri) ? postLogoutRedirectUri.ToString() : Request.Query.TryGetValue("redirect_uri", out var redirectUriValue) ? redirectUriValue.ToString() : string.Empty;
             //get from connect request
-            string id_token_hint = Request.Query.TryGetValue("id_token_hint", out var ethint) ? ethint.ToString() : String.Empty;
+            string id_token_hint = Request.Query.TryGetValue("id_token_hint", out var hint) ? hint.ToString() : String.Empty;
 
             await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
 
