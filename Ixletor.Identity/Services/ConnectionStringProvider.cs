@@ -50,8 +50,7 @@ public class ConnectionStringProvider : Dictionary<string, string> //!!!Die Inst
     /// </summary>
     public string getTenantFromDb(string db, string server)
     {
-        string tenant = this.allTenants.Where(x => x.DB == db).FirstOrDefault()?.Name ?? string.Empty;
-        return tenant;
+        return this.allTenants.Where(x => x.DB == db).FirstOrDefault()?.Name ?? string.Empty;
     }
 
     /// <summary>

@@ -164,7 +164,6 @@ public static class U2fConverterUtils
         Array.Copy(cngHeader, 0, eccPublicBlob, 0, cngHeader.Length);
         Array.Copy(rawData, 1, eccPublicBlob, cngHeader.Length, 64);
 
-        System.Security.Cryptography.CngKey cng = System.Security.Cryptography.CngKey.Import(eccPublicBlob, System.Security.Cryptography.CngKeyBlobFormat.EccPublicBlob);
-        return cng;
+        return System.Security.Cryptography.CngKey.Import(eccPublicBlob, System.Security.Cryptography.CngKeyBlobFormat.EccPublicBlob);
     }
 }

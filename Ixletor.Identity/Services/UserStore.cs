@@ -64,9 +64,7 @@ namespace Ixletor.Identity.Services
                                 TdIdentityId = x.TdIdentityId
                             });
 
-                var user = users?.FirstOrDefault();
-
-                return user;
+                return users?.FirstOrDefault();
 
             }
         }
@@ -374,18 +372,16 @@ where p.PflegerID={userId}";
 
         public async Task<Telbezo.Identity.Model.User> GetTdIdentityUserWithFido2(int TdIdentityId)
         {
-            Telbezo.Identity.Model.User? user = await _identityDatebase // TdIdentity
+            return await _identityDatebase // TdIdentity
             .Users
             .Where(x => x.Id == TdIdentityId)
             .Include(x => x.Fido2Devices)
             .FirstOrDefaultAsync();
-            return user;
         }
 
         public async Task<Fido2Device> GetFido2DeviceById(byte[] fido2Id)
         {
-            Fido2Device? device = await _identityDatebase.Fido2Devices.Where(x => x.CredentialId == fido2Id).FirstOrDefaultAsync();
-            return device;
+            return await _identityDatebase.Fido2Devices.Where(x => x.CredentialId == fido2Id).FirstOrDefaultAsync();
         }
         public async Task SetCounterOfFidoDevice(Fido2Device device, uint newCounter)
         {
@@ -443,8 +439,7 @@ where p.PflegerID={userId}";
 
                             // Neues Passwort hashen und setzen
 
-                            string hashn = PasswordHash.CreateHash(newPassword);
-                            tdi_user.PasswordHash = hashn;
+                            tdi_user.PasswordHash = PasswordHash.CreateHash(newPassword);
                             _identityDatebase.SaveChanges();
 
                             return CredentialValidateResult.Success;

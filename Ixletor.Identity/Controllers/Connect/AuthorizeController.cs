@@ -65,7 +65,7 @@ namespace Ixletor.Identity.Controllers.Connect
                     }), OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
                 }
 
-                IActionResult actionResult = request.ClientId switch
+                return request.ClientId switch
                 {
                     "tdtoken_v" => await this.SignInWithTdToken(request),
                     "telbezo_v" or "transdok_v" => await this.ChallengeBravizo(request),
@@ -75,7 +75,6 @@ namespace Ixletor.Identity.Controllers.Connect
                     "td13c" => this.ChallengeTd13(request),
                     _ => BadRequest($"Invalid ClientId {request.ClientId}")
                 };
-                return actionResult;
             }
 
             // A token sign-in takes the user of its token, whoever is signed in here.
