@@ -187,8 +187,8 @@ public class LoginController(UserStore userStore): ControllerBase
     [Microsoft.AspNetCore.Antiforgery.RequireAntiforgeryToken()]
     public async Task<IActionResult> LoginUser(string a, string clientId,string returnUrl)
     {
-        string? Tenant = HttpContext.Session.GetString("Tenant");
-        if(string.IsNullOrEmpty(Tenant))
+        string? tenant = HttpContext.Session.GetString("Tenant");
+        if(string.IsNullOrEmpty(tenant))
             return Error("Es wurde kein Mandant angegeben!", clientId, returnUrl);
 
         if (!int.TryParse(HttpContext.Session.GetString("UserId"), out var userId))
@@ -196,11 +196,11 @@ public class LoginController(UserStore userStore): ControllerBase
 
         HttpContext.Session.Clear();
 
-        var result = await userStore.ValidateCredentials(userId, a ?? string.Empty, Tenant);
+        var result = await userStore.ValidateCredentials(userId, a ?? string.Empty, tenant);
         switch (result)
         {
             case UserStore.CredentialValidateResult.Success:
-                var res = await SignInUser(userId, Tenant);
+                var res = await SignInUser(userId, tenant);
                 if (!res )
                     return Error("failed SigninUser", clientId, returnUrl);
 
