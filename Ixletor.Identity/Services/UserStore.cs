@@ -64,9 +64,7 @@ namespace Ixletor.Identity.Services
                                 TdIdentityId = x.TdIdentityId
                             });
 
-                var user = users?.FirstOrDefault();
-
-                return user;
+                return users?.FirstOrDefault();
 
             }
         }
@@ -112,15 +110,15 @@ where p.PflegerID={userId}";
                 {
                     if (!reader.IsDBNull(0))
                     {
-                        var v = reader.GetString(0);
-                        if (v != null && !string.IsNullOrEmpty(v))
-                            claims.Add(new Claim("given_name", v));
+                        var givenName = reader.GetString(0);
+                        if (givenName != null && !string.IsNullOrEmpty(givenName))
+                            claims.Add(new Claim("given_name", givenName));
                     }
                     if (!reader.IsDBNull(1))
                     {
-                        var name = reader.GetString(1);
-                        if (name != null && !string.IsNullOrEmpty(name))
-                            claims.Add(new Claim("family_name", name));
+                        var familyName = reader.GetString(1);
+                        if (familyName != null && !string.IsNullOrEmpty(familyName))
+                            claims.Add(new Claim("family_name", familyName));
                     }
 
                     var fullname = claims.Where(x => x.Type == "given_name").Select(x => x.Value).FirstOrDefault() + " " +
@@ -138,15 +136,15 @@ where p.PflegerID={userId}";
                     }
                     if (!reader.IsDBNull(3))
                     {
-                        var s = reader.GetString(3);
-                        if (s != null && !string.IsNullOrEmpty(s))
-                            claims.Add(new Claim("gender", s));
+                        var gender = reader.GetString(3);
+                        if (gender != null && !string.IsNullOrEmpty(gender))
+                            claims.Add(new Claim("gender", gender));
                     }
                     if (!reader.IsDBNull(4))
                     {
-                        var m = reader.GetString(4);
-                        if (m != null && !string.IsNullOrEmpty(m))
-                            claims.Add(new Claim("email", m));
+                        var email = reader.GetString(4);
+                        if (email != null && !string.IsNullOrEmpty(email))
+                            claims.Add(new Claim("email", email));
                     }
                 }
 
@@ -374,18 +372,16 @@ where p.PflegerID={userId}";
 
         public async Task<Telbezo.Identity.Model.User> GetTdIdentityUserWithFido2(int TdIdentityId)
         {
-            Telbezo.Identity.Model.User? user = await _identityDatebase // TdIdentity
+            return await _identityDatebase // TdIdentity
             .Users
             .Where(x => x.Id == TdIdentityId)
             .Include(x => x.Fido2Devices)
             .FirstOrDefaultAsync();
-            return user;
         }
 
         public async Task<Fido2Device> GetFido2DeviceById(byte[] fido2Id)
         {
-            Fido2Device? device = await _identityDatebase.Fido2Devices.Where(x => x.CredentialId == fido2Id).FirstOrDefaultAsync();
-            return device;
+            return await _identityDatebase.Fido2Devices.Where(x => x.CredentialId == fido2Id).FirstOrDefaultAsync();
         }
         public async Task SetCounterOfFidoDevice(Fido2Device device, uint newCounter)
         {
@@ -443,8 +439,7 @@ where p.PflegerID={userId}";
 
                             // Neues Passwort hashen und setzen
 
-                            string hashn = PasswordHash.CreateHash(newPassword);
-                            tdi_user.PasswordHash = hashn;
+                            tdi_user.PasswordHash = PasswordHash.CreateHash(newPassword);
                             _identityDatebase.SaveChanges();
 
                             return CredentialValidateResult.Success;

@@ -65,7 +65,7 @@ namespace Ixletor.Identity.Controllers.Connect
                     }), OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
                 }
 
-                IActionResult actionResult = request.ClientId switch
+                return request.ClientId switch
                 {
                     "tdtoken_v" => await this.SignInWithTdToken(request),
                     "telbezo_v" or "transdok_v" => await this.ChallengeBravizo(request),
@@ -75,7 +75,6 @@ namespace Ixletor.Identity.Controllers.Connect
                     "td13c" => this.ChallengeTd13(request),
                     _ => BadRequest($"Invalid ClientId {request.ClientId}")
                 };
-                return actionResult;
             }
 
             // A token sign-in takes the user of its token, whoever is signed in here.
@@ -116,8 +115,8 @@ namespace Ixletor.Identity.Controllers.Connect
             var properties = new AuthenticationProperties();
 
             var uri = Request.PathBase + Request.Path;
-            IEnumerable<KeyValuePair<string, StringValues>> y = Request.HasFormContentType ? [.. Request.Form] : [.. Request.Query];
-            properties.RedirectUri = uri + QueryString.Create(y);
+            IEnumerable<KeyValuePair<string, StringValues>> parameters = Request.HasFormContentType ? [.. Request.Form] : [.. Request.Query];
+            properties.RedirectUri = uri + QueryString.Create(parameters);
 
             properties.SetParameter("client_id", request.ClientId);
             return Challenge(properties, [CookieAuthenticationDefaults.AuthenticationScheme]);
@@ -128,8 +127,8 @@ namespace Ixletor.Identity.Controllers.Connect
             var properties = new AuthenticationProperties();
 
             var uri = Request.PathBase + Request.Path;
-            IEnumerable<KeyValuePair<string, StringValues>> y = Request.HasFormContentType ? [.. Request.Form] : [.. Request.Query];
-            properties.RedirectUri = uri + QueryString.Create(y);
+            IEnumerable<KeyValuePair<string, StringValues>> parameters = Request.HasFormContentType ? [.. Request.Form] : [.. Request.Query];
+            properties.RedirectUri = uri + QueryString.Create(parameters);
 
             properties.SetParameter("client_id", request.ClientId);
 
@@ -186,7 +185,7 @@ namespace Ixletor.Identity.Controllers.Connect
         {
             var data = await repository.GetTenantClaims(claims.Where(x => x.Type == "ltenant").Select(x => x.Value).FirstOrDefault(), new[] { "endpoint", "feature", "squirrelurl" });
             var identity = new ClaimsIdentity(
-                    claims.Union(((IEnumerable<Telbezo.Identity.Legacy.Model.ClaimDTO>)data).Select(x => new Claim(x.Type, x.Value))),
+                    claims.Union(data.Select(x => new Claim(x.Type, x.Value))),
                     OpenIddictServerAspNetCoreDefaults.AuthenticationScheme,
                     Claims.Name,
                     Claims.Role);
@@ -225,13 +224,13 @@ namespace Ixletor.Identity.Controllers.Connect
             //the ressource scope returns a lot of strings, because is is a string array is specified in openiddict_resources
             var res = await scopeManager.ListResourcesAsync(availableScopes).ToListAsync();
             //ca not give more than 1 resource at once
-            string[] rargs = [.. res.Where(x => x.StartsWith("r_db"))];
-            if (rargs.Length > 1)
+            string[] dbResources = [.. res.Where(x => x.StartsWith("r_db"))];
+            if (dbResources.Length > 1)
             {
-                var cs = ClaimsHelper.SplitSubject(claims);
-                foreach (var item in rargs)
+                var subject = ClaimsHelper.SplitSubject(claims);
+                foreach (var item in dbResources)
                 {
-                    if (!item.EndsWith(cs.Item3, StringComparison.OrdinalIgnoreCase))
+                    if (!item.EndsWith(subject.Db, StringComparison.OrdinalIgnoreCase))
                         res.Remove(item);
                 }
             }
