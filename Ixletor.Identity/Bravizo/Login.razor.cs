@@ -65,119 +65,119 @@ public class Login : ComponentBase
         http.Session.SetString("Tenant",SelectedTenant);
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<PageTitle>(0);
-        __builder.AddAttribute(1, "ChildContent", (RenderFragment)(title => title.AddContent(2, "Anmeldung")));
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(3, "\n\n\n");
+        builder.OpenComponent<PageTitle>(0);
+        builder.AddAttribute(1, "ChildContent", (RenderFragment)(title => title.AddContent(2, "Anmeldung")));
+        builder.CloseComponent();
+        builder.AddMarkupContent(3, "\n\n\n");
 
-        __builder.OpenElement(4, "div");
-        __builder.AddAttribute(5, "class", "hero bg-base-200 min-h-screen");
-        __builder.OpenElement(6, "div");
-        __builder.AddAttribute(7, "class", "hero-content text-center");
-        __builder.OpenElement(8, "div");
-        __builder.AddAttribute(9, "class", "max-w-md");
-        __builder.OpenElement(10, "div");
-        __builder.AddAttribute(11, "class", "flex flex-col justify-center items-center h-full");
+        builder.OpenElement(4, "div");
+        builder.AddAttribute(5, "class", "hero bg-base-200 min-h-screen");
+        builder.OpenElement(6, "div");
+        builder.AddAttribute(7, "class", "hero-content text-center");
+        builder.OpenElement(8, "div");
+        builder.AddAttribute(9, "class", "max-w-md");
+        builder.OpenElement(10, "div");
+        builder.AddAttribute(11, "class", "flex flex-col justify-center items-center h-full");
 
         // hidden values picked up by the htmx requests
-        __builder.OpenElement(12, "div");
-        __builder.AddAttribute(13, "style", "display:none");
+        builder.OpenElement(12, "div");
+        builder.AddAttribute(13, "style", "display:none");
         if (Token is not null)
         {
-            __builder.OpenElement(14, "input");
-            __builder.AddAttribute(15, "name", Token.FormFieldName);
-            __builder.AddAttribute(16, "type", "text");
-            __builder.AddAttribute(17, "value", Token.RequestToken);
-            __builder.AddAttribute(18, "hidden");
-            __builder.CloseElement();
+            builder.OpenElement(14, "input");
+            builder.AddAttribute(15, "name", Token.FormFieldName);
+            builder.AddAttribute(16, "type", "text");
+            builder.AddAttribute(17, "value", Token.RequestToken);
+            builder.AddAttribute(18, "hidden");
+            builder.CloseElement();
         }
-        __builder.OpenElement(19, "input");
-        __builder.AddAttribute(20, "name", "returnUrl");
-        __builder.AddAttribute(21, "type", "text");
-        __builder.AddAttribute(22, "value", ReturnUrl);
-        __builder.AddAttribute(23, "hidden");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(24, "\n                    ");
-        __builder.OpenElement(25, "input");
-        __builder.AddAttribute(26, "name", "clientId");
-        __builder.AddAttribute(27, "type", "text");
-        __builder.AddAttribute(28, "value", ClientId);
-        __builder.AddAttribute(29, "hidden");
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(30, "\n                ");
+        builder.OpenElement(19, "input");
+        builder.AddAttribute(20, "name", "returnUrl");
+        builder.AddAttribute(21, "type", "text");
+        builder.AddAttribute(22, "value", ReturnUrl);
+        builder.AddAttribute(23, "hidden");
+        builder.CloseElement();
+        builder.AddMarkupContent(24, "\n                    ");
+        builder.OpenElement(25, "input");
+        builder.AddAttribute(26, "name", "clientId");
+        builder.AddAttribute(27, "type", "text");
+        builder.AddAttribute(28, "value", ClientId);
+        builder.AddAttribute(29, "hidden");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(30, "\n                ");
 
-        __builder.OpenElement(31, "div");
-        __builder.AddAttribute(32, "class", "bg-primary-content border-3 border-primary rounded-lg p-5");
-        __builder.OpenElement(33, "div");
-        __builder.AddAttribute(34, "id", "enterpassword");
-        __builder.AddAttribute(35, "hx-post", "bravizo/enterpassword");
-        __builder.AddAttribute(36, "hx-swap", "outerHTML");
-        __builder.AddAttribute(37, "hx-target", "#enterpassword");
-        __builder.AddAttribute(38, "hx-include", "previous [name='__RequestVerificationToken'], [name='userId']");
-        __builder.AddAttribute(39, "hx-trigger", "userSelected");
+        builder.OpenElement(31, "div");
+        builder.AddAttribute(32, "class", "bg-primary-content border-3 border-primary rounded-lg p-5");
+        builder.OpenElement(33, "div");
+        builder.AddAttribute(34, "id", "enterpassword");
+        builder.AddAttribute(35, "hx-post", "bravizo/enterpassword");
+        builder.AddAttribute(36, "hx-swap", "outerHTML");
+        builder.AddAttribute(37, "hx-target", "#enterpassword");
+        builder.AddAttribute(38, "hx-include", "previous [name='__RequestVerificationToken'], [name='userId']");
+        builder.AddAttribute(39, "hx-trigger", "userSelected");
 
-        __builder.OpenElement(40, "form");
-        __builder.AddAttribute(41, "hx-post", "bravizo/logins");
-        __builder.AddAttribute(42, "hx-target", "#logins");
-        __builder.AddAttribute(43, "hx-trigger", "input from:#tenant");
-        __builder.AddAttribute(44, "hx-swap", "innerHTML");
-        __builder.AddAttribute(45, "hx-include", "previous [name='__RequestVerificationToken']");
-        __builder.AddAttribute(46, "hx-indicator", ".htmx-indicator");
-        __builder.OpenElement(47, "select");
-        __builder.AddAttribute(48, "id", "tenant");
-        __builder.AddAttribute(49, "name", "Tenant");
-        __builder.AddAttribute(50, "class", "select select-borderd mb-5");
+        builder.OpenElement(40, "form");
+        builder.AddAttribute(41, "hx-post", "bravizo/logins");
+        builder.AddAttribute(42, "hx-target", "#logins");
+        builder.AddAttribute(43, "hx-trigger", "input from:#tenant");
+        builder.AddAttribute(44, "hx-swap", "innerHTML");
+        builder.AddAttribute(45, "hx-include", "previous [name='__RequestVerificationToken']");
+        builder.AddAttribute(46, "hx-indicator", ".htmx-indicator");
+        builder.OpenElement(47, "select");
+        builder.AddAttribute(48, "id", "tenant");
+        builder.AddAttribute(49, "name", "Tenant");
+        builder.AddAttribute(50, "class", "select select-borderd mb-5");
         foreach (var tenant in Tenants)
         {
             if (tenant.Equals(SelectedTenant, StringComparison.OrdinalIgnoreCase))
             {
-                __builder.OpenElement(51, "option");
-                __builder.AddAttribute(52, "selected");
-                __builder.AddContent(53, tenant);
-                __builder.CloseElement();
+                builder.OpenElement(51, "option");
+                builder.AddAttribute(52, "selected");
+                builder.AddContent(53, tenant);
+                builder.CloseElement();
             }
             else
             {
-                __builder.OpenElement(54, "option");
-                __builder.AddContent(55, tenant);
-                __builder.CloseElement();
+                builder.OpenElement(54, "option");
+                builder.AddContent(55, tenant);
+                builder.CloseElement();
             }
         }
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(56, "\n\n                        ");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(56, "\n\n                        ");
 
-        __builder.OpenElement(57, "div");
-        __builder.AddAttribute(58, "id", "logins");
-        __builder.OpenComponent<LoginsComponent>(59);
-        __builder.AddComponentParameter(60, "Tenant", SelectedTenant);
-        __builder.CloseComponent();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(61, "\n\n                        ");
-        __builder.AddMarkupContent(62, "<span class=\"htmx-indicator\">\n                            Die Abfrage wurde gestartet...\n                        </span>\n\n                        ");
-        __builder.AddMarkupContent(63, "<button id=\"btnLogin\" hx-on:click=\"ShowEnterPassword()\" class=\"btn btn-primary m-5\">Login</button>");
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.OpenElement(57, "div");
+        builder.AddAttribute(58, "id", "logins");
+        builder.OpenComponent<LoginsComponent>(59);
+        builder.AddComponentParameter(60, "Tenant", SelectedTenant);
+        builder.CloseComponent();
+        builder.CloseElement();
+        builder.AddMarkupContent(61, "\n\n                        ");
+        builder.AddMarkupContent(62, "<span class=\"htmx-indicator\">\n                            Die Abfrage wurde gestartet...\n                        </span>\n\n                        ");
+        builder.AddMarkupContent(63, "<button id=\"btnLogin\" hx-on:click=\"ShowEnterPassword()\" class=\"btn btn-primary m-5\">Login</button>");
+        builder.CloseElement();
+        builder.CloseElement();
 
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(64, "\n\n\n<div class=\"h-screen\"></div>\n\n\n");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(64, "\n\n\n<div class=\"h-screen\"></div>\n\n\n");
 
-        __builder.OpenElement(65, "script");
-        __builder.AddAttribute(66, "defer");
-        __builder.AddAttribute(67, "src", Assets["js/htmx.min.js"]);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(68, "\n");
-        __builder.OpenElement(69, "script");
-        __builder.AddAttribute(70, "defer");
-        __builder.AddAttribute(71, "src", Assets["js/htmx-blazor.js"]);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(72, "\n\n<script src=\"bravizo/Login.razor.js\"></script>");
+        builder.OpenElement(65, "script");
+        builder.AddAttribute(66, "defer");
+        builder.AddAttribute(67, "src", Assets["js/htmx.min.js"]);
+        builder.CloseElement();
+        builder.AddMarkupContent(68, "\n");
+        builder.OpenElement(69, "script");
+        builder.AddAttribute(70, "defer");
+        builder.AddAttribute(71, "src", Assets["js/htmx-blazor.js"]);
+        builder.CloseElement();
+        builder.AddMarkupContent(72, "\n\n<script src=\"bravizo/Login.razor.js\"></script>");
     }
 }
 

@@ -40,35 +40,35 @@ public class LoginsComponent: ComponentBase
         }
     }
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
         if (Logins.Count > 0)
         {
-            __builder.OpenElement(0, "select");
-            __builder.AddAttribute(1, "id", "userId");
-            __builder.AddAttribute(2, "name", "userId");
-            __builder.AddAttribute(3, "multiple");
-            __builder.AddAttribute(4, "autofocus");
-            __builder.AddAttribute(5, "class", "w-full select select-bordered h-fit");
-            __builder.AddAttribute(6, "size", Math.Min(15, Logins.Count + 1));
-            __builder.AddAttribute(7, "hx-on:keydown", "OnListBoxKey(this, event)");
+            builder.OpenElement(0, "select");
+            builder.AddAttribute(1, "id", "userId");
+            builder.AddAttribute(2, "name", "userId");
+            builder.AddAttribute(3, "multiple");
+            builder.AddAttribute(4, "autofocus");
+            builder.AddAttribute(5, "class", "w-full select select-bordered h-fit");
+            builder.AddAttribute(6, "size", Math.Min(15, Logins.Count + 1));
+            builder.AddAttribute(7, "hx-on:keydown", "OnListBoxKey(this, event)");
 
             // prevent selection of the first item on the listbox
-            __builder.OpenElement(8, "option");
-            __builder.AddAttribute(9, "selected");
-            __builder.CloseElement();
+            builder.OpenElement(8, "option");
+            builder.AddAttribute(9, "selected");
+            builder.CloseElement();
 
             foreach (var login in Logins)
             {
-                __builder.OpenElement(10, "option");
-                __builder.AddAttribute(11, "hx-on:dblclick", "ShowEnterPassword()");
-                __builder.AddAttribute(12, "class", "p-1 text-lg");
-                __builder.AddAttribute(13, "value", login.Key);
-                __builder.AddContent(14, login.Value);
-                __builder.CloseElement();
+                builder.OpenElement(10, "option");
+                builder.AddAttribute(11, "hx-on:dblclick", "ShowEnterPassword()");
+                builder.AddAttribute(12, "class", "p-1 text-lg");
+                builder.AddAttribute(13, "value", login.Key);
+                builder.AddContent(14, login.Value);
+                builder.CloseElement();
             }
 
-            __builder.CloseElement();
+            builder.CloseElement();
         }
     }
 }
